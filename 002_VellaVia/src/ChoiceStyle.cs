@@ -1,0 +1,5 @@
+namespace VellaVia
+{
+    // How a dialog's choice button looks.
+    public enum ChoiceStyle { Normal, Primary, Go, Danger, Cancel }
+}

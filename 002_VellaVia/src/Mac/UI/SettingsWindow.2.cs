@@ -1,0 +1,307 @@
+using System.Text.Json;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input.Platform;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
+using VellaVia.Core;
+using AvaloniaPath = Avalonia.Controls.Shapes.Path;
+
+namespace VellaVia.Mac.UI;
+
+public sealed partial class SettingsWindow : Window
+{
+    // Access (password lock)
+    private readonly TextBlock _accessState;
+    private readonly Button _pwSet, _pwRemove, _codeNew;
+    // Console lock: a PIN, and what the ⇥ Lock button does
+    private readonly TextBlock _pinState;
+    private readonly Button _pinSet, _pinRemove;
+    /// <summary>
+    /// Mirrors AppSettings.LockBlocksRemote. It is read once when the page is built and written
+    /// back on every toggle.
+    /// </summary>
+    private readonly CheckBox _lockBlocks;
+
+    // This show's details
+    private readonly ShowSettings _show;
+    private readonly TextBox _showName;
+    private readonly NumericUpDown _transition, _dim, _panic;
+
+    // Playback keys
+    private readonly CheckBox _timerKeeps, _hitRestarts, _rowWaves;
+    private readonly CheckBox _goSpace, _goEnter, _goPadEnter, _goPadPlus;
+    private readonly RadioButton _phScrub, _phJump;
+    private readonly NumericUpDown _phJumpSec;
+
+    private readonly CheckBox _protectedPlayback;
+    private readonly NumericUpDown _backupCopies, _autoSaveMinutes;
+    private readonly CheckBox _escNoStop;
+
+    // Machine page
+    private const string NoneChoice = "(none)";
+    private readonly ComboBox _midiIn, _midiOut, _tcSource, _layout;
+    private readonly TextBlock _testText;
+    // timecode
+    private readonly ComboBox _mtcIn, _ltcIn, _ltcInChannel;
+    private readonly List<string> _ltcInUids;
+    private readonly ComboBox _tcOutMode, _tcOutRate, _tcOutMidi, _tcOutLtcDevice, _tcOutLtcChannel;
+    private readonly NumericUpDown _tcOutLevel, _tcOutOffset;
+    private readonly CheckBox _tcOutFollow;
+    private readonly NumericUpDown _tcOutStartNote, _tcOutStopNote, _tcOutDmx;
+    private readonly List<string> _ltcUids;
+
+    // OSC
+    private readonly CheckBox _oscOn;
+    private readonly NumericUpDown _oscPort;
+    private readonly ComboBox _oscBind;
+    private const string AllAdapters = "All network adapters";
+
+    // destinations
+    private readonly StackPanel _destRows;
+
+    // networked outputs
+    private readonly CheckBox _artOn;
+    private readonly NumericUpDown _artNet, _artSub, _artUni;
+    private readonly NumericUpDown _dmxMaster, _dmxTransition, _dmxDim;
+    private readonly CheckBox _dmxOutOn, _dmxOutOnDmxPage, _cueOscOn, _cueMidiOn;
+    private readonly TextBox _dmxOutHost;
+    private readonly NumericUpDown _outNet, _outSub, _outUni;
+    private readonly CheckBox _outOn;
+    private readonly TextBox _outHost;
+    private readonly NumericUpDown _outPort;
+    private readonly ComboBox _outFormat;
+    private readonly TextBox _outPrefix;
+    private readonly NumericUpDown _outRate;
+    // Tandem
+    private readonly ComboBox _bkRole;
+    private readonly TextBox _bkPair, _bkSecret;
+    private readonly NumericUpDown _bkPort;
+    private readonly TextBox _bkPeer;
+    private readonly NumericUpDown _bkTakeover, _bkOffset;
+    private readonly CheckBox _bkTimecode, _bkAutoShow;
+    private readonly ComboBox _bkSwitchKind;
+    private readonly TextBox _bkSwitchTarget, _bkSwitchMessage;
+
+    // Web remote
+    private readonly CheckBox _webOn;
+    private readonly ComboBox _artBind;
+    private readonly NumericUpDown _webPort;
+    private readonly TextBox _webPin;
+    private readonly TextBlock _webAddresses;
+
+    private readonly List<DestRow> _dests = new();
+
+    // pages
+    private readonly List<SettingsPage> _pages = new();
+    private readonly List<Border> _tabHeads = new();
+    private readonly ContentControl _pageHost;
+    private SettingsPage _current;
+    private DispatcherTimer _live;
+    private int _liveTicks;
+
+    public System.Func<System.Action<string>, Task>? TestSpeakers { get; set; }
+
+    /// <summary>Whether the user actually changed something.</summary>
+    public bool Saved { get; private set; }
+    // speaker places
+    private readonly ComboBox _outputDevice;
+    private readonly List<string> _outputUids = new();
+    private readonly Slider _testLevel;
+    private readonly TextBlock _testLevelText;
+    private readonly SpeakerMap _speakerMap;
+    private double _originalTestDb;
+
+    // overview
+    private readonly TextBlock _nowRunning, _logStats;
+    // defaults
+    private readonly ComboBox _defMode;
+    private readonly List<CueMode> _modes = new()
+    { CueMode.Normal, CueMode.Crossfade, CueMode.HardCut, CueMode.Duck, CueMode.Start, CueMode.Additive };
+    private readonly NumericUpDown _defLoops, _defFadeIn, _defFadeOut, _defVolume;
+    private readonly NumericUpDown _defPostWait, _defGoLock;
+    private readonly CheckBox _defStopAll, _defStopPrev, _defStartNext;
+    private readonly CheckBox _defDuck;
+    private readonly NumericUpDown _defDuckPct;
+    private readonly CheckBox _defDuckHits;
+    private readonly CheckBox _defMidiOn;
+    private readonly NumericUpDown _defMidiCh, _defMidiStart;
+    private readonly ComboBox _defMidiAction;
+    private readonly CheckBox _defDmxOn;
+    private readonly NumericUpDown _defDmxStart;
+    private readonly ComboBox _defDmxAction;
+    private readonly CheckBox _defForHits;
+    // pause key
+    private KeyCode _pauseKey;
+    private bool _capturingPause;
+    private readonly Button _pauseKeyButton;
+    private readonly CheckBox _muteOff;
+
+    // machine pages (live tests)
+    private readonly TextBlock _midiActivity, _oscLast;
+    private readonly TextBox _oscThisMac;
+    private readonly TextBlock _oscOutLive, _oscOutRef;
+    private readonly TextBlock _sendTestText;
+    private readonly DmxGrid _dmxGrid;
+    private readonly TextBlock _dmxInfo;
+    private readonly TextBlock _tcInLive, _tcOutLive;
+    private readonly ProgressBar _ltcBar;
+    private readonly TextBox _tcLocate;
+
+    // peak alignment
+    private readonly NumericUpDown _peakTarget;
+    private readonly CheckBox _peakSelected;
+    private readonly TextBlock _peakProgress, _peakResults;
+
+    // settings files, the new-cue default recipes
+    private readonly ComboBox _profileBox;
+    private readonly CheckBox _askProfile;
+    private List<DefaultsProfile> _profiles = new();
+    /// <summary>
+    /// One level byte for each of the 512 channels of a DMX universe.
+    /// </summary>
+    private readonly byte[] _dmxLevels = new byte[512];
+
+    // licence page
+    private readonly TextBlock _licEdition, _licDetail, _licActivation, _licUpdates;
+    private readonly TextBox _licKey;
+    private readonly Button _licActivate, _licOffline, _licRemove, _licUpgrade;
+
+    // media page
+    private readonly TextBox _mediaFolder, _ffmpeg;
+    private readonly ComboBox _mailPreset;
+    private readonly TextBox _smtpHost;
+    private readonly NumericUpDown _smtpPort;
+    private readonly CheckBox _smtpSsl;
+    private readonly TextBox _smtpUser, _smtpPassword, _mailFrom, _mailFromName, _mailTo;
+    private readonly TextBlock _mailNote;
+
+    // updates page
+    private readonly CheckBox _updatesAtStart;
+
+    // ---------------------------------------------------------------- Access
+
+    private SettingsPage AccessTab()
+    {
+        // muted gray: the system buttons stay blue
+        foreach (Button b in new[] { _pwSet, _pwRemove, _codeNew, _pinSet, _pinRemove })
+        {
+            b.Background = OtherBack;
+            b.Foreground = Brushes.White;
+        }
+        _pwSet.Click += async (_, _) =>
+        {
+            // The labels are refreshed only when a password was actually set. A cancelled dialog
+            // leaves them as they were.
+            if (await AccessFlow.SetPasswordAsync(this,
+                "Choose the password needed to switch from SHOW RUNNER back to DESIGNER."))
+                ShowAccess();
+        };
+        _pwRemove.Click += async (_, _) =>
+        {
+            // Only an explicit "Remove" goes on. "Keep it" is both the default and the cancel
+            // choice, so Enter, Escape or closing the dialog all keep the password.
+            if (await Dialogs.Ask(this, "Designer password",
+                "Remove the designer password? Anyone could then switch back to DESIGNER.",
+                new Choice("yes", "Remove"), new Choice("no", "Keep it", cancel: true, isDefault: true)) != "yes") return;
+            // Cleared and saved immediately. The change does not wait for the window's own save.
+            AppSettings.Current.DesignerPassword = "";
+            AppSettings.Current.Save();
+            ShowAccess();
+        };
+        _codeNew.Click += async (_, _) =>
+        {
+            // Passes whether a recovery code already exists, so the flow knows it is replacing
+            // one. The note below says a new code makes the old one stop working.
+            await AccessFlow.IssueRecoveryCodeAsync(this, RecoveryCodes.Has(AppSettings.Current));
+            // Refreshes whatever the flow returned, so the "has a recovery code" tag always
+            // matches the stored settings.
+            ShowAccess();
+        };
+
+        // the ⇥ Lock PIN (what 🔒 at the top right asks for)
+        _pinSet.Click += async (_, _) =>
+        {
+            // Asks for the current PIN only when one is already set, so changing a PIN needs the
+            // old one while a first PIN can be set directly. A wrong PIN or a cancel stops here.
+            if (ConsoleLock.HasPin(AppSettings.Current) && !await CheckCurrentPinAsync()) return;
+            // As with the password, the labels change only when a new PIN was stored.
+            if (await MainWindow.SetLockPinAsync(this)) ShowAccess();
+        };
+        _pinRemove.Click += async (_, _) =>
+        {
+            // Removing always needs the current PIN. ShowAccess enables this button only when a
+            // PIN exists, so there is always one to check against.
+            if (!await CheckCurrentPinAsync()) return;
+            AppSettings.Current.LockPinHash = "";
+            AppSettings.Current.Save();
+            ShowAccess();
+        };
+
+        // Set before the handler is attached, so loading the stored value does not trigger a save.
+        _lockBlocks.IsChecked = AppSettings.Current.LockBlocksRemote;
+        _lockBlocks.IsCheckedChanged += (_, _) =>
+        {
+            // An indeterminate (null) state counts as off. Each toggle is saved straight away, not
+            // when the window closes.
+            AppSettings.Current.LockBlocksRemote = _lockBlocks.IsChecked ?? false;
+            AppSettings.Current.Save();
+        };
+
+        var pinButtons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { _pinSet, _pinRemove } };
+        var passwordButtons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { _pwSet, _pwRemove } };
+        // Fills the state texts, button captions and enabled flags before the page is first shown.
+        // Without it the labels would stay empty until the first change.
+        ShowAccess();
+
+        // The order here is the on-screen order: each heading and note comes before the state text
+        // and buttons it describes.
+        return Tab("Access", new Control[]
+        {
+            new TextBlock { Text = "DESIGNER AND SHOW RUNNER", FontSize = 11, FontWeight = FontWeight.Bold, Foreground = Hint },
+            Note("DESIGNER can change everything. SHOW RUNNER is playback only: GO, PAUSE, STOP, DIM, the master, quick hits and Set as next cue. Switch with the button at the top right of the main window (or File → Lock for SHOW RUNNER, ⌘⇧L)."),
+            _accessState, passwordButtons,
+
+            new TextBlock { Text = "CONSOLE LOCK", FontSize = 11, FontWeight = FontWeight.Bold, Foreground = Hint,
+                Margin = new Thickness(0, 10, 0, 0) },
+            Note("🔒 at the top right (⌘⇧K, F13) locks VellaVia until a 6-digit PIN is typed: nothing can be played or changed at this Mac. Cues already playing carry on."),
+            _pinState, pinButtons, _lockBlocks,
+
+            new TextBlock { Text = "RECOVERY CODE", FontSize = 11, FontWeight = FontWeight.Bold, Foreground = Hint,
+                Margin = new Thickness(0, 10, 0, 0) },
+            Note("For a forgotten password or PIN: typed where the password is asked (Forgot it?). Made when a password is first set; a new one makes the old one stop working."),
+            _codeNew,
+        });
+    }
+
+    /// <summary>Ask for the current PIN; true only when the right one was typed.</summary>
+    private async Task<bool> CheckCurrentPinAsync() =>
+        await Dialogs.AskPassword(this, "Lock PIN", "Type the current lock PIN.", showReveal: false, showHide: false,
+            validate: p => ConsoleLock.CheckPin(p) ? null : "That isn't the PIN.") is not null;
+
+    /// <summary>
+    /// Rebuilds every label and button state on this page from AppSettings.Current. Call it after
+    /// any change to the password, PIN or recovery code.
+    /// </summary>
+    private void ShowAccess()
+    {
+        AppSettings s0 = AppSettings.Current;
+        bool hasPw = Access.HasPassword(s0);
+        // With a password and a code this reads "A designer password is set.  ·  This Mac has a
+        // recovery code."; without a code the second part is left off.
+        _accessState.Text = (hasPw ? "A designer password is set." : "No designer password: anyone can switch back to DESIGNER.")
+            + (RecoveryCodes.Has(s0) ? "  ·  This Mac has a recovery code." : "");
+        _pwSet.Content = hasPw ? "Change the password…" : "Set a password…";
+        // Remove is offered only when there is a password to remove.
+        _pwRemove.IsEnabled = hasPw;
+
+        bool hasPin = ConsoleLock.HasPin(s0);
+        // With no PIN, the lock asks for one when it is first used, so "none" does not mean the
+        // lock is off.
+        _pinState.Text = hasPin ? "A lock PIN is set." : "No lock PIN yet (locking asks for one).";
+        _pinSet.Content = hasPin ? "Change the PIN…" : "Set a PIN…";
+        // Same rule as the password: Remove is enabled only while a PIN is set.
+        _pinRemove.IsEnabled = hasPin;
+    }
+}
