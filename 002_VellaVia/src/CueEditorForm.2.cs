@@ -3,8 +3,6 @@ using System.Drawing;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using VellaVia.Audio;
-using VellaVia.Model;
 
 namespace VellaVia
 {

@@ -6,7 +6,6 @@
     using System.Linq;
     using System.Windows.Forms;
     using NAudio.Wave;
-    using VellaVia.Core;
 
     namespace VellaVia
     {

@@ -1,5 +1,4 @@
 using NAudio.Wave;
-using VellaVia.Core;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

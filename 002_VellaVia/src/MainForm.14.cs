@@ -1,4 +1,3 @@
-using VellaVia.Core;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Linq;
-using VellaVia.Core;
 using NAudio.Wave;
 using NAudio.Midi;
 using Microsoft.Web.WebView2.WinForms;
@@ -51,7 +50,6 @@ public partial class MainForm : Form, IStageConsole
     // the stage console's script-view members (see IStageConsole): the
     // master notes, the hidden pages (saved in the show), and what the
     // display reports about itself.
-    bool IStageConsole.CanChangeScript => Access.IsDesigner;
     void IStageConsole.RemoveScript(IWin32Window? owner)
     {
         if (!((IStageConsole)this).CanChangeScript || string.IsNullOrWhiteSpace(_scriptFile)) return;

@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using VellaVia.Core;
 using NAudio.Midi;
 using NAudio.Wave;
 

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
-using VellaVia.Core;
 
 namespace VellaVia;
 

@@ -30,16 +30,6 @@ public partial class MainForm
         public int BarIndent;
     }
 
-    private sealed class UndoState
-    {
-        public string Key;
-        public List<CueItem> Cues;
-        public List<CueItem> Hits;
-        public List<string> Pages;
-        public List<CuePageData> CuePages;
-        public Dictionary<CueItem, CueItem> Copies;
-    }
-
     private sealed class CollectCopy
     {
         public string Source;

@@ -6,7 +6,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using VellaVia.Core;
 using Timer = System.Windows.Forms.Timer;
 
 namespace VellaVia

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Windows.Forms;
 using NAudio.Wave;
 using NAudio.Midi;
-using VellaVia.Devices;
 
 namespace VellaVia
 {

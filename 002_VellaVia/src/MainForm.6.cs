@@ -11,7 +11,6 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using NAudio.Midi;
 using NAudio.Wave;
-using VellaVia.Core;
 
 namespace VellaVia
 {

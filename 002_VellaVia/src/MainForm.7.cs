@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using NAudio.Midi;
-using VellaVia.Audio;
 
 namespace VellaVia
 {

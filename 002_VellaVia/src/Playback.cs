@@ -1,6 +1,5 @@
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
-using VellaVia.Core;
 
 namespace VellaVia;
 

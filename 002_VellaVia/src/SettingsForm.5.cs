@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
 using NAudio.Midi;
 using NAudio.Wave;
-using VellaVia.Core;
 
 namespace VellaVia;
 

@@ -3,10 +3,6 @@ using System;
 namespace VellaVia
 {
     using System.Media;
-    using Licensing;
-    using Render;
-    using VideoImport;
-    using Waveform;
 
     public partial class SettingsForm : System.Windows.Forms.Form
     {

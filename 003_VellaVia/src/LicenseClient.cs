@@ -49,6 +49,13 @@ public static class LicenseClient
     static async Task<LicenseReply> PostAsync(string url, Dictionary<string, string> body)
     {
         var reply = new LicenseReply { ManageUrl = Licensing.ManageUrl };
+        // No server address set (AppSettings.LicenseServerUrl): answered as an unreachable server.
+        if (Licensing.ServerUrl.Length == 0)
+        {
+            reply.NetworkError = true;
+            reply.Message = "The license server couldn't be reached (no license server is set).";
+            return reply;
+        }
         try
         {
             using var content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");

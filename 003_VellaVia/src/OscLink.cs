@@ -498,7 +498,7 @@ public static class CueSummary
         var parts = new List<string>();
 
         // A key trigger with Key.None is left out even when it is enabled.
-        if (triggers.KeyEnabled && triggers.Key != Key.None) parts.Add("KEY " + KeyText.Describe(triggers.Key));
+        if (triggers.KeyEnabled && triggers.Key != KeyCode.None) parts.Add("KEY " + KeyText.Describe(triggers.Key));
         if (triggers.MidiEnabled) parts.Add("MIDI " + MidiNames.NoteName(triggers.MidiNote));
         if (triggers.ClockEnabled) parts.Add("AT " + triggers.ClockTime);
         if (triggers.TimecodeEnabled) parts.Add("TC " + triggers.Timecode);

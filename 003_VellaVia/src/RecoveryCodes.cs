@@ -23,7 +23,7 @@ namespace VellaVia
             Span<char> raw = stackalloc char[Length];
             for (int i = 0; i < Length; i++)
                 raw[i] = Alphabet[RandomNumberGenerator.GetInt32(Alphabet.Length)];
-            string code = new string(raw);
+            string code = raw.ToString();
             // 20 characters give four groups, e.g. "ABCDE-FGHJK-LMNPQ-RSTUV".
             return string.Join("-", Enumerable.Range(0, (code.Length + 4) / 5)
                 .Select(i => code.Substring(i * 5, Math.Min(5, code.Length - i * 5))));

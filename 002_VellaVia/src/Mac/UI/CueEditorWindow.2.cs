@@ -8,7 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 
-using VellaVia.Core;
 using VellaVia.Mac.Platform;
 
 namespace VellaVia.Mac.UI;

@@ -11,7 +11,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using NAudio.Wave;
 using VellaVia.Mac.Audio;
-using VellaVia.Mac.Dmx;
 using VellaVia.Mac.Platform;
 
 namespace VellaVia.Mac.UI;

@@ -12,7 +12,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using VellaVia.Core.Media;
 
 namespace VellaVia.Mac.UI;
 

@@ -11,7 +11,6 @@ using NAudio.Wave;
 using VellaVia.Mac;
 using System.Text.Json;
 using VellaVia.Mac.Audio;
-using VellaVia.Mac.Engine;
 
 namespace VellaVia.Mac.UI;
 /// <summary>

@@ -99,29 +99,6 @@ public sealed partial class CueEditorWindow : Window
         _name.Focus(); }
     private void OnWindowClosed(object? s, EventArgs e) { StopPreview(true, false); }
 
-    private sealed class SendRow
-    {
-        public CheckBox On = null!;
-        public ComboBox Kind = null!;
-        public ComboBox Target = null!;
-        public TextBox Message = null!;
-        public NumericUpDown Delay = null!;
-        public TextBlock DelayNote = null!;
-        public ComboBox When = null!;
-        public Control Panel = null!;
-    }
-    private sealed class DmxRow
-    {
-        public CheckBox On = null!;
-        public TextBox Channels = null!;
-        public NumericUpDown Level = null!;
-        public NumericUpDown Fade = null!;
-        public NumericUpDown At = null!;
-        public TextBlock AtNote = null!;
-        public ComboBox When = null!;
-        public Control Panel = null!;
-    }
-
     private sealed class TrimGridScope
     {
         public Grid grid = null!;

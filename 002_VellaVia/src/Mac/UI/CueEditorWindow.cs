@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Threading;
-using VellaVia.Engine;
 using VellaVia.Mac.Platform;
 
 namespace VellaVia.Mac.UI;

@@ -1,7 +1,6 @@
 namespace VellaVia.Mac.UI;
 
 using System;
-using VellaVia.Core;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;

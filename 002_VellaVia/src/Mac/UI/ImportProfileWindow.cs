@@ -3,7 +3,6 @@ namespace VellaVia.Mac.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using VellaVia.Core;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;

@@ -13,7 +13,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using NAudio.Wave;
-using VellaVia.Core;
 using VellaVia.Mac.Platform;
 
 namespace VellaVia.Mac.UI
@@ -386,11 +385,6 @@ namespace VellaVia.Mac.UI
         /// The layer that goes over the console when it's locked — set when the window is
         /// built, because what's over everything has to be the last child.
         /// </summary>
-        private Grid _lockLayer;
-        private TextBox _lockPin;
-        private TextBlock _lockShow;
-        private TextBlock _lockProblem;
-
         private void InstallLockLayer()
         {
             // Content is set to null before the old content goes into the new Grid, because an

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using VellaVia.Core;
 using VellaVia.Mac.Platform;
 
 namespace VellaVia.Mac.UI

@@ -9,7 +9,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using VellaVia.Core;
 using VellaVia.Mac.Platform;
 
 namespace VellaVia.Mac.UI

@@ -15,7 +15,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using NAudio.Wave;
-using VellaVia.Core;
 
 namespace VellaVia.Mac.UI
 {

@@ -5,7 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using VellaVia.Core;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -11,7 +11,6 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.VisualTree;
 using NAudio.Wave;
-using VellaVia.Core;
 
 namespace VellaVia.Mac.UI
 {

@@ -12,7 +12,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using VellaVia.Core;
 
 namespace VellaVia.Mac.UI;
 

@@ -11,8 +11,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using VellaVia.Core;
-using VellaVia.Mac.Editor;
 using VellaVia.Mac.Platform;
 
 namespace VellaVia.Mac.UI;

@@ -8,11 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using VellaVia.Core;
-using VellaVia.Core.Audio;
-using VellaVia.Core.DMX;
-using VellaVia.Core.OSC;
-using VellaVia.Devices;
 using VellaVia.Mac.Platform;
 
 namespace VellaVia.Mac.UI;

@@ -11,8 +11,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using VellaVia.Audio;
-using VellaVia.Media;
 using NAudio.Wave;
 using VellaVia.Mac.Audio;
 using VellaVia.Mac.Platform;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Media;
-using VellaVia.Core;
 
 namespace VellaVia.Mac.UI;
 

@@ -9,8 +9,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using VellaVia.Core;
-using VellaVia.Core.Audio;
 using VellaVia.Mac.Platform;
 
 namespace VellaVia.Mac.UI
@@ -19,7 +17,7 @@ namespace VellaVia.Mac.UI
     /// The show window: the cue list, the cart panel, the access level, and the
     /// redundancy link with a second computer. Built in code, not XAML.
     /// </summary>
-    public sealed partial class MainWindow : Window, VellaVia.Core.Triggers.IScriptViewApp
+    public sealed partial class MainWindow : Window, IScriptViewApp
     {
         // ---- access level ----
         private Button? _levelButton;

@@ -5,7 +5,6 @@ using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using VellaVia.Core;
 using AvaloniaPath = Avalonia.Controls.Shapes.Path;
 
 namespace VellaVia.Mac.UI;
@@ -13,90 +12,37 @@ namespace VellaVia.Mac.UI;
 public sealed partial class SettingsWindow : Window
 {
     // Access (password lock)
-    private readonly TextBlock _accessState;
-    private readonly Button _pwSet, _pwRemove, _codeNew;
     // Console lock: a PIN, and what the ⇥ Lock button does
-    private readonly TextBlock _pinState;
-    private readonly Button _pinSet, _pinRemove;
     /// <summary>
     /// Mirrors AppSettings.LockBlocksRemote. It is read once when the page is built and written
     /// back on every toggle.
     /// </summary>
-    private readonly CheckBox _lockBlocks;
 
     // This show's details
     private readonly ShowSettings _show;
-    private readonly TextBox _showName;
-    private readonly NumericUpDown _transition, _dim, _panic;
 
     // Playback keys
-    private readonly CheckBox _timerKeeps, _hitRestarts, _rowWaves;
-    private readonly CheckBox _goSpace, _goEnter, _goPadEnter, _goPadPlus;
-    private readonly RadioButton _phScrub, _phJump;
-    private readonly NumericUpDown _phJumpSec;
 
-    private readonly CheckBox _protectedPlayback;
-    private readonly NumericUpDown _backupCopies, _autoSaveMinutes;
-    private readonly CheckBox _escNoStop;
 
     // Machine page
     private const string NoneChoice = "(none)";
-    private readonly ComboBox _midiIn, _midiOut, _tcSource, _layout;
-    private readonly TextBlock _testText;
     // timecode
-    private readonly ComboBox _mtcIn, _ltcIn, _ltcInChannel;
-    private readonly List<string> _ltcInUids;
-    private readonly ComboBox _tcOutMode, _tcOutRate, _tcOutMidi, _tcOutLtcDevice, _tcOutLtcChannel;
-    private readonly NumericUpDown _tcOutLevel, _tcOutOffset;
-    private readonly CheckBox _tcOutFollow;
-    private readonly NumericUpDown _tcOutStartNote, _tcOutStopNote, _tcOutDmx;
-    private readonly List<string> _ltcUids;
 
     // OSC
-    private readonly CheckBox _oscOn;
-    private readonly NumericUpDown _oscPort;
-    private readonly ComboBox _oscBind;
     private const string AllAdapters = "All network adapters";
 
     // destinations
-    private readonly StackPanel _destRows;
 
     // networked outputs
-    private readonly CheckBox _artOn;
-    private readonly NumericUpDown _artNet, _artSub, _artUni;
-    private readonly NumericUpDown _dmxMaster, _dmxTransition, _dmxDim;
-    private readonly CheckBox _dmxOutOn, _dmxOutOnDmxPage, _cueOscOn, _cueMidiOn;
-    private readonly TextBox _dmxOutHost;
-    private readonly NumericUpDown _outNet, _outSub, _outUni;
-    private readonly CheckBox _outOn;
-    private readonly TextBox _outHost;
-    private readonly NumericUpDown _outPort;
-    private readonly ComboBox _outFormat;
-    private readonly TextBox _outPrefix;
-    private readonly NumericUpDown _outRate;
     // Tandem
-    private readonly ComboBox _bkRole;
-    private readonly TextBox _bkPair, _bkSecret;
-    private readonly NumericUpDown _bkPort;
-    private readonly TextBox _bkPeer;
-    private readonly NumericUpDown _bkTakeover, _bkOffset;
-    private readonly CheckBox _bkTimecode, _bkAutoShow;
-    private readonly ComboBox _bkSwitchKind;
-    private readonly TextBox _bkSwitchTarget, _bkSwitchMessage;
 
     // Web remote
-    private readonly CheckBox _webOn;
-    private readonly ComboBox _artBind;
-    private readonly NumericUpDown _webPort;
-    private readonly TextBox _webPin;
-    private readonly TextBlock _webAddresses;
 
     private readonly List<DestRow> _dests = new();
 
     // pages
     private readonly List<SettingsPage> _pages = new();
     private readonly List<Border> _tabHeads = new();
-    private readonly ContentControl _pageHost;
     private SettingsPage _current;
     private DispatcherTimer _live;
     private int _liveTicks;
@@ -106,57 +52,21 @@ public sealed partial class SettingsWindow : Window
     /// <summary>Whether the user actually changed something.</summary>
     public bool Saved { get; private set; }
     // speaker places
-    private readonly ComboBox _outputDevice;
     private readonly List<string> _outputUids = new();
-    private readonly Slider _testLevel;
-    private readonly TextBlock _testLevelText;
-    private readonly SpeakerMap _speakerMap;
     private double _originalTestDb;
 
     // overview
-    private readonly TextBlock _nowRunning, _logStats;
     // defaults
-    private readonly ComboBox _defMode;
     private readonly List<CueMode> _modes = new()
     { CueMode.Normal, CueMode.Crossfade, CueMode.HardCut, CueMode.Duck, CueMode.Start, CueMode.Additive };
-    private readonly NumericUpDown _defLoops, _defFadeIn, _defFadeOut, _defVolume;
-    private readonly NumericUpDown _defPostWait, _defGoLock;
-    private readonly CheckBox _defStopAll, _defStopPrev, _defStartNext;
-    private readonly CheckBox _defDuck;
-    private readonly NumericUpDown _defDuckPct;
-    private readonly CheckBox _defDuckHits;
-    private readonly CheckBox _defMidiOn;
-    private readonly NumericUpDown _defMidiCh, _defMidiStart;
-    private readonly ComboBox _defMidiAction;
-    private readonly CheckBox _defDmxOn;
-    private readonly NumericUpDown _defDmxStart;
-    private readonly ComboBox _defDmxAction;
-    private readonly CheckBox _defForHits;
     // pause key
-    private KeyCode _pauseKey;
     private bool _capturingPause;
-    private readonly Button _pauseKeyButton;
-    private readonly CheckBox _muteOff;
 
     // machine pages (live tests)
-    private readonly TextBlock _midiActivity, _oscLast;
-    private readonly TextBox _oscThisMac;
-    private readonly TextBlock _oscOutLive, _oscOutRef;
-    private readonly TextBlock _sendTestText;
-    private readonly DmxGrid _dmxGrid;
-    private readonly TextBlock _dmxInfo;
-    private readonly TextBlock _tcInLive, _tcOutLive;
-    private readonly ProgressBar _ltcBar;
-    private readonly TextBox _tcLocate;
 
     // peak alignment
-    private readonly NumericUpDown _peakTarget;
-    private readonly CheckBox _peakSelected;
-    private readonly TextBlock _peakProgress, _peakResults;
 
     // settings files, the new-cue default recipes
-    private readonly ComboBox _profileBox;
-    private readonly CheckBox _askProfile;
     private List<DefaultsProfile> _profiles = new();
     /// <summary>
     /// One level byte for each of the 512 channels of a DMX universe.
@@ -164,21 +74,10 @@ public sealed partial class SettingsWindow : Window
     private readonly byte[] _dmxLevels = new byte[512];
 
     // licence page
-    private readonly TextBlock _licEdition, _licDetail, _licActivation, _licUpdates;
-    private readonly TextBox _licKey;
-    private readonly Button _licActivate, _licOffline, _licRemove, _licUpgrade;
 
     // media page
-    private readonly TextBox _mediaFolder, _ffmpeg;
-    private readonly ComboBox _mailPreset;
-    private readonly TextBox _smtpHost;
-    private readonly NumericUpDown _smtpPort;
-    private readonly CheckBox _smtpSsl;
-    private readonly TextBox _smtpUser, _smtpPassword, _mailFrom, _mailFromName, _mailTo;
-    private readonly TextBlock _mailNote;
 
     // updates page
-    private readonly CheckBox _updatesAtStart;
 
     // ---------------------------------------------------------------- Access
 

@@ -7,7 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using VellaVia.Core;
 using VellaVia.Mac.Audio;
 using VellaVia.Mac.Platform;
 
@@ -135,13 +134,9 @@ namespace VellaVia.Mac.UI
         private readonly TextBox _webPin = new TextBox { Width = 120, MaxLength = 6 };
         private readonly TextBlock _webAddresses = new TextBlock { FontFamily = new FontFamily("Menlo"), FontSize = 13, TextWrapping = TextWrapping.Wrap };
 
-        private readonly List<DestRow> _dests = new List<DestRow>();
-        private readonly List<SettingsPage> _pages = new List<SettingsPage>();
-        private readonly List<Border> _tabHeads = new List<Border>();
         private readonly ContentControl _pageHost = new ContentControl();
 
         private readonly ComboBox _outputDevice = new ComboBox { MinWidth = 360 };
-        private readonly List<string> _outputUids = new List<string>();
         private readonly Slider _testLevel = UiTheme.ResetTo(
             new Slider { Minimum = -40, Maximum = 0, Width = 260, VerticalAlignment = VerticalAlignment.Center }, -20);
         private readonly TextBlock _testLevelText = new TextBlock { Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center, Width = 70 };
@@ -150,7 +145,6 @@ namespace VellaVia.Mac.UI
         private readonly TextBlock _logStats = new TextBlock { Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center };
 
         private readonly ComboBox _defMode = new ComboBox { MinWidth = 220 };
-        private readonly List<CueMode> _modes = new List<CueMode>();
         private readonly NumericUpDown _defLoops = Number(2, 999, 1, "0");
         private readonly NumericUpDown _defFadeIn = Number(0, 60, 0.1m, "0.0#");
         private readonly NumericUpDown _defFadeOut = Number(0, 60, 0.1m, "0.0#");
@@ -205,11 +199,9 @@ namespace VellaVia.Mac.UI
 
         private readonly ComboBox _profileBox = new ComboBox { MinWidth = 220 };
         private readonly CheckBox _askProfile = new CheckBox { Content = "Ask which profile to use when adding files" };
-        private readonly List<DefaultsProfile> _profiles = new List<DefaultsProfile>();
         /// <summary>
         /// One DMX universe holds 512 channel levels, one byte each.
         /// </summary>
-        private readonly byte[] _dmxLevels = new byte[512];
 
         private readonly TextBlock _licEdition = new TextBlock { FontSize = 22, FontWeight = FontWeight.Bold };
         private readonly TextBlock _licDetail = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = Brushes.White };

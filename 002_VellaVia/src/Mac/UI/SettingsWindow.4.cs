@@ -8,9 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using VellaVia.Audio;
-using VellaVia.Control;
-using VellaVia.Timecode;
 
 namespace VellaVia.Mac.UI
 {

@@ -6,7 +6,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using VellaVia.Core;
 
 namespace VellaVia.Mac.UI
 {

@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Controls;
-using VellaVia.Core;
 using VellaVia.Mac;
 
 namespace VellaVia.Mac.UI;

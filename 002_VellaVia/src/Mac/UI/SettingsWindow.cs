@@ -8,7 +8,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using VellaVia.Core;
 
 namespace VellaVia.Mac.UI;
 
