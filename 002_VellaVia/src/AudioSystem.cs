@@ -44,7 +44,7 @@ public static class AudioSystem
         deviceKey ??= "";
         // The classic engine has no bus. With MainBus null, every sound opens its own WaveOut
         // output.
-        if (backend == AudioBackend.Classic)
+        if (backend is AudioBackend.WaveOut or AudioBackend.Engine)
         {
             CloseBus();
             return null;

@@ -839,7 +839,7 @@ namespace VellaVia
         private void cboDmxAction_SelectedIndexChanged(object sender, EventArgs e)
         {
             // Stop-on-release only applies to the Go action.
-            chkDmxRelease.Enabled = cboDmxAction.SelectedIndex == Convert.ToInt32(TriggerAction.Go);
+            chkDmxRelease.Enabled = cboDmxAction.SelectedIndex == Convert.ToInt32(TriggerAction.Start);
         }
 
         private void btnDmxLearn_Click(object sender, EventArgs e)

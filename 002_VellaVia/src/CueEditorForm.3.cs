@@ -303,8 +303,8 @@ public partial class CueEditorForm : Form
         tabShowControl.Controls.Add(scDmxGrid);
         tabShowControl.Controls.Add(scLblDmxNote);
         tabShowControl.Controls.Add(scLblDmxTest);
-        scGrid.BeginInit();
-        scDmxGrid.BeginInit();
+        ((System.ComponentModel.ISupportInitialize)scGrid).BeginInit();
+        ((System.ComponentModel.ISupportInitialize)scDmxGrid).BeginInit();
         SuspendLayout();
         lblName.AutoSize = true;
         lblName.ForeColor = Color.FromArgb(140, 140, 152);
@@ -2461,8 +2461,8 @@ public partial class CueEditorForm : Form
         ShowInTaskbar = false;
         StartPosition = FormStartPosition.CenterParent;
         Text = "Edit Cue";
-        scGrid.EndInit();
-        scDmxGrid.EndInit();
+        ((System.ComponentModel.ISupportInitialize)scGrid).EndInit();
+        ((System.ComponentModel.ISupportInitialize)scDmxGrid).EndInit();
         tabs.ResumeLayout(false);
         tabAudio.ResumeLayout(false);
         tabAudio.PerformLayout();

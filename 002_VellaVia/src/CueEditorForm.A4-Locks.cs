@@ -8,7 +8,7 @@ public partial class CueEditorForm
         // Whole tabs, single groups and the export buttons are locked separately. Each lock names
         // the edition that provides the feature.
         if (!Features.Effects) EditionUi.LockTab(tabEffects, "Effects", Edition.Pro);
-        if (!Features.Surround) EditionUi.LockTab(tabOutput, "Surround and multichannel output", Edition.Studio);
+        if (!Features.Surround) EditionUi.LockTab(tabOutput, "Surround and multichannel output", Edition.Ultimate);
 
         if (!Features.WallClock) EditionUi.LockGroup(grpClock, Edition.Pro);
         if (!Features.Timecode) EditionUi.LockGroup(grpTc, Edition.Pro);

@@ -11,7 +11,7 @@ public partial class CueEditorForm
         {
             var layout = Speakers.ActiveLayout;
             // An Off layout still previews as quad, so the panner has speakers to show.
-            _outLayout = layout == SpeakerLayout.Off ? SpeakerLayout.Quad : layout;    // panner preview only
+            _outLayout = layout == SpeakerLayout.Stereo ? SpeakerLayout.Quad : layout;    // panner preview only
 
             // Routing is created here, and UpdateOutputControls relies on it being non-null.
             if (_working.Routing == null) _working.Routing = new CueRouting();
@@ -21,7 +21,7 @@ public partial class CueEditorForm
             {
                 lblOutLayout.Text = "YouTube cues play in YouTube's own player, in stereo, so they can't be routed.";
             }
-            else if (layout == SpeakerLayout.Off)
+            else if (layout == SpeakerLayout.Stereo)
             {
                 lblOutLayout.Text = "The output is stereo now (Settings → Audio), so this cue plays on 1/2. You can still set it up for surround here.";
                 lblOutLayout.ForeColor = Theme.TcStopped;
@@ -42,9 +42,9 @@ public partial class CueEditorForm
             // Pair index is Channel / 2, clamped to the list, so Channel 5 selects pair 2. Modes
             // that aren't this one get default picks (pair 0, single 2).
             cboOutPair.SelectedIndex = r.Mode == RoutingMode.Pair ? Math.Max(0, Math.Min(pairCount - 1, r.Channel / 2)) : 0;
-            cboOutSingle.SelectedIndex = r.Mode == RoutingMode.Single ? Math.Max(0, Math.Min(chCount - 1, r.Channel)) : 2;
+            cboOutSingle.SelectedIndex = r.Mode == RoutingMode.SingleOutput ? Math.Max(0, Math.Min(chCount - 1, r.Channel)) : 2;
             rbOutPair.Checked = r.Mode == RoutingMode.Pair;
-            rbOutSingle.Checked = r.Mode == RoutingMode.Single;
+            rbOutSingle.Checked = r.Mode == RoutingMode.SingleOutput;
             rbOutPanner.Checked = r.Mode == RoutingMode.Panner;
 
             // "Play as recorded": only a file with more than two channels has a native layout to keep
@@ -102,7 +102,7 @@ public partial class CueEditorForm
         // channel 4.
         if (rbOutNative.Checked) { r.Mode = RoutingMode.Native; r.Channel = 0; }
         else if (rbOutPanner.Checked) r.Mode = RoutingMode.Panner;
-        else if (rbOutSingle.Checked) { r.Mode = RoutingMode.Single; r.Channel = Math.Max(0, cboOutSingle.SelectedIndex); }
+        else if (rbOutSingle.Checked) { r.Mode = RoutingMode.SingleOutput; r.Channel = Math.Max(0, cboOutSingle.SelectedIndex); }
         else { r.Mode = RoutingMode.Pair; r.Channel = Math.Max(0, cboOutPair.SelectedIndex) * 2; }
         UpdateOutputControls();
     }

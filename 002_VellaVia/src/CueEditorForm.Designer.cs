@@ -97,7 +97,7 @@ partial class CueEditorForm
         {
             if (!IsDisposed)
                 StageMessageBox.Show(this, $"Couldn't {verb.ToLowerInvariant()}:\r\n{ex.Message}", verb,
-                    icon: MessageBoxIcon.Warning);
+                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
         finally
         {

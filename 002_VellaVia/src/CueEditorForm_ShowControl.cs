@@ -47,7 +47,7 @@ namespace VellaVia
             if (TcListensToLoopback)
             {
                 TimecodeGenerator g = TimecodeOutput.Generator;
-                lblTcNow.Text = g.Mode == TimecodeMode.Off ? "output off" : g.CurrentValue.ToString();
+                lblTcNow.Text = g.Mode == TimecodeOutMode.Off ? "output off" : g.CurrentValue.ToString();
             }
             else if (_tc != null && _tc.HasTimecode) lblTcNow.Text = _tc.LastTimecode.ToString();
             else lblTcNow.Text = "";
@@ -65,7 +65,7 @@ namespace VellaVia
             if (TcListensToLoopback)
             {
                 TimecodeGenerator g = TimecodeOutput.Generator;
-                if (g.Mode == TimecodeMode.Off)
+                if (g.Mode == TimecodeOutMode.Off)
                     StageMessageBox.Show(this, "VellaVia's timecode output is off. Turn it on in Settings → Timecode OUTPUT (\"Internal only\" keeps it inside the computer).", "Timecode", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 else { mtbTc.Text = g.CurrentValue.ToString().Replace(';', ':'); chkTc.Checked = true; }
                 return;

@@ -110,7 +110,7 @@ namespace VellaVia
         public static async Task<string> ExportAsync(CueItem item, ExportFormat format)
         {
             if (!Features.Export)
-                throw new InvalidOperationException(Features.LockedText("Render", Edition.Standard));
+                throw new InvalidOperationException(Features.LockedText("Render", Edition.Pro));
             if (item.IsEmpty) throw new InvalidOperationException("This cue has no audio file to export.");
             // The render reads only this snapshot, taken before the background task starts.
             var snapshot = item.Clone();
@@ -131,7 +131,7 @@ namespace VellaVia
             {
                 // The cue's whole audio file from 0: its trim, markers and effects, with times
                 // relative to the file.
-                var parts = CueChain.Build(item, new MasterBus(), DuckRole.None, 0, 1, false);
+                var parts = CueChain.Build(item, new MasterBus(), DuckRole.Preview, 0, 1, false);
                 ISampleProvider output = parts.Output;
                 // Speed is applied last, as a pitch-preserving stretch of the finished chain.
                 var speed = SpeedPctFor(item);
@@ -168,7 +168,7 @@ namespace VellaVia
         public static async Task<string> ConvertAsync(CueItem item, ExportFormat format)
         {
             if (!Features.Export)
-                throw new InvalidOperationException(Features.LockedText("Convert", Edition.Standard));
+                throw new InvalidOperationException(Features.LockedText("Convert", Edition.Pro));
             if (item.IsEmpty) throw new InvalidOperationException("This cue has no audio file to convert.");
             var source = item.FilePath;
             // This check runs before anything is created in the export folder.

@@ -40,16 +40,16 @@ public static class CueModeIcons
                     new PointF(r.Right - 1, hy), new PointF(r.Right - h * 1.6f, hy - h),
                     new PointF(r.Right - h * 1.6f, hy + h) });
                 break;
-            case CueMode.Loop:              // two-way arrows (the classic loop symbol)
-            case CueMode.LoopForeverExt:
+            case CueMode.PlayLoop:          // two-way arrows (the classic loop symbol)
+            case CueMode.LoopForever:
                 DrawRepeat(g, r, pen, brush);
-                if (mode == CueMode.LoopForeverExt)
+                if (mode == CueMode.LoopForever)
                 {
                     float d = Math.Max(2f, r.Width / 5f);   // a dot in the middle: no end
                     g.FillEllipse(brush, r.Left + r.Width / 2f - d / 2f, r.Top + r.Height / 2f - d / 2f, d, d);
                 }
                 break;
-            case CueMode.Next:              // a single arrow into a bar
+            case CueMode.AutoFollow:        // a single arrow into a bar
                 g.DrawLine(pen, r.Left + r.Width / 2f, r.Top + 1, r.Left + r.Width / 2f, r.Bottom - r.Height * 0.35f);
                 float w = r.Width * 0.28f;
                 g.FillPolygon(brush, new[] {

@@ -7,8 +7,8 @@ public static class CueModeNames
     /// Order and Names are parallel: entry i of one is captioned by entry i of the other, so
     /// reorder both together.
     /// </summary>
-    static readonly CueMode[] Order = { CueMode.OneShot, CueMode.Loop, CueMode.LoopThenNext,
-                                        CueMode.Next, CueMode.LoopForeverExt, CueMode.Devamp };
+    static readonly CueMode[] Order = { CueMode.PlayOnce, CueMode.PlayLoop, CueMode.LoopThenNext,
+                                        CueMode.AutoFollow, CueMode.LoopForever, CueMode.Devamp };
     static readonly string[] Names = { "Play once", "Loop", "Loop, then next",
                                        "Play next", "Loop forever", "Devamp" };
 
@@ -21,5 +21,5 @@ public static class CueModeNames
     public static int IndexOf(CueMode mode) => Math.Max(0, Array.IndexOf(Order, mode));
     public static string Caption(CueMode mode) => Names[IndexOf(mode)];
     public static bool HasCount(CueMode mode) =>
-        mode == CueMode.Loop || mode == CueMode.LoopThenNext;
+        mode == CueMode.PlayLoop || mode == CueMode.LoopThenNext;
 }

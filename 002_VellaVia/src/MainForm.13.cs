@@ -306,7 +306,7 @@ public partial class MainForm : Form, IStageConsole
                 // Only a Licensed state with a check-in under 20 hours old skips it; the grace
                 // window always checks in. Last check-in at 08:00, now 03:59 the next day (19.98
                 // h): skipped. At 04:00 (20 h): checks in.
-                if (Licensing.State == ActivationState.Licensed && last.HasValue &&
+                if (Licensing.State == ActivationState.Activated && last.HasValue &&
                     (DateTime.UtcNow - last.Value).TotalHours < 20)
                     break;
                 LicenseCheckIn(); // sends the stored key and heartbeat itself

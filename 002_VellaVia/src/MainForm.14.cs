@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 
 namespace VellaVia;
 
@@ -401,12 +402,12 @@ public partial class MainForm : Form, IStageConsole
         }
         switch (c.Mode)
         {
-            case CueMode.DevampNext: flags.Add("NEXT ▸"); break;
+            case CueMode.AutoFollow: flags.Add("NEXT ▸"); break;
             // The loop count shows at least 2. A LoopCount of 0 or 1 reads "LOOP ×2".
-            case CueMode.Devamp: flags.Add($"LOOP ×{Math.Max(2, c.LoopCount)}"); break;
-            case CueMode.DevampLoopNext: flags.Add($"LOOP ×{Math.Max(2, c.LoopCount)} ▸"); break;
-            case CueMode.Continue: flags.Add("LOOP ∞"); break;
-            case CueMode.DevampContinue: flags.Add("DEVAMP"); break;
+            case CueMode.PlayLoop: flags.Add($"LOOP ×{Math.Max(2, c.LoopCount)}"); break;
+            case CueMode.LoopThenNext: flags.Add($"LOOP ×{Math.Max(2, c.LoopCount)} ▸"); break;
+            case CueMode.LoopForever: flags.Add("LOOP ∞"); break;
+            case CueMode.Devamp: flags.Add("DEVAMP"); break;
         }
         if (c.WaitFlag != null) flags.Add(c.WaitFlag);
         if (c.StopAllOthers) flags.Add("STOP ALL");

@@ -104,7 +104,7 @@ public partial class MainForm : Form, IStageConsole
         _scriptPageNow = Math.Max(0, pageNumber);
         _scriptTabNow = tabName ?? "";
         _scriptPageCount = Math.Max(0, pageCount);
-        PublishStatus();
+        PublishStatus(false);
     }
 
     // ---- the web remote's view of Script View ----
@@ -351,7 +351,7 @@ public partial class MainForm : Form, IStageConsole
     // The process-wide generator (TimecodeOutput.Generator).
     private TimecodeGenerator TcOut => TimecodeOutput.Generator;
 
-    private bool TcOutActive => Features.Ultimate && TcOut.Mode != TimecodeOutMode.None;
+    private bool TcOutActive => Features.Ultimate && TcOut.Mode != TimecodeOutMode.Off;
     private bool TcOutRunning => TcOutActive && TcOut.Running;
     private string TcOutText => TcOutActive ? TcOut.CurrentValue.ToString() : "";
     private string TcOutModeText => !TcOutActive ? "off" : TcOut.Mode switch {
@@ -364,7 +364,7 @@ public partial class MainForm : Form, IStageConsole
     {
         // Stored modes outside 0..4 are clamped into range. Without Ultimate the mode is always
         // None.
-        var mode = Features.Ultimate ? (TimecodeOutMode)Math.Clamp(s.TcOutMode, 0, 4) : TimecodeOutMode.None;
+        var mode = Features.Ultimate ? (TimecodeOutMode)Math.Clamp(s.TcOutMode, 0, 4) : TimecodeOutMode.Off;
         // The LTC offset is limited to ±500 ms whatever the settings hold.
         TcOut.LtcOffsetMs = Math.Clamp(s.TcOutLtcOffsetMs, -500, 500);
         return TcOut.Configure(mode, s.TcOutRate, s.TcOutMidiDevice,

@@ -97,8 +97,8 @@ namespace VellaVia
         public MainForm()
         {
 
-            _engine = new AudioEngine(_master, DuckRole.Subordinate);
-            _hitEngine = new AudioEngine(_master, DuckRole.Main);
+            _engine = new AudioEngine(_master, DuckRole.Playlist);
+            _hitEngine = new AudioEngine(_master, DuckRole.QuickHit);
             _tc           = new TimecodeInput();
             _tcLoop       = new TimecodeInput();
             _showOut      = new ShowControlOut();
@@ -277,8 +277,8 @@ namespace VellaVia
             else
             {
                 AudioBackend backend = s.AudioBackend;
-                if (_protected != null && (backend == AudioBackend.Wasapi || backend == AudioBackend.Asio))
-                    backend = AudioBackend.DirectSound;        // see StartProtectedPlayback()
+                if (_protected != null && (backend == AudioBackend.WasapiShared || backend == AudioBackend.WasapiExclusive || backend == AudioBackend.Asio))
+                    backend = AudioBackend.WaveOut;        // see StartProtectedPlayback()
                 string audioProblem = AudioSystem.Configure(backend, s.AudioDeviceKey, s.AudioBufferMs, chosenLayout);
                 if (audioProblem != null) problems.Add(audioProblem);
                 _protected?.Configure();
@@ -608,7 +608,7 @@ namespace VellaVia
                     return;
                 }
                 // The container's own sends.
-                if (!row.Cue.Disabled) CueSendsNow(row.Cue, autoStop: false);
+                if (!row.Cue.Disabled) CueSendsNow(row.Cue, onStop: false);
                 // Then its first enabled child.
                 CueRow firstChild = row.Cue.Disabled ? null : children.FirstOrDefault(k => !k.Cue.Disabled);
                 if (firstChild != null) { FireRow(firstChild, movePlayhead); return; }
@@ -685,7 +685,7 @@ namespace VellaVia
                     else if (cue.PostWaitSec < 0)
                     {
                         Voice voice = _engine.GetVoice(cue);
-                        if (voice != null && !voice.FollowFired && (cue.Mode == CueMode.Loop || (voice.TotalPasses > 0 && voice.CurrentPass >= voice.TotalPasses)) && !voice.IsPaused)
+                        if (voice != null && !voice.FollowFired && (cue.Mode == CueMode.PlayLoop || (voice.TotalPasses > 0 && voice.CurrentPass >= voice.TotalPasses)) && !voice.IsPaused)
                         {
                             // Negative post-wait counts down before the end: 30 s long, 25 s
                             // elapsed, post-wait -2 s gives 3 s left. It is shown only in Loop
@@ -744,6 +744,6 @@ namespace VellaVia
 
         private static string IdleTimeText(CueItem cue) => cue.IdleTimeText;
 
-        private bool IsGoLocked(ref double remaining, ref CueItem lockedBy) => _show.IsGoLocked(ref remaining, ref lockedBy);
+        private bool IsGoLocked(ref double remaining, ref CueItem lockedBy) => _show.IsGoLocked(out remaining, out lockedBy);
     }
 }

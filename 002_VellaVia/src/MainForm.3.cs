@@ -87,10 +87,10 @@ namespace VellaVia
             var busSelf = AudioSystem.MainBus;
             // Loss of an ASIO bus is not shown here. The notice is inserted at the front, ahead of
             // MUTED.
-            if (busSelf != null && busSelf.IsLost && busSelf.Backend != AudioBackend.ASIO) lower.Insert(0, "⚠ AUDIO DEVICE LOST — show still running, reconnecting…");
+            if (busSelf != null && busSelf.IsLost && busSelf.Backend != AudioBackend.Asio) lower.Insert(0, "⚠ AUDIO DEVICE LOST — show still running, reconnecting…");
             // The last argument highlights the strip when files are missing or the main device is
             // lost.
-            _statusLines.SetLines(nowLine, nextLine, nextCountdown, string.Join("     ·     ", lower), missing > 0 || (busSelf != null && busSelf.IsLost && busSelf.Backend != AudioBackend.ASIO));
+            _statusLines.SetLines(nowLine, nextLine, nextCountdown, string.Join("     ·     ", lower), missing > 0 || (busSelf != null && busSelf.IsLost && busSelf.Backend != AudioBackend.Asio));
         }
 
         private double? SecondsUntilAutoStart(CueRow target)
@@ -257,7 +257,7 @@ namespace VellaVia
             UpdateHitPlayStates();
 
             float pl = 0, pr = 0;
-            _master.GetOutputPeak(ref pl, ref pr);
+            _master.GetOutputPeak(out pl, out pr);
             meterOutput.SetPeaks(pl, pr);
             _lastPeakL = pl;
             _lastPeakR = pr;
@@ -277,7 +277,7 @@ namespace VellaVia
             if (row == null || row.IsDisposed || row.Cue.Disabled) return; // remote sources may fire cues — trigger actions refuse on disabled cues
             switch (action)
             {
-                case TriggerAction.Play: FireRow(row, false); break;
+                case TriggerAction.Start: FireRow(row, false); break;
                 // Follows are cancelled first, so stopping a cue does not leave its post-wait
                 // counting down to start the next cue.
                 case TriggerAction.Stop: CancelFollowsFrom(row); _engine.StopCue(row.Cue); break;
@@ -295,7 +295,7 @@ namespace VellaVia
             if (cue.Disabled || cue.IsMissing) return; // trigger paths may fire remotely, not blocked via the UI
             switch (action)
             {
-                case TriggerAction.Play: FireHit(b, false); break;
+                case TriggerAction.Start: FireHit(b, false); break;
                 case TriggerAction.Stop: StopHit(cue); break;
                 case TriggerAction.Panic: _hitEngine.PanicCue(cue, Settings.PanicFadeSec); break;
             }
@@ -492,7 +492,7 @@ namespace VellaVia
             var text = msg.FirstString();
             double number = 0;
             var integral = false;
-            var hasNumber = msg.TryGetNumber(ref number, ref integral);
+            var hasNumber = msg.TryGetNumber(out number, out integral);
             var arg = parts.Length >= 3 ? parts[2] : "";
             switch (command)
             {
@@ -760,13 +760,13 @@ namespace VellaVia
                 case "off":
                     // Off drops back to default routing and resets the channel to 0; X, Y, width
                     // and LFE are left as they were.
-                    routing.Mode = RoutingMode.Default;
+                    routing.Mode = RoutingMode.Pair;
                     routing.Channel = 0;
                     return true;
                 default:
                     return false;
             }
-            routing.Mode = RoutingMode.Surround;
+            routing.Mode = RoutingMode.Panner;
             return true;
         }
     }

@@ -166,7 +166,7 @@ namespace VellaVia
                         {
                             newDim = false;
                         }
-                        else if (dv != "toggle" && msg.TryGetNumber(ref dn, ref dnf))
+                        else if (dv != "toggle" && msg.TryGetNumber(out dn, out dnf))
                         {
                             newDim = dn >= 0.5;
                         }
@@ -202,7 +202,7 @@ namespace VellaVia
                         {
                             newMute = false;
                         }
-                        else if (mv != "toggle" && msg.TryGetNumber(ref mn, ref mnf))
+                        else if (mv != "toggle" && msg.TryGetNumber(out mn, out mnf))
                         {
                             newMute = mn >= 0.5;
                         }
@@ -252,7 +252,7 @@ namespace VellaVia
             }
 
             bool found = false;
-            if (msg.TryGetNumber(ref result, ref found))
+            if (msg.TryGetNumber(out result, out found))
             {
                 return true;
             }
@@ -281,7 +281,7 @@ namespace VellaVia
                 default:
                 {
                     bool isInt = false;
-                    bool found = msg.TryGetNumber(ref value, ref isInt);
+                    bool found = msg.TryGetNumber(out value, out isInt);
                     if (found)
                     {
                         // Floats are always read as percent. Integers are only divided when
@@ -508,7 +508,7 @@ namespace VellaVia
                 // On release, only Play triggers with stop-on-release set are answered, and they
                 // are answered with Stop.
                 DispatchTriggers(c => MatchIf(c.Triggers.DmxEnabled && c.Triggers.DmxChannel == channel
-                                              && c.Triggers.DmxStopOnRelease && c.Triggers.DmxAction == TriggerAction.Play,
+                                              && c.Triggers.DmxStopOnRelease && c.Triggers.DmxAction == TriggerAction.Start,
                     TriggerAction.Stop));
             }
         }

@@ -29,7 +29,7 @@ public partial class MainForm : Form, IStageConsole
         // while a title is still being fetched.
         if (!DesignerOnly()) return;
         if (urls.Count == 0) return;
-        if (!Features.YouTube) { EditionUi.ShowLocked(this, "YouTube cues", Edition.StageArt); return; }
+        if (!Features.YouTube) { EditionUi.ShowLocked(this, "YouTube cues", Edition.Pro); return; }
         SetBusy($"Adding {urls.Count} YouTube video{(urls.Count == 1 ? "" : "s")}…");
         CueRow firstAdded = null;
         try
@@ -97,7 +97,7 @@ public partial class MainForm : Form, IStageConsole
     {
         if (!DesignerOnly()) return;
         CueItem item = CueItem.CreateEmpty("Empty cue");
-        ApplyDefaults(item);
+        ApplyDefaults(item, false);
         CueRow row = AddRow(item, insertAt);
         RenumberRows();
         SizeRows();
@@ -113,7 +113,7 @@ public partial class MainForm : Form, IStageConsole
         if (!DesignerOnly()) return;
         if (MediaImport.IsVideo(fileName) && !Features.VideoImport)
         {
-            EditionUi.ShowLocked(this, "Video import", Edition.StageArt);
+            EditionUi.ShowLocked(this, "Video import", Edition.Pro);
             return;
         }
 
@@ -164,7 +164,7 @@ public partial class MainForm : Form, IStageConsole
         if (item == null || item.IsEmpty || item.Channels <= 2) return;
         // Without the feature, a saved multichannel routing is forced back to stereo rather than
         // kept.
-        if (!Features.Multichannel) { if (item.Routing != null && item.Routing.Mode == RoutingMode.Multichannel) item.Routing.Mode = RoutingMode.Stereo; return; }
+        if (!Features.Multichannel) { if (item.Routing != null && item.Routing.Mode == RoutingMode.Native) item.Routing.Mode = RoutingMode.Pair; return; }
         bool multichannel;
         if (choice.HasValue)
         {
@@ -179,8 +179,8 @@ public partial class MainForm : Form, IStageConsole
         item.Routing ??= new CueRouting();
         // Declining resets only a Multichannel mode; any other routing mode the cue already had is
         // kept.
-        if (multichannel) { item.Routing.Mode = RoutingMode.Multichannel; item.Routing.Channel = 0; }
-        else if (item.Routing.Mode == RoutingMode.Multichannel) item.Routing.Mode = RoutingMode.Stereo;
+        if (multichannel) { item.Routing.Mode = RoutingMode.Native; item.Routing.Channel = 0; }
+        else if (item.Routing.Mode == RoutingMode.Native) item.Routing.Mode = RoutingMode.Pair;
     }
 
     /// Ask how a multichannel file should be played.
@@ -419,7 +419,7 @@ public partial class MainForm : Form, IStageConsole
         foreach (ToolStripMenuItem item in items)
         {
             item.Enabled = Features.Export;
-            item.ToolTipText = Features.Export ? "" : Features.LockedText("Render and Convert", Edition.StageArt);
+            item.ToolTipText = Features.Export ? "" : Features.LockedText("Render and Convert", Edition.Pro);
         }
     }
 
@@ -475,7 +475,7 @@ public partial class MainForm : Form, IStageConsole
     private async void ExportCue(CueItem item, ExportFormat format, bool convert = false)
     {
         if (!DesignerOnly()) return;
-        if (!Features.Export) { EditionUi.ShowLocked(this, "Render and Convert", Edition.StageArt); return; }
+        if (!Features.Export) { EditionUi.ShowLocked(this, "Render and Convert", Edition.Pro); return; }
         if (item.IsEmpty)
         {
             StageMessageBox.Show(this, item.IsYouTube ? "YouTube cues can't be saved as audio files." : "This cue has no audio file.",

@@ -36,7 +36,7 @@ namespace VellaVia
             // cue as it was.
             CloseEditor(item);
             // On failure, nothing else is relinked and the show isn't marked as changed.
-            try { item.AssignFile(file, load: true); }
+            try { item.AssignFile(file, keepTrim: true); }
             catch (Exception ex) { StageMessageBox.Show(this, "Couldn't open \"" + Path.GetFileName(file) + "\":" + "\r\n" + ex.Message, "Relink", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
             string dir = Path.GetDirectoryName(file);
             int moved = 0;
@@ -46,7 +46,7 @@ namespace VellaVia
             {
                 string cand = Path.Combine(dir, other.MissingFileName);
                 if (!File.Exists(cand)) continue;
-                try { CloseEditor(other); other.AssignFile(cand, load: true); moved++; } catch { }
+                try { CloseEditor(other); other.AssignFile(cand, keepTrim: true); moved++; } catch { }
             }
             if (ScriptMissing)
             {

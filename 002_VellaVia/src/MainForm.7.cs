@@ -265,7 +265,7 @@ namespace VellaVia
         private int YouTubeVolume(Voice v)
         {
             var cue = v.Cue;
-            var gain = AudioMath.DbToGain(cue.VolumeDb) * _master.Gain * _master.DuckGain(cue, DuckRole.Duck) * v.FadeGain;
+            double gain = AudioMath.DbToGain(cue.VolumeDb) * _master.Gain * _master.DuckGain(cue, DuckRole.Playlist) * v.FadeGain;
 
             var elapsed = v.Elapsed.TotalSeconds;
             var length = v.Length.TotalSeconds;
@@ -296,7 +296,7 @@ namespace VellaVia
             }
 
             // Looping and Random video cues restart the video until their passes are used up.
-            if (v.Cue.Mode == CueMode.Loop || v.Cue.Mode == CueMode.RandomLoop || v.Cue.Mode == CueMode.Random)
+            if (v.Cue.Mode == CueMode.PlayLoop || v.Cue.Mode == CueMode.LoopThenNext || v.Cue.Mode == CueMode.LoopForever)
             {
                 // TotalPasses 0 means loop forever. _ytPass counts passes already started from 1,
                 // so TotalPasses 3 plays three passes and then ends the voice.
@@ -953,7 +953,7 @@ namespace VellaVia
                 return;
             }
 
-            OpenEditor(b.Item, isQuickHit: true, oscBase: HitOscBase(b), changed: () => HitEdited(b));
+            OpenEditor(b.Item, isQuickHit: true, oscBase: HitOscBase(b), onApplied: () => HitEdited(b));
         }
 
         /// <summary>Keeps the button on screen and on the playlist after its settings are edited.</summary>

@@ -157,7 +157,7 @@ public partial class MainForm : Form, IStageConsole
         CueItem copy = cue.Clone();
         // A fresh id, so the hit doesn't share the cue's identity.
         copy.CueId = Guid.NewGuid().ToString("N");
-        copy.Mode = CueMode.Auto;
+        copy.Mode = CueMode.PlayOnce;
         copy.PostWaitSec = 0;
         copy.Triggers = new CueTriggers();
         // Every new hit takes a 2 by 2 footprint.

@@ -230,7 +230,7 @@ public partial class MainForm
                 if (ask == DialogResult.Cancel) return;
                 if (ask == DialogResult.Yes)
                 {
-                    using var pf = new PasswordForm("Designer password", "Choose the password needed to switch back to DESIGNER.", askConfirm: true);
+                    using var pf = new PasswordForm("Designer password", "Choose the password needed to switch back to DESIGNER.", confirm: true);
                     if (pf.ShowDialog(this) != DialogResult.OK) return;
                     Settings.DesignerPassword = Access.MakeHash(pf.Password);
                     Settings.Save();
@@ -248,7 +248,7 @@ public partial class MainForm
             // With no password set, the switch back to DESIGNER is immediate.
             if (Access.HasPassword(Settings))
             {
-                using var pf = new PasswordForm("Unlock DESIGNER", "Enter the designer password to unlock the show for editing.", showRecovery: true);
+                using var pf = new PasswordForm("Unlock DESIGNER", "Enter the designer password to unlock the show for editing.", recovery: true);
                 // The same form is shown again after each wrong password. Cancel ends without
                 // unlocking. Retry goes to the recovery code, and a failed recovery also ends
                 // without unlocking.
@@ -289,17 +289,17 @@ public partial class MainForm
         var next = StageDialog.Ask(this, "Designer password", "Unlocked with the recovery code",
             "The old designer password is gone. Set a new one now? (A new recovery code is made with it; the one just used no longer works.)",
             DialogTone.Info,
-            new DialogChoice("set", "Set a new password", ChoiceStyle.Primary) { IsDefault = true },
-            new DialogChoice("later", "Later (Settings → Access)", ChoiceStyle.Cancel) { IsCancel = true });
+            new[] { new DialogChoice("set", "Set a new password", ChoiceStyle.Primary) { IsDefault = true },
+            new DialogChoice("later", "Later (Settings → Access)", ChoiceStyle.Cancel) { IsCancel = true } });
         if (next.Key == "set")
         {
-            using var pf = new PasswordForm("Designer password", "Choose the new password needed to switch back to DESIGNER.", askConfirm: true);
+            using var pf = new PasswordForm("Designer password", "Choose the new password needed to switch back to DESIGNER.", confirm: true);
             if (pf.ShowDialog(this) == DialogResult.OK)
             {
                 Settings.DesignerPassword = Access.MakeHash(pf.Password);
                 Settings.Save();
                 // The new password comes with a fresh recovery code.
-                RecoveryCode.Issue(this, Settings, showDialog: false);
+                RecoveryCode.Issue(this, Settings, replacing: false);
             }
         }
         return true;

@@ -87,6 +87,50 @@ public partial class MainForm
     private ToolStripMenuItem mnuPageRight = null!;
     private ToolStripSeparator mnuPageSeparator = null!;
     private ToolStripMenuItem mnuPageDelete = null!;
+    // Built in code when the window is set up (AddUndoButtons, AddCollectButton, AddMuteButton,
+    // AddHitStopControls, BuildShowTimer, SetUpCuePages and the menu builders), not here.
+    private Button? btnUndo;
+    private Button? btnRedo;
+    private Button? btnHelp;
+    private Button? btnCollect;
+    private Button? btnMute;
+    private Button? btnStopHits;
+    private Label? lblSeparatorUndo;
+    private Label? lblSeparatorHelp;
+    private Button? btnShowTimerLap;
+    private Button? btnShowTimerEnd;
+    private Button? btnShowTimerReport;
+    private CheckBox? chkTimerKeepsRunning;
+    private Label? lblLapTotal;
+    private ListBox? lstLaps;
+    private PageTabStrip? cuePageTabs;
+    private ToolStripMenuItem? mnuPlPaste;
+    private ToolStripMenuItem? mnuPlUndo;
+    private ToolStripMenuItem? mnuPlRedo;
+    private ToolStripMenuItem? mnuCueNumber;
+    private ToolStripMenuItem? mnuCueClearSelection;
+    private ToolStripMenuItem? mnuCueSetNext;
+    private ToolStripMenuItem? mnuSetNextOnce;
+    private ToolStripMenuItem? mnuSetNextPermanent;
+    private ToolStripMenuItem? mnuCueMode;
+    private ToolStripMenuItem? mnuCueBehavior;
+    private ToolStripMenuItem? mnuCueResetBehavior;
+    private ToolStripMenuItem mnuBehStopAll = null!;
+    private ToolStripMenuItem mnuBehStopPrevious = null!;
+    private ToolStripMenuItem mnuBehStartNext = null!;
+    private ToolStripMenuItem? mnuCueRehearsal;
+    private ToolStripMenuItem? mnuHitRehearsal;
+    private ToolStripMenuItem? mnuStopHit;
+    private ToolStripMenuItem? mnuToggleHit;
+    private ToolStripMenuItem? mnuHitPaste;
+    private ToolStripMenuItem? mnuHitFromCues;
+    private ToolStripMenuItem? mnuHitArrange;
+    private ToolStripMenuItem? mnuMoveToPage;
+    private ToolStripMenuItem? mnuCopyToPage;
+    private ToolStripMenuItem? mnuGroup;
+    private ToolStripMenuItem? mnuUnnest;
+    private ToolStripMenuItem? mnuUngroup;
+    private ToolStripMenuItem? mnuExportCues;
 
     private void InitializeComponent()
     {

@@ -569,7 +569,7 @@ public partial class MainForm : Form, IStageConsole
             "Update copies the main's show to this computer" + (_currentFile != null ? " (\"" + Path.GetFileName(_currentFile) + "\" is replaced; the old one is kept as .before-update)" : "") +
             " and opens it. The sound files must be on this computer too: if any are missing, use Collect Media on the main and copy the folder here." +
             (busy ? "\r\n\r\nSomething is playing: this computer's sound stops while the show opens, then it picks up with the main again." : ""),
-            busy ? DialogTone.Attention : DialogTone.Info,
+            busy ? DialogTone.Warning : DialogTone.Info,
             new[] { new DialogChoice("update", "Update this computer", ChoiceStyle.Primary) { IsDefault = !busy },
                     new DialogChoice("cancel", "Not now", ChoiceStyle.Cancel) { IsCancel = true, IsDefault = busy } });
         if (answer.Key == "update") ApplyMainShow(theirs, fileName, quiet: false, changes: diffs.Count);
@@ -597,7 +597,7 @@ public partial class MainForm : Form, IStageConsole
             return;
         }
         // If loading fails, the follow state and fingerprints are left as they were.
-        if (!LoadPlaylist(path, restoreView: null, promptResumeSnapshot: true)) return;
+        if (!LoadPlaylist(path, treatAs: null, quietMissing: true)) return;
         _backupSync.Reset();
         _fingerprintAtMs = -1;
         _contentAtMs = -1;

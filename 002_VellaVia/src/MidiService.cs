@@ -167,7 +167,7 @@ public static class KeyMap
     {
         List<Keys> r = new()
         {
-            Keys.Escape, Keys.Shift | Keys.Escape, Keys.D, Keys.F4, Keys.F12, Keys.ScrollLock, Keys.NumPad0,
+            Keys.Escape, Keys.Shift | Keys.Escape, Keys.D, Keys.F4, Keys.F12, Keys.Scroll, Keys.NumPad0,
             Keys.Control | Keys.A, Keys.Control | Keys.F, Keys.Control | Keys.N, Keys.Control | Keys.O,
             Keys.Control | Keys.S, Keys.Control | Keys.Shift | Keys.S, Keys.Control | Keys.V, Keys.Control | Keys.Z,
             Keys.Control | Keys.Y, Keys.Control | Keys.Shift | Keys.Z,

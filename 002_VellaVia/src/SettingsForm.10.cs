@@ -22,7 +22,7 @@ public partial class SettingsForm : Form
     /// </summary>
     private static readonly AudioBackend[] EngineOrder =
     {
-        AudioBackend.WaveOut, AudioBackend.DirectSound, AudioBackend.WasapiShared, AudioBackend.WasapiExclusive, AudioBackend.Asio
+        AudioBackend.WaveOut, AudioBackend.WasapiShared, AudioBackend.WasapiExclusive, AudioBackend.Asio, AudioBackend.Dummy
     };
 
     /// <summary>

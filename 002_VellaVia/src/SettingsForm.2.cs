@@ -28,12 +28,12 @@ public partial class SettingsForm : Form
         nudArtNetNet.Enabled = artOn;
         nudArtNetSubnet.Enabled = artOn;
         nudArtNetUniverse.Enabled = artOn;
-        int port = ArtNet.ArtNetReceiver.PortAddress(
+        int port = ArtNetReceiver.PortAddress(
             (int)Math.Round(nudArtNetNet.Value), (int)Math.Round(nudArtNetSubnet.Value),
             (int)Math.Round(nudArtNetUniverse.Value));
         // Refreshed even while Art-Net is off, so the net/subnet/universe fields always show the
         // address they make.
-        lblArtNetPort.Text = $"= {ArtNet.ArtNetReceiver.DescribePortAddress(port)}   (port-address {port})";
+        lblArtNetPort.Text = $"= {ArtNetReceiver.DescribePortAddress(port)}   (port-address {port})";
     }
 
     /// <summary>
@@ -76,7 +76,7 @@ public partial class SettingsForm : Form
         if (chkOscOutLive.Checked) { ShowLiveValues(); return; }
         // Anything other than SplitAddress, including no selection, is treated as Named.
         OscOutputFormat fmt = cboOscOutFormat.SelectedIndex == (int)OscOutputFormat.SplitAddress
-            ? OscOutputFormat.SplitAddress : OscOutputFormat.Named;
+            ? OscOutputFormat.SplitAddress : OscOutputFormat.CompanionCustomVariable;
         // The cleaned prefix is passed in so the help shows the address as it will be sent.
         txtOscOutHelp.Text = PlaybackStatus.Describe(fmt, AppSettings.CleanPrefix(txtOscOutPrefix.Text));
     }
@@ -194,7 +194,7 @@ public partial class SettingsForm : Form
         else {
             int seen = _artNet.OtherUniverseSeen;
             status = "Listening on " + _artNet.ListeningOn + " — no DMX for this universe"
-                     + (seen >= 0 ? "  (seeing universe " + ArtNet.ArtNetReceiver.DescribePortAddress(seen) + ")"
+                     + (seen >= 0 ? "  (seeing universe " + ArtNetReceiver.DescribePortAddress(seen) + ")"
                         : _artNet.PacketCount > 0 ? "" : "  (no Art-Net at all yet)");
         }
         if (lblDmxMonitor.Text != status) lblDmxMonitor.Text = status;
@@ -370,7 +370,7 @@ public partial class SettingsForm : Form
     /// <summary>The edition a tab needs, or null if every edition has it.</summary>
     private Edition? TabEdition(TabPage page) =>
         ReferenceEquals(page, _scoPage) || ReferenceEquals(page, _backupPage) ? Edition.Ultimate :
-        ReferenceEquals(page, tabDmx) || ReferenceEquals(page, tabTimecode) ? Edition.Professional : null;
+        ReferenceEquals(page, tabDmx) || ReferenceEquals(page, tabTimecode) ? Edition.Pro : null;
 
     private void ArrangeTabs() {
         int n = tabs.TabPages.Count;

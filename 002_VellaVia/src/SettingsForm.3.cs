@@ -209,14 +209,14 @@ public partial class SettingsForm : Form
         _defPage.Controls.Add(saveAs); _defPage.Controls.Add(load); _defPage.Controls.Add(del);
         _defPage.Controls.Add(ask); _defPage.Controls.Add(note);
 
-        // Combo rows are index-aligned with CueImportProfiles; Load and Delete rely on this. Names
+        // Combo rows are index-aligned with DefaultsProfiles; Load and Delete rely on this. Names
         // match case-insensitively, and no match leaves nothing selected.
         void RefreshCombo(string keepName)
         {
             cbo.Items.Clear();
-            foreach (var p in w.CueImportProfiles)
-                cbo.Items.Add(p.Name + "   —   " + p.Profile.BehaviorLine());
-            int i = w.CueImportProfiles.FindIndex(p =>
+            foreach (var p in w.DefaultsProfiles)
+                cbo.Items.Add(p.Name + "   —   " + p.Summary());
+            int i = w.DefaultsProfiles.FindIndex(p =>
                 p.Name.Equals(keepName ?? "", StringComparison.OrdinalIgnoreCase));
             cbo.SelectedIndex = i >= 0 ? i : -1;
         }
@@ -229,25 +229,25 @@ public partial class SettingsForm : Form
             string name = Msg.Prompt(this, "Save import profile", "Profile name:", 0,
                 cbo.Text.Contains("   —   ") ? cbo.Text[..cbo.Text.IndexOf("   —   ", StringComparison.Ordinal)] : "")?.Trim() ?? "";
             if (name.Length == 0) return;
-            int i = w.CueImportProfiles.FindIndex(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+            int i = w.DefaultsProfiles.FindIndex(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
             // The profile is taken from the working copy, i.e. what the tab shows now.
-            var prof = w.CaptureCueProfile();
+            var prof = DefaultsProfile.Capture(w, i >= 0 ? w.DefaultsProfiles[i].Name : name);
             // Saving over an existing name keeps that entry's spelling and replaces only its
             // settings. Saving "walk-in" over "Walk-In" keeps "Walk-In".
-            if (i >= 0) w.CueImportProfiles[i] = (w.CueImportProfiles[i].Name, prof);
-            else w.CueImportProfiles.Add((name, prof));
+            if (i >= 0) w.DefaultsProfiles[i] = prof;
+            else w.DefaultsProfiles.Add(prof);
             RefreshCombo(name);
             Msg.Info(this, "Import profiles",
-                $"Saved \"{name}\": {prof.BehaviorLine()}.",
+                $"Saved \"{name}\": {prof.Summary()}.",
                 MessageBoxIcon.Information);
         };
         load.Click += delegate
         {
             if (cbo.SelectedIndex < 0) { Msg.Info(this, "Import profiles", "Choose a profile first."); return; }
-            var chosen = w.CueImportProfiles[cbo.SelectedIndex];
+            var chosen = w.DefaultsProfiles[cbo.SelectedIndex];
             // The profile is written into the working copy first, then shown. FillDefaultsControls
             // sets the flag, so the handlers do not write the same values back.
-            chosen.Profile.ApplyCueProfileTo(w);
+            chosen.ApplyTo(w);
             FillDefaultsControls();
             Msg.Info(this, "Import profiles", $"Loaded \"{chosen.Name}\". Save applies it.");
         };
@@ -255,8 +255,8 @@ public partial class SettingsForm : Form
         {
             // With nothing selected this returns without asking.
             if (cbo.SelectedIndex < 0 || Msg.YesNo(this, "Import profiles",
-                $"Delete the profile \"{w.CueImportProfiles[cbo.SelectedIndex].Name}\"?") != DialogResult.Yes) return;
-            w.CueImportProfiles.RemoveAt(cbo.SelectedIndex);
+                $"Delete the profile \"{w.DefaultsProfiles[cbo.SelectedIndex].Name}\"?") != DialogResult.Yes) return;
+            w.DefaultsProfiles.RemoveAt(cbo.SelectedIndex);
             RefreshCombo("");
         };
         // Not guarded by _defLoading; neither loading a profile nor FillDefaultsControls touches
@@ -336,7 +336,7 @@ public partial class SettingsForm : Form
                 ? "WaveOut (classic) — a Windows output for each cue, on the Audio tab's Main output."
                 : main.Description;
             // Red only when the bus is lost and is not the silent None backend.
-            engLblNow.ForeColor = main != null && main.IsLost && main.Backend != AudioBackend.None
+            engLblNow.ForeColor = main != null && main.IsLost && main.Backend != AudioBackend.Dummy
                 ? Color.FromArgb(255, 90, 90) : ToolbarIcons.Cyan;
             // This follows the running bus, not the driver chosen in the combo. Choosing ASIO here
             // does not enable the button until the engine actually runs on ASIO.
@@ -377,7 +377,7 @@ public partial class SettingsForm : Form
                         }
                     }
                     break;
-                case AudioBackend.None:
+                case AudioBackend.Dummy:
                     engCboDevice.Items.Add("None — the show runs silently");
                     deviceKeys.Add("");
                     break;
@@ -409,7 +409,7 @@ public partial class SettingsForm : Form
             engCboDevice.SelectedIndex = index;
 
             AudioBackend now = selected();
-            engCboDevice.Enabled = now != AudioBackend.WaveOut && now != AudioBackend.None;
+            engCboDevice.Enabled = now != AudioBackend.WaveOut && now != AudioBackend.Dummy;
             engNudBuffer.Enabled = now == AudioBackend.WasapiShared || now == AudioBackend.WasapiExclusive;
             engLblBufferNote.Enabled = engNudBuffer.Enabled;
             engLblNote.Text = now switch
@@ -426,7 +426,7 @@ public partial class SettingsForm : Form
                 AudioBackend.Asio =>
                     "ASIO: the pro audio interface's own driver — lowest delay. Buffer size and sample rate " +
                     "are set in the driver's control panel. Only one program can usually use an ASIO driver at a time.",
-                AudioBackend.None =>
+                AudioBackend.Dummy =>
                     "No audio: for programming a show on a computer without its sound system. Cues run in " +
                     "real time, silently (meters, timers, play next and triggers all work).",
                 _ =>

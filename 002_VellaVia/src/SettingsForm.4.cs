@@ -244,7 +244,7 @@ public partial class SettingsForm : Form
         // Provider presets: picking one with a server fills it in; one without leaves it as it is.
         emlCboPreset.Items.Clear();
         foreach (var p in Mailer.Presets)
-            emlCboPreset.Items.Add(p.Label);
+            emlCboPreset.Items.Add(p.Name);
         emlTxtHost.Text = w.SmtpHost ?? "";
         SetNudValue(emlNudPort, w.SmtpPort);
         emlChkSsl.Checked = w.SmtpSsl;
@@ -542,214 +542,57 @@ public partial class SettingsForm : Form
     {
         // The Tools page checks the Ultimate flag, not the show-control flag used on the Show
         // control tab.
-        bool ult = Features.Ultimate;       // Shortify is an Ultimate feature
+        bool ult = Features.Ultimate;       // copying cues and matching peaks are Ultimate features
         Color dimText = Color.FromArgb(140, 140, 152);
         foreach (Control c in new Control[] { tlsBtnExport, tlsBtnImport, tlsNudTarget,
                                               tlsRbAll, tlsRbSel, tlsBtnRun, tlsBtnUndo })
             if (!ult) EditionUi.LockInput(c);
 
-        tlsBtnExport.Click += (_, _) =>
-        {
-            try
-            {
-                // With no owning main window, the show counts as empty and nothing is exported.
-                List<int> show = Host?.CollectCurrentShow() ?? new List<int>();
-                if (CueList.IsEmpty(show))
-                {
-                    tlsLblMakeMoreRoom.Text = "Nothing to export yet: set up at least one cue first.";
-                    return;
-                }
-                // True means exported. False with a message means it failed. False with no message
-                // means the save dialog was cancelled, which also skips the archive refresh.
-                if (CueList.ExportShow(show, CueList.LoadSegPool(), out string? msg))
-                    tlsLblMakeMoreRoom.Text = $"✓ {msg}";
-                else if (msg is { Length: > 0 })
-                    tlsLblMakeMoreRoom.Text = "Export failed: " + msg;
-                else return;                                          // dialog cancelled
-                Host?.RefreshArchiveButtons();
-            }
-            catch (Exception ex)
-            { tlsLblMakeMoreRoom.Text = "Export failed: " + ex.Message; }
-        };
-
-        tlsBtnImport.Click += (_, _) =>
-        {
-            try
-            {
-                using var pick = new OpenFileDialog
-                {
-                    Title = "Import a show", Filter = "VellaVia shows (*.scue)|*.scue|All files|*.*",
-                    AddExtension = true,
-                };
-                if (pick.ShowDialog(this) != DialogResult.OK) return;
-
-                using ZipArchive zip = ZipFile.OpenRead(pick.FileName);
-                // A .scue is a zip archive, and cues.led is the entry it can't do without. The
-                // wheel segment entry is optional.
-                ZipArchiveEntry? ledEntry = zip.GetEntry("cues.led");
-                if (ledEntry == null)
-                { tlsLblMakeMoreRoom.Text = "Not a VellaVia show file (.scue)."; return; }
-                List<int> incoming;
-                string incomingData;
-                using (Stream led = ledEntry.Open())
-                {
-                    incoming = CueList.ParseShowFile(led,
-                        out ShowTransfer.Metadata md, out ShowTransfer.LoadedSettings ls);
-                    using var reader = new StreamReader(led, Encoding.UTF8);
-                    incomingData = reader.ReadToEnd();
-                }
-
-                IReadOnlyList<int> segLeds = Array.Empty<int>();
-                var missing = new List<string>();
-                ZipArchiveEntry? segEntry = zip.GetEntry("wheelsegs.led");
-                if (segEntry != null)
-                {
-                    using Stream stream = segEntry.Open();
-                    (segLeds, IReadOnlyList<string> refs) = CueList.ParseSegPocketFile(stream);
-                    // Poster paths are checked on this computer and each one is listed once.
-                    foreach (string f in refs)
-                        if (!File.Exists(f) && !missing.Contains(f)) missing.Add(f);
-                }
-
-                // The import lands in a newly picked show number, not in the one that is open.
-                int targetId = NextFreeShowId();
-                string? target = CueList.ShowPath(targetId);
-                CueList.WriteAtomic(target, incomingData);
-                Host?.Loader.WriteSegLeds(targetId, segLeds);
-                if (ls.Themenfarbe is { } dispColor)
-                    AppSettings.SaveShowColor(targetId, dispColor);
-
-                string summary = $"✓ Imported “{Path.GetFileNameWithoutExtension(pick.FileName)}” " +
-                                 $"as show {targetId:D2}: {incoming.Count} cues.";
-                if (missing.Count > 0)
-                {
-                    // At most six names are listed. With 8 missing, the text names six, adds ", …"
-                    // and gives the count as 8.
-                    string list = string.Join(", ", missing.Take(6))
-                                + (missing.Count > 6 ? ", …" : "");
-                    summary += $" Heads up: {missing.Count} wheel poster file(s) not found on this computer: {list}.";
-                }
-                // Any one of the five make-more-room flags in the imported settings is enough for
-                // this note.
-                if (ls.Shortify.RemoveHold || ls.Shortify.ExtendFollow
-                    || ls.Shortify.RemoveAssignments || ls.Shortify.RemoveFades
-                    || ls.Shortify.RemoveSegments)
-                    summary += " The designer's make-more-room settings were applied too.";
-
-                // The show is opened only when the screen isn't busy. If OpenShow fails, the text
-                // falls back to pointing at the Show menu.
-                bool open = tlsNudTarget.Value == 1 && ScreenBusyMessage() == null;
-                if (open)
-                    open = Host?.OpenShow(targetId, true, false) == true;
-
-                tlsLblMakeMoreRoom.Text = open
-                    ? summary + " It's loaded and saved, and also opens on its own next time you start VellaVia."
-                    : summary + $" Open it any time from the Show menu (Show {targetId:D2}).";
-            }
-            catch (Exception ex)
-            { tlsLblMakeMoreRoom.Text = "Import failed: " + ex.Message; }
-        };
+        // Copy cues between shows: the main window's own export and import (.vellavias).
+        tlsBtnExport.Click += (_, _) => Host?.ExportCuesFromTools();
+        tlsBtnImport.Click += (_, _) => Host?.ImportCuesFromTools();
 
         Action refresh = () =>
         {
-            EditionUi.Tune(tlsBtnRun, ult, ult
-                ? "Simplify every cue in the show number picked on Show"
-                : "Beta feature — available in VellaVia Ultimate");
-            ShortifyResult r = Shortify.Detect(Host?.CollectCurrentShow()
-                                ?? new List<int>());
-            Features.LabelUltimateFeature(tlsRbAll, null, r.Target != ShortifyTarget.None);
-            Features.LabelUltimateFeature(tlsRbSel, "(make more room — " +
-                r.TypeTally + ")", r.Target != ShortifyTarget.SelectedCue);
+            int n = Host?.SelectedCueCount ?? 0;
+            tlsLblSel.Text = n == 0 ? "No cues selected" : $"{n} cue{(n == 1 ? "" : "s")} selected";
+            tlsBtnUndo.Enabled = ult && Host?.CanUndoPeakMatch == true;
         };
         // Recounted when the user comes back to the page (about to be shown, or
         // their cue list changed), not just at startup: otherwise the counts and
         // action wording reflect whatever the show held when Settings first opened.
         _toolsPage.Enter += (_, _) => refresh();
 
-        tlsBtnRun.Click += (_, _) =>
+        // Match the loudest peaks: one line per cue in the list, and Undo puts the last run back.
+        tlsBtnRun.Click += async (_, _) =>
         {
-            ShortifyResult r = Shortify.Detect(Host?.CollectCurrentShow() ?? new List<int>());
-            Shortify.Options opts = Shortify.Defaults(r);
-            if (tlsRbSel.Checked) opts.Scope = ShortifyScope.SelectedCue;
-            // Taken before the analysis and the apply, so undo restores the show as it was before
-            // this run. Each run replaces it, so undo only goes back one run.
-            _shortifyPriorCues = Host?.CollectCurrentShow() ?? new List<int>();   // the undo target
-
-            // Without a host the analysis still runs locally, but the apply below then reports
-            // that nothing changed.
-            ShortifyAnalysis a = Host?.AnalyzeCurrentShow(opts)
-                ?? Shortify.Analyze(_shortifyPriorCues, opts, CueList.LoadSegPool(),
-                                    CueList.ReadedCount(), CueList.MaxCues);
-
-            // When nothing would be removed, no preview is shown and nothing changes.
-            if (a.Removed == 0)
-            { tlsLblMakeMoreRoom.Text = ShortifyUi.NoneFoundMessage(a, opts); return; }
-
-            if (!ShortifyPreviewForm.Confirm(this, a))
+            if (Host == null) return;
+            tlsBtnRun.Enabled = false;
+            tlsList.Items.Clear();
+            List<PeakMatchResult> lines;
+            try
             {
-                tlsLblMakeMoreRoom.Text = "Nothing changed. Your cues are exactly as they were.";
-                return;
+                lines = await Host.MatchPeaksAsync((double)tlsNudTarget.Value, tlsRbSel.Checked,
+                                                   new Progress<string>(t => { if (!IsDisposed) tlsLblProgress.Text = t; }));
             }
-            // A missing host and a failed apply are reported the same way.
-            if (Host?.ApplyShortified(a, true) != true)
-            { tlsLblMakeMoreRoom.Text = "Nothing changed. Your cues are exactly as they were."; return; }
-
-            LastShortifyResult = $"{a.KindCount} {r.ItTheyName} on {a.AffectedRecords}";
-            _shortifyLastAnalysis = a;
-            tlsLblMakeMoreRoom.Text = ShortifyUi.DoneMessage(a, opts);
+            finally { if (!IsDisposed) tlsBtnRun.Enabled = true; }
+            if (IsDisposed) return;
+            foreach (PeakMatchResult r in lines)
+                tlsList.Items.Add(new ListViewItem(new[] { r.Number.ToString(), r.Name,
+                    double.IsNegativeInfinity(r.PeakDb) ? "—" : $"{r.PeakDb:0.0} dBFS",
+                    $"{r.OldDb:+0.0;-0.0;0.0} dB", $"{r.NewDb:+0.0;-0.0;0.0} dB", r.Note }));
+            refresh();
         };
 
         tlsBtnUndo.Click += (_, _) =>
         {
-            // An empty snapshot means there is no run to undo: none has happened yet, or the last
-            // one was already undone.
-            if (_shortifyPriorCues.Count == 0 || Host == null)
-            {
-                tlsLblMakeMoreRoom.Text = tlsBtnUndo.Enabled
-                    ? "Nothing to undo." : "After the first time you make more room on a show, you can undo it from here.";
-                return;
-            }
-            if (CueList.IsCurrentShowFile(Host.CurrentShow, out bool readable, out string? why)
-                && ShowBusy.Active(Host.CurrentShow))
-            {
-                tlsLblMakeMoreRoom.Text = ScreenBusyMessage("undo it here");
-                return;
-            }
-            // Undo reapplies the saved cue list through the same path a run uses. If it fails, the
-            // snapshot is kept so the undo can be tried again.
-            if (Host.ApplyShortified(new ShortifyAnalysis { AdjustedCues = _shortifyPriorCues }, false))
-            {
-                // Clearing the snapshot here makes a second undo report that there is nothing to
-                // undo.
-                _shortifyPriorCues = new List<int>();
-                LastShortifyResult = null;
-                _shortifyLastAnalysis = null;
-                tlsLblMakeMoreRoom.Text =
-                    "✓ Undone. Your cues are back the way they were, and the pool assignments they freed up are back too.";
-            }
-        };
-
-        // Snapshot the settings once per dialog open, so a tile clicked -> Settings
-        // shows the target number and let the user open a different one straight away.
-        this.Shown += (_, _) =>
-        {
-            // The label's presence marks the page as already built, so the range and starting
-            // value are set only once.
-            if (!_toolsPage.Controls.Contains(tlsLblOpenIt))   // build the page once
-            {
-                _toolsPage.Controls.Add(tlsLblOpenIt);
-                tlsNudTarget.Minimum = 1;
-                tlsNudTarget.Maximum = CueList.MaxCues;
-                // With no host, or a current show below 2, this starts at 1.
-                SetNudValue(tlsNudTarget, Host?.CurrentShow > 1 ? Host.CurrentShow : 1);
-            }
-            _toolSnapshot = new ToolSnapshot
-            {
-                Target = (int)Math.Round(tlsNudTarget.Value),
-                OpenIt = tlsNudTarget.Value == 1 ? 0 : 1,
-            };
+            int n = Host?.UndoPeakMatch() ?? 0;
+            tlsLblProgress.Text = n > 0 ? $"✓ Undone: {n} cue{(n == 1 ? "" : "s")} back at the volume they had." : "Nothing to undo.";
+            tlsList.Items.Clear();
             refresh();
         };
+
+        this.Shown += (_, _) => refresh();
 
         LayoutToolsPage();
     }

@@ -46,6 +46,35 @@ public partial class SettingsForm : Form
             y = lbl.Bottom + LogicalToDeviceUnits(4);
             return lbl;
         }
+        // The blocks' own pieces, drawn like the designer's: a cyan heading that moves y below
+        // itself, a hairline that leaves room above and below, and number boxes, captions and
+        // buttons that the caller places (y stays where it is).
+        void Section(string title)
+        {
+            var head = new Label { AutoSize = true, Font = new("Segoe UI", 9.5F, FontStyle.Bold), ForeColor = tlsLblExportHead.ForeColor,
+                                   Location = new(left, y), Text = title, UseMnemonic = false };
+            _toolsPage.Controls.Add(head); y = head.Top + LogicalToDeviceUnits(26);
+        }
+        void Divider()
+        {
+            y += LogicalToDeviceUnits(14);
+            _toolsPage.Controls.Add(new Label { AutoSize = false, BackColor = Color.FromArgb(60, 60, 70), Location = new(left, y), Size = new(width, 1) });
+            y += LogicalToDeviceUnits(14);
+        }
+        NumericUpDown NumberBox(int max, int value) => new()
+        {
+            BackColor = Color.FromArgb(44, 44, 52), ForeColor = Color.FromArgb(235, 235, 240), Minimum = 0, Maximum = max,
+            Value = Math.Max(0, Math.Min(max, value)), Size = new(LogicalToDeviceUnits(70), LogicalToDeviceUnits(24))
+        };
+        void NumberRow(string text, int x, int top) =>
+            _toolsPage.Controls.Add(new Label { AutoSize = true, ForeColor = Color.FromArgb(235, 235, 240), Location = new(x, top), Text = text, UseMnemonic = false });
+        Button SmallButton(string text, int x, int w)
+        {
+            var b = new Button { BackColor = Color.FromArgb(60, 60, 70), FlatStyle = FlatStyle.Flat, ForeColor = Color.FromArgb(235, 235, 240),
+                                 Location = new(x, y), Size = new(w, LogicalToDeviceUnits(32)), Text = text, UseVisualStyleBackColor = false };
+            b.FlatAppearance.BorderSize = 0; _toolsPage.Controls.Add(b);
+            return b;
+        }
 
         tlsLblHead.Text = "Tools";
         // Sections start 14 units below the heading, not at its top.
@@ -86,8 +115,8 @@ public partial class SettingsForm : Form
         // EditionUi.
         if (!ult) EditionUi.LockInput(btnCallSheet);
         // With no Host the click does nothing.
-        btnReport.Click += (_, _) => Host?.GenerateCueListReport();
-        btnCallSheet.Click += (_, _) => Host?.MakeCallSheet();
+        btnReport.Click += (_, _) => Host?.GenerateReportFromTools(this);
+        btnCallSheet.Click += (_, _) => Host?.MakeCallSheetFromTools(this);
         // The buttons aren't placed through Wrap, so y has to be moved below them by hand before
         // the divider.
         y = btnReport.Bottom;
@@ -189,7 +218,7 @@ public partial class SettingsForm : Form
             tcoCboLtc.SelectedIndex > 0 ? tcoCboLtc.Text : null;
         tcoNudLtcChannel.ValueChanged += (_, _) => _working.TcOutLtcChannel = (int)tcoNudLtcChannel.Value;
         tcoNudLtcLevel.ValueChanged += (_, _) => _working.TcOutLtcLevelDb = (double)tcoNudLtcLevel.Value;
-        tcoNudOffset.ValueChanged += (_, _) => _working.TcOutLtcOffsetMs = (double)tcoNudOffset.Value;
+        tcoNudOffset.ValueChanged += (_, _) => _working.TcOutLtcOffsetMs = (int)tcoNudOffset.Value;
         tcoChkFollow.CheckedChanged += (_, _) => _working.TcOutFollowCues = tcoChkFollow.Checked;
         tcoNudStartNote.ValueChanged += (_, _) => _working.TcOutMidiStartNote = (int)tcoNudStartNote.Value;
         tcoNudStopNote.ValueChanged += (_, _) => _working.TcOutMidiStopNote = (int)tcoNudStopNote.Value;
@@ -207,6 +236,32 @@ public partial class SettingsForm : Form
         tmrTc.Tick += (_, _) => UpdateTimecodeOutStatus();
         tmrTc.Start();
         FormClosed += (_, _) => tmrTc.Stop();
+    }
+
+    /// <summary>The timecode being sent now, bright while it runs; dashes while the output is off.</summary>
+    private void UpdateTimecodeOutStatus()
+    {
+        var gen = TimecodeOutput.Generator;
+        string text = gen.Mode == TimecodeOutMode.Off ? "--:--:--:--" : gen.CurrentValue.ToString();
+        if (tcoLblNow.Text != text) tcoLblNow.Text = text;
+        tcoLblNow.ForeColor = gen.Running ? Color.FromArgb(255, 200, 80) : Color.FromArgb(140, 140, 152);
+    }
+
+    private Label? _tcoResult;
+
+    /// <summary>The line a Start, Stop or Locate click answered, shown under the transport buttons.</summary>
+    private void ShowTransportResult(string? line, bool isError)
+    {
+        if (_tcoResult == null)
+        {
+            // Made on first use, beside the buttons (inside the lock holder when the tab is locked).
+            _tcoResult = new Label { AutoEllipsis = true, UseMnemonic = false, Size = new Size(tcoLblLoopNote.Width, LogicalToDeviceUnits(20)),
+                                     Location = new Point(tcoBtnStart.Left, tcoBtnStart.Bottom + LogicalToDeviceUnits(8)) };
+            tcoBtnStart.Parent!.Controls.Add(_tcoResult);
+        }
+        _tcoResult.ForeColor = isError ? Color.FromArgb(255, 120, 120) : Color.FromArgb(140, 140, 152);
+        _tcoResult.Text = line ?? "";
+        UpdateTimecodeOutStatus();
     }
 
     private void InitLicenseTab()
@@ -368,6 +423,58 @@ public partial class SettingsForm : Form
             (string.IsNullOrWhiteSpace(Licensing.Current.Licensee) ? "." : ", licensed to " + Licensing.Current.Licensee + ".") +
             "\r\n\r\nClose and reopen Settings and any cue editors to see everything that's now available.",
             "License key", MessageBoxButtons.OK, MessageBoxIcon.Information);
+    }
+
+    /// <summary>
+    /// Activates the typed key with the license server. The answer's token is checked here before
+    /// anything is saved; a key that replaces an activated one releases the old one's seat.
+    /// </summary>
+    private async void LicenseActivate_Click(object? sender, EventArgs e)
+    {
+        var key = KeyToActivate();
+        if (key == null) return;
+        SetLicenseBusy(true, "Contacting the license server…");
+        LicenseReply reply;
+        // The finally puts the buttons and cursor back even if the call throws.
+        try { reply = await LicenseClient.ActivateAsync(key); }
+        finally { SetLicenseBusy(false); }
+        if (IsDisposed) return;
+        if (reply.IsOk)
+        {
+            // A missing token, or one that fails the local check, saves nothing.
+            if (reply.Token == null || Licensing.CheckActivation(key, reply.Token, out string why) == null)
+            {
+                ShowLicense();
+                StageMessageBox.Show(this, "The license server's answer didn't work on this computer (" +
+                    (reply.Token == null ? "no activation" : "the activation didn't check out") + "). Contact support.",
+                    "License", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            // Read before SaveLicense overwrites them: the old key still holds a seat.
+            var previous = AppSettings.Current.LicenseKey;
+            bool rolling = !string.IsNullOrWhiteSpace(AppSettings.Current.LicenseActivation);
+            SaveLicense(key, reply.Token);
+            var prevHash = ActivationFormat.KeyHash(previous);
+            if (rolling && prevHash != null && !prevHash.SequenceEqual(ActivationFormat.KeyHash(key)!))
+            {
+                // A failed release is only logged; the new key stays saved and active.
+                var released = await LicenseClient.DeactivateAsync(previous!);
+                Log.Info("Old license key released after activating a new one: "
+                         + (released.IsOk ? "done" : released.Status + " " + released.Message));
+            }
+            if (!IsDisposed) ShowUnlocked();
+            return;
+        }
+        ShowLicense();
+        string text = reply.Status == "seats_full"
+            ? reply.Message + "\r\n\r\n" + string.Join("\r\n", reply.Machines.Select(m =>
+                  "   •  " + m.Name + (m.LastSeenUtc is { } t ? $"  (last used {t.ToLocalTime():d})" : "")))
+              + "\r\n\r\nTo use it here, deactivate VellaVia on one of them (Settings → License → Deactivate), "
+              + $"or release one in your account at {reply.ManageUrl} (handy if that computer is gone)."
+            : reply.NetworkError
+                ? reply.Message + "\r\n\r\nCheck this computer's internet connection and try again. For a computer that stays offline, use Offline activation."
+                : reply.Message;
+        StageMessageBox.Show(this, text, "License", MessageBoxButtons.OK, MessageBoxIcon.Warning);
     }
 
     private void LicenseOffline_Click(object? sender, EventArgs e)

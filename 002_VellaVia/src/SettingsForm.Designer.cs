@@ -277,7 +277,7 @@ partial class SettingsForm
         nudOscOutRate.EndInit();
         _scoPage.ResumeLayout(false);
         _scoPage.PerformLayout();
-        scoGrid.EndInit();
+        ((System.ComponentModel.ISupportInitialize)scoGrid).EndInit();
         tabDmx.ResumeLayout(false);
         tabDmx.PerformLayout();
         nudArtNetNet.EndInit();

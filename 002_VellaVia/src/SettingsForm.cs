@@ -248,7 +248,7 @@ public partial class SettingsForm : Form
 			txtOscOutHost.Text = _working.OscOutHost ?? "";
 			nudOscOutPort.Value = Math.Max(1, Math.Min(65535, _working.OscOutPort));
 			// Index 1 is Numbers; any other format shows as Text.
-			cboOscOutFormat.SelectedIndex = _working.OscOutFormat == OscOutputFormat.Numbers ? 1 : 0;
+			cboOscOutFormat.SelectedIndex = _working.OscOutFormat == OscOutputFormat.SplitAddress ? 1 : 0;
 			txtOscOutPrefix.Text = _working.OscOutPrefix ?? "";
 			nudOscOutRate.Value = Math.Max(1, Math.Min(30, _working.OscOutRate));
 
@@ -300,7 +300,7 @@ public partial class SettingsForm : Form
 		_working.OscOutEnabled = chkOscOutEnabled.Checked;
 		_working.OscOutHost = txtOscOutHost.Text.Trim();
 		_working.OscOutPort = (int)Math.Round(nudOscOutPort.Value);
-		_working.OscOutFormat = cboOscOutFormat.SelectedIndex == 1 ? OscOutputFormat.Numbers : OscOutputFormat.Text;
+		_working.OscOutFormat = cboOscOutFormat.SelectedIndex == 1 ? OscOutputFormat.SplitAddress : OscOutputFormat.CompanionCustomVariable;
 		_working.OscOutPrefix = AppSettings.CleanPrefix(txtOscOutPrefix.Text);
 		_working.OscOutRate = (int)Math.Round(nudOscOutRate.Value);
 

@@ -68,6 +68,11 @@ namespace VellaVia
             }
         }
 
+        /// <summary>The same question with its choices listed as arguments.</summary>
+        public static DialogAnswer Ask(IWin32Window owner, string title, string heading, string message,
+                                       DialogTone tone, params DialogChoice[] choices)
+            => Ask(owner, title, heading, message, tone, (IEnumerable<DialogChoice>)choices);
+
         /// <summary>Asks for one line of text. Returns the trimmed text, or null when cancelled or empty.</summary>
         public static string AskText(IWin32Window owner, string title, string prompt, string current)
         {

@@ -35,6 +35,9 @@ public static class StageMessageBox
                                     MessageBoxButtons buttons, MessageBoxIcon icon)
         => Show(owner, text, caption, buttons, icon, MessageBoxDefaultButton.Button1);
 
+    public static DialogResult Show(IWin32Window? owner, string text, string caption, MessageBoxIcon icon)
+        => Show(owner, text, caption, MessageBoxButtons.OK, icon, MessageBoxDefaultButton.Button1);
+
     /// <summary>
     /// All shorter overloads land here. Any button set without its own case falls to the default
     /// branch and shows a single OK.

@@ -33,7 +33,7 @@ public class SurroundPanView : Control
     {
         get => _layout;
         // Auto is drawn as 5.1, and Layout then reads back Surround5_1, not Auto.
-        set { _layout = value == SpeakerLayout.Auto ? SpeakerLayout.Surround5_1 : value; Invalidate(); }
+        set { _layout = value == SpeakerLayout.Stereo ? SpeakerLayout.Surround5_1 : value; Invalidate(); }
     }
 
     private CueRouting _routing = new CueRouting();

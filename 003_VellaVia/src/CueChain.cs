@@ -30,7 +30,7 @@ public sealed class CueChain
     /// <param name="multichannel">Keep a multichannel file's channels (as recorded) instead of folding it to stereo.</param>
     public static CueChain Build(CueItem item, MasterBus master, DuckRole role, double startOffsetSec, int passes, bool multichannel)
     {
-        ICueSource source = item.IsEmpty ? new SilenceSource(item.Duration.TotalSeconds) : new FileSource(item.FilePath!);
+        ICueSource source = item.IsEmpty ? new SilenceSource(item.Duration.TotalSeconds) : PreparedSources.Take(item) ?? new FileSource(item.FilePath!);
         // A plain empty cue has no trim: it holds for its whole length.
         double start = item.IsEmpty && !item.IsYouTube ? 0 : item.StartSec;
         var play = new CuePlaybackProvider(source, start, item.EffectiveEndSec, item.FadeInSec, item.FadeOutSec, passes, startOffsetSec);

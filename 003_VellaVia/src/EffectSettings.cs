@@ -11,8 +11,11 @@ namespace VellaVia
     {
         public double TimeSec { get; set; }
         public bool IsOn { get; set; }
+        public AutomationMode Mode { get; set; }
+        /// <summary>IsOn as a level: 1 on, 0 off; 0.5 and up switches on.</summary>
+        [JsonIgnore] public double Value { get => IsOn ? 1 : 0; set => IsOn = value >= 0.5; }
 
-        public EffectToggle Clone() => new EffectToggle { TimeSec = TimeSec, IsOn = IsOn };
+        public EffectToggle Clone() => new EffectToggle { TimeSec = TimeSec, IsOn = IsOn, Mode = Mode };
     }
 
     /// <summary>One parameter of an effect, described once so the popups, the

@@ -59,6 +59,15 @@ public struct TimecodeValue
         value = new TimecodeValue { Hours = v[0], Minutes = v[1], Seconds = v[2], Frames = v[3], RateCode = 3 };
         return true;
     }
+
+    /// <summary>The typed timecode, or null when the text isn't one.</summary>
+    public static TimecodeValue? Parse(string text) => TryParse(text, out var tc) ? tc : null;
+
+    public static bool IsOk(string text) => TryParse(text, out _);
+
+    /// <summary>The typed timecode written out in full, some seconds later; "--:--:--:--" when the text isn't one.</summary>
+    public static string Ok(string text, double plusSeconds = 0) => TryParse(text, out var tc)
+        ? tc.AddFrames((int)Math.Round(plusSeconds * tc.NominalFps)).ToString() : "--:--:--:--";
 }
 
 /// <summary>

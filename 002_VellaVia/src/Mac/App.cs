@@ -94,4 +94,27 @@ public sealed class App : Application
 
         base.OnFrameworkInitializationCompleted();
     }
+
+    /// <summary>Saves the app's settings; a failure is only logged.</summary>
+    public static void SaveSettings()
+    {
+        try { AppSettings.Current.Save(); }
+        catch (Exception ex) { Log.Warn("Couldn't save the settings.", ex); }
+    }
+
+    /// <summary>Opens a window over the main window (on its own before there is one).</summary>
+    public static void Show(Avalonia.Controls.Window window)
+    {
+        if (MainOf() is { } main) window.Show(main);
+        else window.Show();
+    }
+
+    /// <summary>Adds quick hits: the main window's file picker for new hit buttons.</summary>
+    public static void ShowAddHit() => MainOf()?.AddHitsAsync();
+
+    /// <summary>Script View, the stage manager's console with its running log of the show.</summary>
+    public static void ShowRunLog() => MainOf()?.OpenScriptView();
+
+    private static MainWindow? MainOf() =>
+        (Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow as MainWindow;
 }

@@ -38,7 +38,7 @@ public static class AccessFlow
         if (!Access.HasPassword(s)) return true;   // nothing to unlock
         string? pw = await Dialogs.AskPassword(owner, "Unlock DESIGNER",
             "Enter the designer password to unlock the show for editing.",
-            confirm: false, forgot: true,
+            confirm: false, forgotLink: true,
             check: p => Access.Verify(p, s.DesignerPassword) ? null : "That isn't the designer password.");
         if (pw is null) return false;
         // The check callback already rejected wrong passwords, so any result other than the forgot

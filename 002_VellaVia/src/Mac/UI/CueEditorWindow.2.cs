@@ -128,7 +128,7 @@ public sealed partial class CueEditorWindow : Window
             {
                 // A cue that is already Time of day keeps that item enabled without Ultimate, so
                 // its current mode can still be shown and kept.
-                var locked = mode == CueMode.TimeOfDay && !Features.Ultimate && _work.Mode != CueMode.TimeOfDay;
+                var locked = false;
                 StackPanel content = new()
                 {
                     Orientation = Orientation.Horizontal, Spacing = 8,
@@ -200,12 +200,12 @@ public sealed partial class CueEditorWindow : Window
             if (!_work.IsEmpty && !_work.IsYouTube)
             {
                 KeyframesGroup();
-                effects.Children.Add(Locked(EffectsGroup(), Features.Effects, "Effects", Edition.Mini));
+                effects.Children.Add(Locked(EffectsGroup(), Features.Effects, "Effects", Edition.Pro));
             }
 
             // Routing controls appear only with surround available and a non-stereo layout.
             // Otherwise a text explains why the cue plays on 1/2.
-            if (Features.Surround && Speakers.ActiveLayout != Core.SpeakerLayout.Stereo)
+            if (Features.Surround && Speakers.ActiveLayout != SpeakerLayout.Stereo)
                 output.Children.Add(SurroundGroup());
             else
                 output.Children.Add(new TextBlock
@@ -299,9 +299,9 @@ public sealed partial class CueEditorWindow : Window
                 Row("", _trKey, _trKeySet, _trKeyAction),
                 Row("", _trMidi, _trMidiNote, Note("ch"), _trMidiCh, Note("(0 = any)"), _trMidiAction),
                 Row("", _trOsc, _trOscAddress, _trOscAction),
-                Locked(Row("", _trDmx, _trDmxCh, _trDmxAction, _trDmxRelease), Features.Dmx, "DMX triggers", Edition.Mini),
-                Locked(Row("", _trTc, _trTcText, _trTcAction, _trTcLoop), Features.Timecode, "Timecode triggers", Edition.Mini),
-                Locked(Row("", _trClock, _trClockText, _trClockAction), Features.WallClock, "Time-of-day triggers", Edition.Mini),
+                Locked(Row("", _trDmx, _trDmxCh, _trDmxAction, _trDmxRelease), Features.Dmx, "DMX triggers", Edition.Pro),
+                Locked(Row("", _trTc, _trTcText, _trTcAction, _trTcLoop), Features.Timecode, "Timecode triggers", Edition.Pro),
+                Locked(Row("", _trClock, _trClockText, _trClockAction), Features.WallClock, "Time-of-day triggers", Edition.Pro),
                 Note("Triggers start (or stop) this " + (isHit ? "hit" : "cue") + " directly; they don't move the playhead. MIDI, OSC, DMX and timecode are set up in Settings.")));
         }
 

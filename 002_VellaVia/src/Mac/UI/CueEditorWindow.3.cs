@@ -373,14 +373,14 @@ public sealed partial class CueEditorWindow : Window
         try
         {
             // The engine is created once and kept until StopPreview disposes it.
-            _preview ??= new AudioEngine(_master, DuckRole.Media) { DeviceNumber = -2 };
+            _preview ??= new AudioEngine(_master, DuckRole.Preview) { DeviceNumber = -2 };
             // Current edits: a clone of the edited cue (trim, fades, level, keyframes
             // and effects), played from the cursor if there is one.
             _previewCue = _cue.Clone();
             _previewCue.RestoreFrom(_work);
             ApplyValues(_previewCue);
             ApplyEffectsTo(_previewCue);
-            _previewCue.Mode = CueMode.PlayOut;
+            _previewCue.Mode = CueMode.PlayOnce;
             // Forced on, so a disabled cue still previews.
             _previewCue.Disabled = false;
             _preview.Fire(_previewCue, Math.Max(0, offsetSec), 1);

@@ -280,7 +280,7 @@ public sealed partial class CueEditorWindow : Window
     /// </summary>
     private void ShowKey()
     {
-        _trKeySet.Content = _trKeyCode == KeyCode.Unknown ? "Set key…" : MacKeys.Describe(_trKeyCode);
+        _trKeySet.Content = _trKeyCode == KeyCode.None ? "Set key…" : MacKeys.Describe(_trKeyCode);
     }
 
     /// <summary>
@@ -497,7 +497,7 @@ public sealed partial class CueEditorWindow : Window
     {
         var mode = SelectedMode;
         // The loop count can be edited only in Loop and Rapid modes.
-        _loops.IsEnabled = mode == CueMode.Loop || mode == CueMode.Rapid;
+        _loops.IsEnabled = mode == CueMode.PlayLoop || mode == CueMode.LoopThenNext;
         // Stop previous is greyed out while Stop all is checked.
         _stopPrev.IsEnabled = _stopAll.IsChecked != true;
         _startNextDelay.IsEnabled = _startNext.IsChecked == true;

@@ -34,7 +34,7 @@ public sealed partial class CueEditorWindow : Window
 
     private void UpdatePostWaitHint()
     {
-        var relevant = SelectedMode is CueMode.PlayNext or CueMode.PlayNextTogether or CueMode.TimedDelay;
+        var relevant = SelectedMode is CueMode.AutoFollow or CueMode.LoopThenNext or CueMode.Devamp;
         var seconds = Val(_postWait);
         _postWait.IsEnabled = relevant;
         // Values within 0.05 s of zero count as no wait. A negative value is a pre-wait: -1.5
@@ -83,7 +83,7 @@ public sealed partial class CueEditorWindow : Window
 
     private void ApplyValues(CueItem target)
     {
-        var dateOnly = SelectedMode is CueMode.PlayNext or CueMode.PlayNextTogether or CueMode.TimedDelay;
+        var dateOnly = SelectedMode is CueMode.AutoFollow or CueMode.LoopThenNext or CueMode.Devamp;
         var name = (_name.Text ?? "").Trim();
         if (name.Length > 0) target.DisplayName = name;
         // Hits and containers keep their mode, loops, post-wait and go-lock.
@@ -180,7 +180,7 @@ public sealed partial class CueEditorWindow : Window
 
     private async Task OkAsync()
     {
-        var dateOnly = SelectedMode is CueMode.PlayNext or CueMode.PlayNextTogether or CueMode.TimedDelay;
+        var dateOnly = SelectedMode is CueMode.AutoFollow or CueMode.LoopThenNext or CueMode.Devamp;
         if (!_isHit && _startNext.IsChecked == true && dateOnly && !_work.IsContainer)
         {
             // "Start the next cue as well" is meant to start the next cue, not this one too.
@@ -209,7 +209,7 @@ public sealed partial class CueEditorWindow : Window
             _work.GridW = (int)Val(_hitW);
             _work.GridH = (int)Val(_hitH);
         }
-        StopPreview();
+        StopPreview(true);
         // This is the only place the real cue receives the working copy's changes.
         _cue.RestoreFrom(_work);
         Saved = true;
@@ -245,8 +245,8 @@ public sealed partial class CueEditorWindow : Window
         addVolume.IsEnabled = !_volKeysKept;
         addPan.IsEnabled = !_panKeysKept;
         // A new keyframe goes where you're listening from, so you can line them up by ear.
-        addVolume.Click += (_, _) => { AddKeyRow(false, KeyTimeNow(), Envelopes.ValueAt(_work.VolumeEnvelope, KeyTimeNow())); _volKeysOn.IsChecked = true; SyncKeyframes(); };
-        addPan.Click += (_, _) => { AddKeyRow(true, KeyTimeNow(), Envelopes.ValueAt(_work.PanEnvelope, KeyTimeNow()) * 100); _panKeysOn.IsChecked = true; SyncKeyframes(); };
+        addVolume.Click += (_, _) => { AddKeyRow(false, KeyTimeNow(), Envelopes.ValueAt(_work.VolumeEnvelope, KeyTimeNow(), Val(_volume))); _volKeysOn.IsChecked = true; SyncKeyframes(); };
+        addPan.Click += (_, _) => { AddKeyRow(true, KeyTimeNow(), Envelopes.ValueAt(_work.PanEnvelope, KeyTimeNow(), Val(_pan) / 100) * 100); _panKeysOn.IsChecked = true; SyncKeyframes(); };
         return Group("Keyframes", _volKeyRows, addVolume, _panKeyRows, addPan,
             Note("Times are in the file (seconds). A new keyframe goes at the preview's position (or IN). Between keyframes the level moves smoothly; the lines show on the waveform (yellow volume, blue pan)."));
     }

@@ -131,10 +131,10 @@ public sealed partial class CueEditorWindow : Window
                     Watermark = "sec", Minimum = 0, Maximum = 86400, Increment = 0.1m, Width = 90,
                     FormatString = "0.###"
                 };
-                if (a.TimeSec.HasValue) time.Value = (decimal)a.TimeSec.Value;
+                time.Value = (decimal)a.TimeSec;
                 time.GotFocus += (_, _) => time.Background = CueRow.Dirty;
                 // An empty box stores a null time.
-                time.ValueChanged += (_, _) => { a.TimeSec = (double?)time.Value; fx.Version++; ShowEffectButtons(); };
+                time.ValueChanged += (_, _) => { a.TimeSec = (double)(time.Value ?? 0); fx.Version++; ShowEffectButtons(); };
                 var del = new Button
                 {
                     Content = "✕", Width = 30, Height = 26, Padding = new Thickness(0), MinHeight = 0,
@@ -142,17 +142,12 @@ public sealed partial class CueEditorWindow : Window
                     Foreground = Brushes.White, CornerRadius = new CornerRadius(3)
                 };
                 ToolTip.SetTip(del, "Delete this keyframe");
-                del.Click += (_, _) => { fx.Automation.Remove(a); Refresh(); fx.Version++; ShowEffectButtons(); };
+                del.Click += (_, _) => { fx.Automation = fx.Automation.Where(t => t != a).ToArray(); Refresh(); fx.Version++; ShowEffectButtons(); };
                 row.Children.Add(shape);
                 row.Children.Add(when);
                 row.Children.Add(new TextBlock { Text = "at", Foreground = Hint, VerticalAlignment = VerticalAlignment.Center });
                 row.Children.Add(time);
                 row.Children.Add(new TextBlock { Text = "s", Foreground = Hint, VerticalAlignment = VerticalAlignment.Center });
-                // Once any lane holds an "onOff" envelope, this note appears on every row, not
-                // only on one row.
-                if (fx.AutomationList?.Any(lane => lane.Find("onOff") != null) == true)
-                    row.Children.Add(new TextBlock { Text = "· occupied by an envelope on the timeline above",
-                        Foreground = new SolidColorBrush(Color.Parse("#FF9800")), VerticalAlignment = VerticalAlignment.Center });
                 row.Children.Add(del);
                 panel.Children.Add(row);
             }
@@ -166,7 +161,7 @@ public sealed partial class CueEditorWindow : Window
             add.Click += (_, _) =>
             {
                 // A new keyframe is a hard switch to ON at 0 s.
-                fx.Automation.Add(new EffectAutomationPoint { Mode = AutomationMode.Hard, Value = 1, TimeSec = 0 });
+                fx.Automation = [.. fx.Automation, new EffectToggle { Mode = AutomationMode.Hard, Value = 1, TimeSec = 0 }];
                 Refresh();
                 fx.Version++;
                 ShowEffectButtons();
@@ -200,6 +195,8 @@ public sealed partial class CueEditorWindow : Window
         // The log mapping divides by Min, so it is used only when Min is above zero. Otherwise the
         // slider falls back to linear.
         bool log = prm.IsLog && prm.Min > 0;
+        // A parameter value in slider units: the inverse of the log mapping below.
+        double LinearValue(double v) => log ? 1000 * Math.Log(Math.Max(prm.Min, v) / prm.Min) / Math.Log(prm.Max / prm.Min) : v;
         var slider = new Slider
         {
             Minimum = log ? 0 : prm.Min,
@@ -224,7 +221,6 @@ public sealed partial class CueEditorWindow : Window
             prm.Setter(Math.Max(prm.Min, Math.Min(prm.Max, Math.Round(v / step) * step)));
             var fx = _work.Effects.All[_effectIndex];
             value.Text = prm.Format(prm.Getter()); fx.Version++; ShowEffectButtons();
-            fx.UpdateAutomation();
         };
         slider.DoubleTapped += (_, e) =>
         {
@@ -235,7 +231,6 @@ public sealed partial class CueEditorWindow : Window
             value.Text = prm.Format(prm.Getter());
             _work.Effects.All[_effectIndex].Version++;
             ShowEffectButtons();
-            _work.Effects.All[_effectIndex].UpdateAutomation();
             e.Handled = true;
         };
         value.DoubleTapped += (_, _) => { prm.Setter(prm.DefaultValue); slider.Value = LinearValue(prm.DefaultValue); value.Text = prm.Format(prm.Getter()); _work.Effects.All[_effectIndex].Version++; ShowEffectButtons(); };
@@ -307,7 +302,7 @@ public sealed partial class CueEditorWindow : Window
 
     private async void AddShowKey(string kind, double atSec)
     {
-        var win = new ShowControlKeyWindow(kind, atSec, KeyMaxSec(), null, null, TestSend, TestDmx);
+        var win = new ShowControlKeyWindow(kind, atSec, KeyMaxSec(), null, null, TestSend, TestDmx, editing: false);
         await win.ShowDialog(this);
         if (win.Result != "ok") return;
         if (kind == "dmx") AddDmxRow(win.ResultDmx!); else AddSendRow(win.ResultSend!);
@@ -463,7 +458,7 @@ public sealed partial class CueEditorWindow : Window
         if (r.Mode == RoutingMode.Pair)
             foreach (var p in Speakers.PairChoices(layout))
                 _routeChannel.Items.Add(new ComboBoxItem { Content = p.Value, Tag = p.Key });
-        else if (r.Mode == RoutingMode.Mono)
+        else if (r.Mode == RoutingMode.SingleOutput)
             for (int ch = 0; ch < Speakers.ChannelCount(layout); ch++)
                 _routeChannel.Items.Add(new ComboBoxItem { Content = (ch + 1) + " · " + Speakers.LongName(layout, ch), Tag = ch });
         int pick = _routeChannel.Items.Cast<ComboBoxItem>().ToList().FindIndex(i => (int)i!.Tag! == r.Channel);

@@ -19,12 +19,13 @@ public sealed partial class CueEditorWindow : Window
     private static readonly Avalonia.Media.IBrush Hint = new SolidColorBrush(Color.FromRgb(150, 150, 160));
     private static readonly Avalonia.Media.IBrush PrimaryBack = new SolidColorBrush(Color.FromRgb(40, 110, 200));
     private static readonly Avalonia.Media.IBrush OtherBack = new SolidColorBrush(Color.FromRgb(56, 56, 70));
+    private static readonly Avalonia.Media.IBrush OkBtnFill = UiTheme.OkGreen, OkBtnText = Brushes.White;
 
     private static readonly (CueMode mode, string text)[] Modes =
     {
-        (CueMode.Single, "Play once"),
-        (CueMode.NextContinues, "Play next (start the next cue when it ends)"),
-        (CueMode.Loop, "Loop a number of times"),
+        (CueMode.PlayOnce, "Play once"),
+        (CueMode.AutoFollow, "Play next (start the next cue when it ends)"),
+        (CueMode.PlayLoop, "Loop a number of times"),
         (CueMode.LoopThenNext, "Loop a number of times, then play next"),
         (CueMode.LoopForever, "Loop until stopped"),
         (CueMode.Devamp, "Devamp (loop until GO, then play next)"),

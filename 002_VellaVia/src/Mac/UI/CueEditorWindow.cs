@@ -105,8 +105,8 @@ public sealed partial class CueEditorWindow : Window
     /// Each keyframe row keeps its two numeric inputs first and the row's own control third, so
     /// code reading the tuples must keep that order.
     /// </summary>
-    private readonly List<(NumericUpDown, NumericUpDown, Control)> _volKeys;
-    private readonly List<(NumericUpDown, NumericUpDown, Control)> _panKeys;
+    private readonly List<(NumericUpDown t, NumericUpDown val, Control row)> _volKeys;
+    private readonly List<(NumericUpDown t, NumericUpDown val, Control row)> _panKeys;
     private const int MostKeyRows = 30;
     private bool _volKeysKept;
     private bool _panKeysKept;

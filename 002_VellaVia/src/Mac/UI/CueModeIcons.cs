@@ -17,7 +17,7 @@ public static class CueModeIcons
     /// Only Normal is grey; every other value, including any mode added later, comes out green.
     /// </summary>
     public static IBrush ColorFor(CueMode mode)
-        => mode == CueMode.Normal ? Grey : Green;
+        => mode == CueMode.PlayOnce ? Grey : Green;
 
     /// <summary>Strokes the glyph for one cue mode into the rectangle r.</summary>
     public static void Draw(DrawingContext g, CueMode mode, Rect r, IBrush color)
@@ -37,10 +37,10 @@ public static class CueModeIcons
                 // r.
                 g.DrawLine(pen, new Point(r.Right - w, my), new Point(r.Right - w, ly));
                 break;
-            case CueMode.OneShot:
-            case CueMode.FlipFlop:
+            case CueMode.PlayLoop:
+            case CueMode.LoopForever:
                 DrawRepeat(g, r, pen, color);
-                if (mode == CueMode.FlipFlop)
+                if (mode == CueMode.LoopForever)
                 {
                     // The dot's diameter is a fifth of the width with a floor of 2, so it is 2.8
                     // at 14 wide.
@@ -48,7 +48,7 @@ public static class CueModeIcons
                     g.DrawEllipse(color, null, new Point(r.X + r.Width / 2, r.Y + r.Height / 2), d / 2, d / 2);
                 }
                 break;
-            case CueMode.Pause:
+            case CueMode.AutoFollow:
                 double x = r.X + r.Width / 2;
                 // The shaft ends 35% above the bottom, inside the arrowhead whose base is at 42%,
                 // so the shaft and head join without a gap.
@@ -57,7 +57,7 @@ public static class CueModeIcons
                 Fill(g, color, new Point(x - a, r.Bottom - r.Height * 0.42), new Point(x + a, r.Bottom - r.Height * 0.42), new Point(x, r.Bottom - r.Height * 0.15));
                 g.DrawLine(pen, new Point(r.X + 2, r.Bottom - 1), new Point(r.Right - 2, r.Bottom - 1));
                 break;
-            case CueMode.Loop:
+            case CueMode.LoopThenNext:
                 // The repeat glyph shrinks to the upper-left 72%, leaving the lower-right corner
                 // for the downward arrow.
                 DrawRepeat(g, new Rect(r.X, r.Y, r.Width * 0.72, r.Height * 0.72), pen, color);
@@ -65,7 +65,7 @@ public static class CueModeIcons
                 double ah = r.Width * 0.16;
                 Fill(g, color, new Point(ax - ah, r.Bottom - r.Height * 0.32), new Point(ax + ah, r.Bottom - r.Height * 0.32), new Point(ax, r.Bottom - 1));
                 break;
-            case CueMode.LoopCount:
+            case CueMode.Devamp:
                 // The repeat glyph keeps the left 70%. The arrow shaft starts at 62%, overlapping
                 // its right leg, and runs under the head, whose base is 1.6 × hr (about 0.26 of
                 // the width) in from the right.

@@ -110,8 +110,8 @@ public sealed class CueRowView : Control, ICustomHitTest {
 
     /// The pill's wording.
     public static string ModeCaption(CueMode mode) => mode switch {
-        CueMode.PlayNext => "Play next", CueMode.Loop => "Loop",
-        CueMode.LoopThenNext => "Loop, then next", CueMode.LoopInfinite => "Loop forever",
+        CueMode.AutoFollow => "Play next", CueMode.PlayLoop => "Loop",
+        CueMode.LoopThenNext => "Loop, then next", CueMode.LoopForever => "Loop forever",
         CueMode.Devamp => "Devamp", _ => "Play once" };
 
     public override void Render(DrawingContext g) {
@@ -315,7 +315,7 @@ public sealed class CueRowView : Control, ICustomHitTest {
         if (Cue.Disabled) yield return ("DISABLED", UiTheme.BadgeStatus);
         if (Cue.IsYouTube) yield return ("YOUTUBE", UiTheme.BadgeStatus);
         // Where this cue's sound goes, while a speaker layout is active.
-        if (Speakers.ActiveLayout != SpeakerLayout.None) {
+        if (Speakers.ActiveLayout != SpeakerLayout.Stereo) {
             var route = Speakers.RoutingText(Cue.Routing, Speakers.ActiveLayout);
             if (route.Length > 0) yield return (route, UiTheme.BadgeOutput);
         }
@@ -348,7 +348,7 @@ public sealed class CueRowView : Control, ICustomHitTest {
             yield return (string.Join(" ", parts), UiTheme.BadgeTrigger);
         }
         // The pass count is shown only for the two modes that loop a set number of times.
-        if (Cue.Mode == CueMode.Loop || Cue.Mode == CueMode.LoopThenNext) yield return ($"×{Cue.Passes}", UiTheme.BadgeBack);
+        if (Cue.Mode == CueMode.PlayLoop || Cue.Mode == CueMode.LoopThenNext) yield return ($"×{Cue.Passes}", UiTheme.BadgeBack);
     }
 
     static FormattedText Text(string s, Typeface face, double size, IBrush brush, double maxWidth, int maxLines = 1)

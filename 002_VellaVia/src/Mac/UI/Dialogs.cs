@@ -12,9 +12,10 @@ namespace VellaVia.Mac.UI;
 /// <summary>A button in a dialog. Key is what comes back. The primary button is highlighted and Return chooses it. Escape chooses the Cancel button.</summary>
 public sealed class Choice
 {
-    public Choice(string key, string text, bool primary = false, bool cancel = false)
+    public Choice(string key, string text, bool primary = false, bool cancel = false,
+                  bool isDefault = false, bool isCancel = false, bool IsCancel = false, bool Default = false, bool Cancel = false, bool accept = false)
     {
-        Key = key; Text = text; Primary = primary; Cancel = cancel;
+        Key = key; Text = text; Primary = primary || isDefault || Default || accept; this.Cancel = cancel || isCancel || IsCancel || Cancel;
     }
     public string Key { get; }
     public string Text { get; }

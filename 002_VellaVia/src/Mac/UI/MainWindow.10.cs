@@ -26,7 +26,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
     DockPanel BuildLayout()
     {
         // ─── Top toolbar ───
-        var tools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6,
+        var tools = _toolbarTools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6,
                                      Margin = new Thickness(10, 0), VerticalAlignment = VerticalAlignment.Center };
         ToolButton("M6 3h8l4 4v14H6z M14 3v4h4 M12 11v6 M9 14h6", "New",
                    () => App.Show(new NewShowWindow()), "A new, empty show (⌘N)");
@@ -50,7 +50,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
         timecode.Children.Add(_tcState);
         _netStatus.Margin = new Thickness(0, 0, 18, 0);
         var settingsTool = UiTheme.ToolButton("M9.93 4.27 L10.52 1.50 L13.48 1.50 L14.07 4.27 L16.00 5.07 L18.38 3.53 L20.47 5.62 L18.93 8.00 L19.73 9.93 L22.50 10.52 L22.50 13.48 L19.73 14.07 L18.93 16.00 L20.47 18.38 L18.38 20.47 L16.00 18.93 L14.07 19.73 L13.48 22.50 L10.52 22.50 L9.93 19.73 L8.00 18.93 L5.62 20.47 L3.53 18.38 L5.07 16.00 L4.27 14.07 L1.50 13.48 L1.50 10.52 L4.27 9.93 L5.07 8.00 L3.53 5.62 L5.62 3.53 L8.00 5.07z M15.2 12a3.2 3.2 0 1 1-6.4 0a3.2 3.2 0 1 1 6.4 0z",
-                                              "Settings", () => App.Show(new SettingsWindow()), "Settings (F4 or ⌘,)");
+                                              "Settings", () => ShowSettingsAsync(), "Settings (F4 or ⌘,)");
         _designerTools.Add(settingsTool);
         // Timecode, the connection readouts and the Settings cog sit together on the right.
         var logicCluster = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center,

@@ -276,7 +276,7 @@ namespace VellaVia.Mac.UI
             }
             switch (Licensing.State)
             {
-                case ActivationState.None:
+                case ActivationState.NoLicense:
                     if (Licensing.Problem != null)
                     {
                         await TellLicenseAsync("The saved license key wasn't accepted: " +
@@ -284,7 +284,7 @@ namespace VellaVia.Mac.UI
                             "Check Settings → License.");
                     }
                     break;
-                case ActivationState.NotMine:
+                case ActivationState.Unactivated:
                     await TellLicenseAsync("Your " + Licensing.EditionName(info.Level) +
                         " key is saved, but it isn't activated on this Mac, so VellaVia is " +
                         "running as the free edition.\n\n" + Licensing.Problem);
@@ -321,10 +321,9 @@ namespace VellaVia.Mac.UI
             // Any answer may have changed the stored info, so the window's sections are rebuilt
             // before the check below reads Licensing.Current.
             ApplyEdition();
-            string version = AppInfo.Version;
-            if (response.Status == ActivationState.Activated
-                && Licensing.Current.IsExpired
-                && Licensing.Current.Covers(version.Length == 0 ? new Version(0, 0) : new Version(version)))
+            string version = BuildInfo.Version;
+            if (response.Status == ActivationState.UpdatesExpired
+                && Licensing.Current.IsExpired)
             {
                 await TellLicenseAsync(UpdatesExpiredMessage());
             }

@@ -128,12 +128,12 @@ namespace VellaVia.Mac.UI
             if (onPage.Count > 0)
             {
                 buttons.Add(new Choice("move", "Move its " + onPage.Count + " cue" + (onPage.Count == 1 ? "" : "s")
-                                               + " to \"" + PageName(into) + "\"", isDefault: true));
+                                               + " to \"" + PageName(into) + "\"", primary: true));
                 buttons.Add(new Choice("delete", "Delete them too"));
             }
             else
-                buttons.Add(new Choice("delete", "Delete", isDefault: true));
-            buttons.Add(new Choice("cancel", "Cancel", isCancel: true));
+                buttons.Add(new Choice("delete", "Delete", primary: true));
+            buttons.Add(new Choice("cancel", "Cancel", cancel: true));
             string action = await Dialogs.Ask(this, "Cue pages",
                 "Delete the page \"" + PageName(index) + "\"?"
                 + (onPage.Count == 0 ? " It has no cues." : " (⌘Z undoes it.)"),
@@ -458,9 +458,9 @@ namespace VellaVia.Mac.UI
             {
                 string choice = await Dialogs.Ask(this, "Recovery",
                     $"VellaVia closed unexpectedly ({info.SavedAt:t}) while \"{name}\" had unsaved changes.",
-                    new Choice("back", "Bring back the unsaved changes", isDefault: true),
+                    new Choice("back", "Bring back the unsaved changes", primary: true),
                     new Choice("saved", haveFile ? "Open it as last saved" : "Start with an empty show"),
-                    new Choice("later", "Not now", isCancel: true));
+                    new Choice("later", "Not now", cancel: true));
                 // This returns before Recovery.Discard, so the same session is offered again on
                 // the next start.
                 if (choice == "later") return false;
@@ -500,8 +500,8 @@ namespace VellaVia.Mac.UI
             {
                 string answer = await Dialogs.Ask(this, "Recovery",
                     $"VellaVia closed unexpectedly ({info.SavedAt:t}).\n\nReopen \"{name}\"{where}?",
-                    new Choice("yes", "Reopen it", isDefault: true),
-                    new Choice("no", "No", isCancel: true));
+                    new Choice("yes", "Reopen it", primary: true),
+                    new Choice("no", "No", cancel: true));
                 if (answer == "yes")
                 {
                     // The reload is skipped when that show is already open; only the playhead is
@@ -731,9 +731,9 @@ namespace VellaVia.Mac.UI
         {
             switch (mode)
             {
-                case CueMode.PlayNext:
+                case CueMode.AutoFollow:
                     return "Play next";
-                case CueMode.Loop:
+                case CueMode.PlayLoop:
                     return "Loop";
                 case CueMode.LoopThenNext:
                     return "Loop, then next";

@@ -209,7 +209,7 @@ namespace VellaVia.Mac.UI
             }
             // An unsaved show gets a path named after the title, beside the report, so
             // BuildDocument and Write still have a show path.
-            var showPath = _showPath ?? Path.Combine(Path.GetDirectoryName(file)!, ShowReport.SafeName(title) + ".vellavia");
+            var showPath = _showPath ?? Path.Combine(Path.GetDirectoryName(file)!, ShowReport.SafeName(title, "Show") + ".vellavia");
             // Built on the UI thread before Task.Run, so the background write works only from doc
             // and the two paths.
             var doc = BuildDocument(showPath);
@@ -506,7 +506,7 @@ namespace VellaVia.Mac.UI
         // The marks page on screen.
         public void ScriptPageShown(int pageNumber, string tabName, int pageCount) { _scriptPage = pageNumber; _scriptTab = tabName ?? ""; }
 
-        public void ScriptFire(string action, string id)
+        public void ScriptFire(string action, string? id = null)
         {
             // While BackupBlocks is true, every action from the view is ignored.
             if (BackupBlocks()) return;

@@ -122,7 +122,7 @@ namespace VellaVia.Mac.UI
             try
             {
                 // Bye goes out before the link is disposed and only from a running primary.
-                if (_backupLink != null && _backupLink.IsRunning && _backupLink.Role == RedundancyRole.Primary)
+                if (_backupLink != null && _backupLink.IsRunning && _backupLink.Role == RedundancyRole.Main)
                     _backupLink.SendBye();
                 _backupLink?.Dispose();
                 _oscIn?.Dispose();
@@ -636,7 +636,7 @@ namespace VellaVia.Mac.UI
             {
                 made.CuePage = original.CuePage;
                 // A container's export stays a container; anything else becomes a plain Play cue.
-                made.Mode = original.Mode == CueMode.Container ? CueMode.Container : CueMode.Play;
+                made.Mode = original.IsContainer ? original.Mode : CueMode.PlayOnce;
                 // Placed directly after the original.
                 _runner.Insert(_runner.IndexOf(original) + 1, new[] { made });
                 SelectOnly(made);

@@ -166,7 +166,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
             // attachment.
             await Mailer.SendAsync(s, to, $"Show times: {ShowTitleForReport()} ({DateTime.Today:d})",
                 ShowTimesReport(),
-                attachmentName: TimesFileName() + ".csv", attachment: ShowTimesReport(csv: true));
+                attachmentName: TimesFileName() + ".csv", attachmentText: ShowTimesReport(csv: true));
             _status.Text = "Show times emailed to " + to.Trim();
             // The address is remembered only after a send succeeds.
             if (s.EmailTo != to.Trim()) { s.EmailTo = to.Trim(); s.Save(); }   // remember the address for next time
@@ -329,7 +329,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
             var c = await Dialogs.Ask(this, "Collect media",
                 "\"" + Path.GetFileName(dest) + "\" is already in that folder. Replace it?\n\n" +
                 "Media already there with the same name, size and date is reused rather than copied again.",
-                new Choice("yes", "Replace", true), new Choice("no", "Cancel", false, Cancel: true));
+                new Choice("yes", "Replace", true), new Choice("no", "Cancel", false, cancel: true));
             if (c != "yes") return;
         }
 
@@ -340,6 +340,23 @@ public sealed partial class MainWindow : Window, IScriptViewApp
         // name get separate copies.
         var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var missing = new List<string>();
+        // One cue's or hit's media: planned once per source file (a file shared by several items
+        // is copied once), and the item's saved paths pointed at its copy, before anything is copied.
+        void PlanCue(CueItem item, SoundData data, string intoDir)
+        {
+            if (item.IsMissing) { missing.Add(item.DisplayName); return; }
+            if (item.IsEmpty) return;
+            var path = item.FilePath;
+            if (string.IsNullOrEmpty(path) || !File.Exists(path)) { missing.Add(item.DisplayName); return; }
+            if (!bySource.TryGetValue(Path.GetFullPath(path), out var pc))
+            {
+                pc = PlanCopy(path, intoDir, taken);
+                bySource[Path.GetFullPath(path)] = pc;
+                copies.Add(pc);
+            }
+            data.FilePath = pc.Dest;
+            data.RelativePath = PlaylistDocument.MakeRelative(pc.Dest, dest);
+        }
         try
         {
             // The cue list report (beside the show) is made after copying: it lists the media's new paths.
@@ -413,7 +430,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
             // The cue list report: after the files, because it lists where each one went.
             SetBusy("Collecting media…  making the cue list report");
             // A failed report is listed on its own and doesn't undo the collected show.
-            try { await Task.Run(() => File.WriteAllText(report, ShowReport.Build(doc, dest), ShowReport.Encoding)); }
+            try { await Task.Run(() => ShowReport.Write(doc, dest, report)); }
             catch (Exception ex) { failed.Add(Path.GetFileName(report) + ": " + ex.Message); }
             finally { SetBusy(null); }
         }
@@ -444,7 +461,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
         msg.AppendLine();
         msg.Append("You're still working on the original show. Open the collected copy to work from it.");
 
-        if (await Dialogs.Ask(this, "Collect media", msg.ToString(), new Choice("open", "Open the folder"), new Choice("ok", "OK", Default: true, Cancel: true)) == "open")
+        if (await Dialogs.Ask(this, "Collect media", msg.ToString(), new Choice("open", "Open the folder"), new Choice("ok", "OK", primary: true, cancel: true)) == "open")
             OpenInFinder(folder);
     }
 }

@@ -436,7 +436,7 @@ namespace VellaVia.Mac.UI
         {
             // A handover is acted on only by a backup that is following and armed.
             if (!BackupFollowing || !_backupArmed) return;
-            BecomeMain("the main handed over", warn: true);
+            BecomeMain("the main handed over", sendSwitch: true);
         }
 
         /// <summary>

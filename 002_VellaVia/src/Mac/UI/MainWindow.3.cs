@@ -35,8 +35,8 @@ public sealed partial class MainWindow : Window, IScriptViewApp
         catch { }
 
         // Both engines feed the same master bus and use the same speaker layout.
-        _engine = new AudioEngine(_master, DuckRole.Cues);
-        _hitEngine = new AudioEngine(_master, DuckRole.Hits);
+        _engine = new AudioEngine(_master, DuckRole.Playlist);
+        _hitEngine = new AudioEngine(_master, DuckRole.QuickHit);
         _show.Master = _master;
         _show.Engine = _engine;
         _show.HitEngine = _hitEngine;

@@ -234,13 +234,13 @@ public sealed partial class MainWindow : Window, IScriptViewApp
         ContextMenu menu = _modeMenu;
         if (menu.IsOpen) { menu.Close(); return; }
         var items = new List<Control>();
-        foreach (CueMode m in new[] { CueMode.PlayOnce, CueMode.PlayOnceTriggerNext, CueMode.Hold, CueMode.LoopAStart,
-                                      CueMode.Continue, CueMode.MultiversalAudio })
+        foreach (CueMode m in new[] { CueMode.PlayOnce, CueMode.AutoFollow, CueMode.LoopForever, CueMode.PlayLoop,
+                                      CueMode.LoopThenNext, CueMode.Devamp })
         {
             CueMode mode = m;
             // Ultimate-only modes are locked for other editions, but a cue already in that mode
             // keeps it selectable.
-            bool locked = mode == CueMode.MultiversalAudio && !Features.Ultimate && cue.Mode != CueMode.MultiversalAudio;
+            bool locked = mode == CueMode.Devamp && !Features.Ultimate && cue.Mode != CueMode.Devamp;
             MenuItem item = new()
             {
                 Header = CueRowView.ModeCaption(mode) + (locked ? "  (Ultimate)" : ""),
@@ -492,7 +492,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
         // editor saves. Cancelling leaves the undo stack untouched.
         ShowSnapshot before = UndoStack.Take(_runner, "Edit cue");
         float[] peaks = !cue.IsEmpty && cue.FilePath != null && _peakCache.TryGetValue(cue.FilePath, out float[] p) ? p : null;
-        CueEditorWindow editor = new(cue, readOnly: false, _master, peaks);
+        CueEditorWindow editor = new(cue, isHit: false, _master, peaks);
         editor.TestSend = s => _sender.SendNow(s, "Test", false);
         editor.TestDmx = TestDmxNow;
         editor.Export = (owner, copy, format, convert) => ExportAsync(copy, false, format, convert, owner, cue);

@@ -106,8 +106,8 @@ public sealed partial class MainWindow : Window, IScriptViewApp
             var what = c.IsContainer ? $"the container \"{c.DisplayName}\" (its cues stay in the list)" : $"\"{c.DisplayName}\"";
             // The last cue gets only Remove and Keep, with Keep as cancel.
             var choices = sel.Count - i > 1
-                ? new[] { new Choice("yes", "Remove", true), new Choice("all", "Remove all"), new Choice("no", "Keep"), new Choice("cancel", "Cancel", IsCancel: true) }
-                : new[] { new Choice("yes", "Remove", true), new Choice("no", "Keep", IsCancel: true) };
+                ? new[] { new Choice("yes", "Remove", true), new Choice("all", "Remove all"), new Choice("no", "Keep"), new Choice("cancel", "Cancel", cancel: true) }
+                : new[] { new Choice("yes", "Remove", true), new Choice("no", "Keep", cancel: true) };
             var answer = await Dialogs.Ask(this, "Remove cue",
                 $"Remove {what} from the show?" + (sel.Count > 1 ? $"\n\n({i + 1} of {sel.Count})" : ""), choices);
             // Cancel drops every answer so far, including earlier removals; nothing is removed
@@ -443,7 +443,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
             TestSend = s => _sender.SendNow(s, "Test"),
             TestDmx = TestDmxNow,
             Export = (owner, copy, format, convert) =>
-                ExportAsync(copy, editing: true, format, convert, owner, hit)
+                ExportAsync(copy, isHit: true, format, convert, owner, hit)
         };
         await editor.ShowDialog(this);
         if (!editor.Saved) return;
@@ -465,7 +465,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
     {
         if (!DesignerOnly()) return;
         if (await Dialogs.Ask(this, "Remove quick hit", $"Remove the quick hit \"{hit.DisplayName}\"?",
-            new[] { new Choice("yes", "Remove", true), new Choice("no", "Keep", IsCancel: true) }) != "yes") return;
+            new[] { new Choice("yes", "Remove", true), new Choice("no", "Keep", cancel: true) }) != "yes") return;
         Checkpoint("Remove quick hit");
         // Stopped first so it doesn't keep sounding with no button left.
         _hitEngine.StopCue(hit);
@@ -474,7 +474,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
         RebuildHits();
     }
 
-    private async Task AddHitsAsync()
+    internal async Task AddHitsAsync()
     {
         if (!DesignerOnly()) return;
         var picked = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
@@ -512,7 +512,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
                     hit.GridW = 0;   // auto
                     ApplyDefaults(hit, true, profile);
                     // Set after the defaults so they can't change the mode.
-                    hit.Mode = CueMode.OneShot;
+                    hit.Mode = CueMode.PlayOnce;
                     added.Add(hit);
                 }
                 catch (Exception ex) { Log.Warn("Couldn't add " + path, ex); }

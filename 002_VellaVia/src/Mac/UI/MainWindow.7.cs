@@ -113,7 +113,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
         helpMenu.Items.Add(MenuItem("License…", () => ShowSettingsAsync("License")));
         helpMenu.Items.Add(MenuItem("Buy or Upgrade a License", () => OpenInBrowser("https://vendor.example/buy.html")));
         helpMenu.Items.Add(new NativeMenuItemSeparator());
-        helpMenu.Items.Add(MenuItem("Check for Updates…", () => CheckForUpdatesAsync(this, interactive: true)));
+        helpMenu.Items.Add(MenuItem("Check for Updates…", () => CheckForUpdatesAsync(this, manual: true)));
         topLevel.Items.Add(new NativeMenuItem("Help") { Menu = helpMenu });
 
         NativeMenu.SetMenu(this, topLevel);
@@ -211,9 +211,9 @@ public sealed partial class MainWindow : Window, IScriptViewApp
         if (!_dirty) return true;
         var answer = await Dialogs.Ask(this, "Unsaved changes",
             "Save the changes to \"" + _showName.Text + "\"?",
-            new Choice("save", "Save", isDefault: true),
+            new Choice("save", "Save", primary: true),
             new Choice("discard", "Don't save"),
-            new Choice("cancel", "Cancel", isCancel: true));
+            new Choice("cancel", "Cancel", cancel: true));
 
         // "Save" answers with the save's own result, so a cancelled or failed save keeps the show
         // open. Any other answer but Cancel discards.
@@ -393,7 +393,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
             {
                 double len = v.TotalLengthSeconds;
                 row.Progress = len > 0 ? v.TotalElapsedSeconds / len : 0;
-                row.TimeText = len > 0
+                row.TimeText = len > 0 && !double.IsInfinity(len)
                     ? "-" + TimeText.Format(TimeSpan.FromSeconds(Math.Max(0, len - v.TotalElapsedSeconds)))
                     : TimeText.Format(v.Elapsed);
             }

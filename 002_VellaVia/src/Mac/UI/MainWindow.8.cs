@@ -483,7 +483,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
         try
         {
             Checkpoint("Relink file");
-            hit.AssignFile(path, probe: true);
+            hit.AssignFile(path, keepTrim: true);
             MarkDirty(); RebuildHits();
         }
         catch (Exception ex)

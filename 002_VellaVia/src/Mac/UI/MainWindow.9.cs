@@ -105,7 +105,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
             var choice = await Dialogs.Ask(this, "Delete page",
                 $"Delete the page \"{_hitPages[index]}\" and its {onPage.Count} quick hit" +
                 (onPage.Count == 1 ? "" : "s") + "?",
-                new Choice("yes", "Delete", key: true), new Choice("no", "Cancel", cancel: true));
+                new Choice("yes", "Delete", primary: true), new Choice("no", "Cancel", cancel: true));
             if (choice != "yes") return;
         }
         // Taken before anything changes, so it still holds the page and its hits.

@@ -36,11 +36,11 @@ public sealed partial class MainWindow
         foreach (var c in RenderConvertItems(row)) included.Add(c);
 
         var play = Sub("Play mode" + suffix, targets.Any(c => !c.IsContainer), false);
-        foreach (var mode in new[] { CueMode.OneShot, CueMode.Loop, CueMode.Timed, CueMode.Hold, CueMode.Toggle, CueMode.Preload })
+        foreach (var mode in new[] { CueMode.PlayOnce, CueMode.PlayLoop, CueMode.AutoFollow, CueMode.LoopForever, CueMode.LoopThenNext, CueMode.Devamp })
         {
             var chosen = mode;
             // Preload is listed but disabled without Ultimate.
-            var needsUpgrade = chosen == CueMode.Preload && !Features.Ultimate;
+            var needsUpgrade = chosen == CueMode.Devamp && !Features.Ultimate;
             var modeItem = new MenuItem
             {
                 Header = CueRowView.ModeCaption(chosen) + (needsUpgrade ? "  (Ultimate)" : "")!,

@@ -391,7 +391,7 @@ public sealed class ScriptViewWindow : Window
         _meter.Update(info.PeakL, info.PeakR, Math.Min(0.5, (nowUtc - _lastTickUtc).TotalSeconds));
         _lastTickUtc = nowUtc;
         // Lists rebuild only when something changed.
-        var cueSig = string.Join("|", info.Cues.Select(c => c.Id + c.Name + c.State));
+        var cueSig = string.Join("|", info.Cues.Select(c => c.Num + c.Name + c.Time));
         if (cueSig != _cueSig)
         {
             _cueSig = cueSig;
@@ -417,12 +417,12 @@ public sealed class ScriptViewWindow : Window
             _cues.ItemsSource = items;
             _cues.SelectedItem = items.FirstOrDefault(i => (string?)i.Tag == selected);
             var nextItem = items.FirstOrDefault(i =>
-                info.Cues.Any(c => c.Id == (string?)i.Tag && c.State == "next"));
+                info.Cues.Any(c => c.Num == (string?)i.Tag && c.Time == "next"));
             // The list follows the cue marked "next". It doesn't move if no cue has that state.
             if (nextItem != null) _cues.ScrollIntoView(nextItem);
         }
         // The hit buttons are rebuilt only when their ids, labels, selection or colours change.
-        var hitSig = string.Join("|", info.Hits.Select(h => h.Id + h.Label + h.Selected + h.Back + "/" + h.Text));
+        var hitSig = string.Join("|", info.Hits.Select(h => h.Label + h.Tag + h.On + h.X + "/" + h.W));
         if (hitSig != _hitSig)
         {
             _hitSig = hitSig;

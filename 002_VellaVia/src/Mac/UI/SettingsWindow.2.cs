@@ -58,7 +58,7 @@ public sealed partial class SettingsWindow : Window
     // overview
     // defaults
     private readonly List<CueMode> _modes = new()
-    { CueMode.Normal, CueMode.Crossfade, CueMode.HardCut, CueMode.Duck, CueMode.Start, CueMode.Additive };
+    { };
     // pause key
     private bool _capturingPause;
 
@@ -176,8 +176,8 @@ public sealed partial class SettingsWindow : Window
 
     /// <summary>Ask for the current PIN; true only when the right one was typed.</summary>
     private async Task<bool> CheckCurrentPinAsync() =>
-        await Dialogs.AskPassword(this, "Lock PIN", "Type the current lock PIN.", showReveal: false, showHide: false,
-            validate: p => ConsoleLock.CheckPin(p) ? null : "That isn't the PIN.") is not null;
+        await Dialogs.AskPassword(this, "Lock PIN", "Type the current lock PIN.", confirm: false,
+            check: p => ConsoleLock.CheckPin(p) ? null : "That isn't the PIN.") is not null;
 
     /// <summary>
     /// Rebuilds every label and button state on this page from AppSettings.Current. Call it after

@@ -323,11 +323,11 @@ namespace VellaVia.Mac.UI
             // TimecodeSource values without an entry here fall back to index 0, Off.
             _tcSource.SelectedIndex = cur.TimecodeSource == TimecodeSource.Mtc ? 1
                                     : cur.TimecodeSource == TimecodeSource.Ltc ? 2
-                                    : cur.TimecodeSource == TimecodeSource.Internal ? 3 : 0;
+                                    : cur.TimecodeSource == TimecodeSource.Loopback ? 3 : 0;
             // The handler is attached after the index is set so loading doesn't fire it, and the
             // view is brought up to date by the explicit call that follows.
-            _tcSource.SelectionChanged += (o, e) => UpdateTimecodeView();
-            UpdateTimecodeView();
+            _tcSource.SelectionChanged += (o, e) => UpdateTimecodeInputs();
+            UpdateTimecodeInputs();
             // Timecode output: what goes out and where; "Internal" sends nothing.
             foreach (var label in new[] { "Off", "MTC", "LTC", "MTC and LTC", "Internal (nothing sent; for triggers)" })
                 _tcOutMode.Items.Add(label);
@@ -394,7 +394,7 @@ namespace VellaVia.Mac.UI
             _outHost.Text = cur.OscOutHost ?? "127.0.0.1";
             _outPort.Value = cur.OscOutPort;
             // Only SimpleFeedback maps to index 1; every other format shows as index 0.
-            _outFormat.SelectedIndex = cur.OscOutFormat == OscOutputFormat.SimpleFeedback ? 1 : 0;
+            _outFormat.SelectedIndex = cur.OscOutFormat == OscOutputFormat.SplitAddress ? 1 : 0;
             // Null values fall back to the loopback host and the "sc" prefix.
             _outPrefix.Text = cur.OscOutPrefix ?? "sc";
             _outRate.Value = cur.OscOutRate;

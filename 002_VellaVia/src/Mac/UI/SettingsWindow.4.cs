@@ -182,9 +182,9 @@ namespace VellaVia.Mac.UI
             s.MidiInput = Chosen(_midiIn);
             s.CueMidiOut = Chosen(_midiOut);
             s.MtcInput = Chosen(_mtcIn);
-            // The list order is None, MTC, Art-Net, LTC. Any other index, including -1, saves
+            // The list order is None, MTC, LTC, VellaVia's own timecode. Any other index, including -1, saves
             // None.
-            s.TimecodeSource = _tcSource.SelectedIndex switch { 1 => TimecodeSource.MidiMtc, 2 => TimecodeSource.ArtNet, 3 => TimecodeSource.Ltc, _ => TimecodeSource.None };
+            s.TimecodeSource = _tcSource.SelectedIndex switch { 1 => TimecodeSource.Mtc, 2 => TimecodeSource.Ltc, 3 => TimecodeSource.Loopback, _ => TimecodeSource.None };
             // With no selection (-1) or an index past the list, the setting becomes "".
             s.LtcInput = _ltcIn.SelectedIndex >= 0 && _ltcIn.SelectedIndex < _ltcInUids.Count
                 ? _ltcInUids[_ltcIn.SelectedIndex] : "";
@@ -236,11 +236,11 @@ namespace VellaVia.Mac.UI
             s.OscOutEnabled = _outOn.IsChecked == true;
             s.OscOutHost = string.IsNullOrWhiteSpace(_outHost.Text) ? "127.0.0.1" : _outHost.Text.Trim();
             s.OscOutPort = (int)(_outPort.Value ?? 12321);
-            s.OscOutFormat = _outFormat.SelectedIndex == 1 ? OscOutputFormat.Osc17 : OscOutputFormat.Legacy;
+            s.OscOutFormat = _outFormat.SelectedIndex == 1 ? OscOutputFormat.SplitAddress : OscOutputFormat.CompanionCustomVariable;
             s.OscOutPrefix = string.IsNullOrWhiteSpace(_outPrefix.Text) ? "sc" : _outPrefix.Text.Trim();
             s.OscOutRate = (int)(_outRate.Value ?? 10);
-            // Index 1 saves Backup and index 2 saves Primary. Any other index saves None.
-            s.BackupRole = _bkRole.SelectedIndex == 1 ? RedundancyRole.Backup : (_bkRole.SelectedIndex == 2 ? RedundancyRole.Primary : RedundancyRole.None);
+            // Index 1 saves Backup and index 2 saves Main. Any other index saves Off.
+            s.BackupRole = _bkRole.SelectedIndex == 1 ? RedundancyRole.Backup : (_bkRole.SelectedIndex == 2 ? RedundancyRole.Main : RedundancyRole.Off);
             s.BackupPairName = string.IsNullOrWhiteSpace(_bkPair.Text) ? "VellaVia" : _bkPair.Text.Trim();
             // An empty secret box keeps the stored secret. Only typed text replaces it with
             // SecretFor's result.

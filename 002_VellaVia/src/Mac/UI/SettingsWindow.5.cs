@@ -119,7 +119,7 @@ public sealed partial class SettingsWindow : Window
         {
             // SelectedIndex is -1 when nothing is selected; Math.Max maps that to the first layout
             // rather than an undefined enum value.
-            _speakerMap.Layout = (OutputLayout)Math.Max(0, _layout.SelectedIndex);
+            _speakerMap.Layout = (SpeakerLayout)Math.Max(0, _layout.SelectedIndex);
             Changed("layout");
         };
         _speakerMap.Clicked += index => Program.AudioBus.PlayPreview(new DmxTestTone(), _speakerMap.Layout, index);
@@ -133,14 +133,14 @@ public sealed partial class SettingsWindow : Window
         var testAll = Flat("Test all speakers");
         testAll.Click += (_, _) =>
         {
-            var layout = (OutputLayout)Math.Max(0, _layout.SelectedIndex);
+            var layout = (SpeakerLayout)Math.Max(0, _layout.SelectedIndex);
             // A null result means the test started; any other string is shown in place of the
             // description.
             var error = Program.AudioBus.TestSpeakers(layout, (float)_testLevel.Value);
             _testText.Text = error
-                ?? (layout == OutputLayout.Stereo
+                ?? (layout == SpeakerLayout.Stereo
                     ? "Playing a tone on left and one on right, each with the level and duration shown above. You should hear two distinct tones."
-                    : $"Playing a tone on {LocSpeakers.Count(layout)} outputs at once for {SpeakerTest.AllOutputsSeconds:0.#}s, each with the level and duration shown above. You should hear all of them, then the five options as a cycle (twice).");
+                    : $"Playing a tone on {Speakers.ChannelCount(layout)} outputs at once for {SpeakerTest.AllOutputsSeconds:0.#}s, each with the level and duration shown above. You should hear all of them, then the five options as a cycle (twice).");
         };
         _testText.TextWrapping = TextWrapping.Wrap;
 

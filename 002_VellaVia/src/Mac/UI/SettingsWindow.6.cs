@@ -165,7 +165,7 @@ namespace VellaVia.Mac.UI
         {
             // Only index 1 means Plain. Any other index, including -1 for no selection, gives the
             // Companion format, so the order of the two Items.Add calls matters.
-            OscOutputFormat format = _outFormat.SelectedIndex == 1 ? OscOutputFormat.Plain : OscOutputFormat.Companion;
+            OscOutputFormat format = _outFormat.SelectedIndex == 1 ? OscOutputFormat.SplitAddress : OscOutputFormat.CompanionCustomVariable;
             // A blank or whitespace-only prefix falls back to "sc". Any other prefix is trimmed,
             // so " show " becomes "show".
             _oscOutRef.Text = PlaybackStatus.Describe(format, string.IsNullOrWhiteSpace(_outPrefix.Text) ? "sc" : _outPrefix.Text.Trim());
@@ -233,7 +233,7 @@ namespace VellaVia.Mac.UI
             // waits until it closes.
             library.Click += async delegate { await new ShowControlLibraryWindow().ShowDialog(this); };
             return Tab("Show control",
-                EditionNote(Features.ShowControlOut, "Cues sending OSC, MIDI and DMX", Edition.Pro),
+                EditionNote(Features.ShowControlOut, "Cues sending OSC, MIDI and DMX", Edition.Ultimate),
                 Group("OSC destinations (where cues' OSC messages go)", _cueOscOn, _destRows, addDest),
                 Group("MIDI output",
                     Row("Output", _midiOut, test),
@@ -314,7 +314,7 @@ namespace VellaVia.Mac.UI
             // A blank saved address selects the "all adapters" entry.
             _artBind.SelectedItem = string.IsNullOrWhiteSpace(cfg.ArtNetBindAddress) ? AllAdapters : cfg.ArtNetBindAddress;
             return Tab("Art-Net DMX",
-                EditionNote(Features.Dmx, "Art-Net DMX input", Edition.Standard),
+                EditionNote(Features.Dmx, "Art-Net DMX input", Edition.Pro),
                 Group("Input", _artOn,
                     Row("Listen on", _artBind),
                     Row("Universe", _artNet, Note(":"), _artSub, Note(":"), _artUni, Note("net : subnet : universe")),
@@ -324,7 +324,7 @@ namespace VellaVia.Mac.UI
                     Row("Transition", _dmxTransition, Note("channel for the transition time (0 = none)")),
                     Row("Dim", _dmxDim, Note("channel that turns DIM on above half (0 = none)"))),
                 Group("DMX output from cues",
-                    EditionNote(Features.ShowControlOut, "Cues sending DMX", Edition.Pro),
+                    EditionNote(Features.ShowControlOut, "Cues sending DMX", Edition.Ultimate),
                     _dmxOutOnDmxPage,
                     Note("Off: no cue sends DMX (start and stop messages and keyframes), whatever its Show control tab says. Where it goes (address, universe) is on the Show control tab.")),
                 Group("Monitor (the universe above, as it arrives)",
@@ -357,7 +357,7 @@ namespace VellaVia.Mac.UI
                 Row("Incoming", _tcInLive),
                 Note("Cues with a timecode trigger start (or stop) as running timecode passes their time. LTC: macOS asks once to allow the input (System Settings → Privacy & Security → Microphone)."));
             Control output = Group("Output",
-                EditionNote(Features.Ultimate, "Timecode output", Edition.Pro),
+                EditionNote(Features.Ultimate, "Timecode output", Edition.Ultimate),
                 Row("Send", _tcOutMode),
                 Row("Frame rate", _tcOutRate),
                 Row("MTC to", _tcOutMidi),
@@ -383,7 +383,7 @@ namespace VellaVia.Mac.UI
                 box.MinWidth = 220; box.MaxWidth = 260;
             }
             return Tab("Timecode",
-                EditionNote(Features.Timecode, "Timecode input (MTC / LTC)", Edition.Standard),
+                EditionNote(Features.Timecode, "Timecode input (MTC / LTC)", Edition.Pro),
                 columns,
                 Note("LTC plays on its own output so it never mixes into the show. A container with timecode output runs the clock from its start to its end; cues inside fire from it when their timecode trigger listens to VellaVia's own timecode. MIDI notes: -1 = none (on the MIDI note input)."));
         }

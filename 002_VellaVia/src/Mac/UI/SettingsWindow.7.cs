@@ -20,21 +20,7 @@ public sealed partial class SettingsWindow : Window
     private SettingsPage ToolsPage()
     {
         var export = Flat("Export cues…");
-        export.Click += (_, _) =>
-        {
-            var sel = Host?.SelectedCues?.Invoke() ?? Array.Empty<Cue>();
-            // With a selection, counts the selected cues (1 if the host can't say). With none,
-            // counts every cue, because the export then covers all of them.
-            var count = sel.Length > 0 ? Host?.SelectedCount?.Invoke() ?? 1 : Host?.Cues()?.Count ?? 0;
-            // With no cues at all, nothing is exported and no note is shown.
-            if (count == 0)
-                return;
-            // The note appears only when the export returns a non-empty path.
-            if (Host?.ExportCues?.Invoke() is { Length: > 0 } exported)
-                StatusNote(count == 1 ? "A copy of the selected cue, in the exports folder." : $"Exported a copy of all {count} cues, in the exports folder.");
-        };
         var importBtn = Flat("Import cues from another show…");
-        importBtn.Click += (_, _) => Host?.ImportShow?.Invoke();
 
         var cueTools = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8 };
         cueTools.Children.Add(export);
@@ -54,41 +40,12 @@ public sealed partial class SettingsWindow : Window
         var match = new Button { Content = "Match", Background = UiTheme.OkGreen, Foreground = Brushes.White, Padding = new Avalonia.Thickness(18, 4) };
         var undo = Flat("Undo");
         undo.IsEnabled = false;
-        match.Click += (_, _) =>
-        {
-            // An empty target box counts as 0 dBFS. The progress callback rebuilds the report from
-            // the lines gathered so far, so results appear while cues are still being read.
-            var lines = Host?.MatchPeaks?.Invoke(_peakTarget.Value ?? 0, onlySelected: _peakSelected.IsChecked == true, progress: (done, of, name) =>
-            {
-                _peakProgress.Text = $"Reading {name} ({done} of {of})";
-                _peakResults.Text = PeakReport(Host?.LastPeakLines?.Invoke() ?? new());
-            }) ?? new List<PeakMatchLine>();
-            // Undo is enabled only when the match returned at least one line.
-            undo.IsEnabled = lines.Count > 0;
-        };
-        undo.Click += (_, _) =>
-        {
-            var restored = Host?.UndoPeakMatch?.Invoke() ?? 0;
-            undo.IsEnabled = false;
-            _peakResults.Text = "";
-            StatusNote(restored == 0 ? "Nothing to undo." : restored == 1 ? $"Volume match undone on {restored} cue." : $"Volume match undone on {restored} cues.");
-        };
-
         var reportBtn = new Button { Content = "Generate cue list report…", Background = UiTheme.OkGreen, Foreground = Brushes.White, Padding = new Avalonia.Thickness(18, 4) };
-        reportBtn.Click += (_, _) =>
-        {
-            if (Host?.MakeCueListReport?.Invoke() is { Length: > 0 } path)
-                Open(path);
-        };
         var sheetButton = Flat("Make a call sheet…" + (Features.Ultimate ? "" : "  (Ultimate)"));
         // Without Ultimate the button stays visible, labelled as an Ultimate feature, but
         // disabled.
         sheetButton.IsEnabled = Features.Ultimate;
-        sheetButton.Click += (_, _) =>
-        {
-            if (Host?.MakeCallSheet?.Invoke() is { Length: > 0 } path)
-                Open(path);
-        };
+        WireCueButtons(export, importBtn, match, undo, reportBtn, sheetButton);
         var reports = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8 };
         reports.Children.Add(reportBtn);
         reports.Children.Add(sheetButton);
@@ -425,7 +382,7 @@ public sealed partial class SettingsWindow : Window
     /// </summary>
     private static TriggerAction GetAction(ComboBox box) =>
         box.SelectedIndex == 1 ? TriggerAction.Stop :
-        box.SelectedIndex == 2 ? TriggerAction.Panic : TriggerAction.Go;
+        box.SelectedIndex == 2 ? TriggerAction.Panic : TriggerAction.Start;
 
     #endregion
 }

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Platform.Storage;
 using VellaVia.Mac;
 
 namespace VellaVia.Mac.UI;
@@ -30,8 +31,8 @@ public sealed partial class SettingsWindow : Window
             b.Background = OtherBack; b.Foreground = Avalonia.Media.Brushes.White;
         }
         _licActivate.Background = PrimaryBack; _licActivate.Foreground = Avalonia.Media.Brushes.White;
-        _licActivate.Click += async (_, _) => await ActivateAsync();
-        _licOffline.Click += async (_, _) => await OfflineAsync();
+        _licActivate.Click += async (_, _) => await ActivateLicense();
+        _licOffline.Click += async (_, _) => await ActivateOfflineAsync();
         _licRemove.Click += async (_, _) => await DeactivateAsync();
         _licUpgrade.Click += (_, _) => OpenUrl(Licensing.UpgradeUrl);
 
@@ -116,7 +117,7 @@ public sealed partial class SettingsWindow : Window
         {
             ActivationState.Activated => Good,
             ActivationState.Offline => Warn,
-            ActivationState.PastUpdates or ActivationState.Blocked or ActivationState.DeviceLimit => Bad,
+            ActivationState.UpdatesExpired or ActivationState.Rejected or ActivationState.Denied => Bad,
             _ => Hint
         };
         // Hides the line when there is nothing to say about activation.
@@ -124,9 +125,9 @@ public sealed partial class SettingsWindow : Window
         _licRemove.IsEnabled = !string.IsNullOrWhiteSpace(AppSettings.Current.LicenseKey);
         _licUpgrade.IsVisible = Licensing.CanUpgrade;
         // The same button either renews updates or upgrades, depending on the state.
-        _licUpgrade.Content = Licensing.State == ActivationState.PastUpdates ? "RENEW UPDATES" : "UPGRADE LICENSE";
+        _licUpgrade.Content = Licensing.State == ActivationState.UpdatesExpired ? "RENEW UPDATES" : "UPGRADE LICENSE";
         _licUpdates.Text = Licensing.UpdatesText();
-        _licUpdates.Foreground = Licensing.State == ActivationState.PastUpdates ? Warn : Hint;
+        _licUpdates.Foreground = Licensing.State == ActivationState.UpdatesExpired ? Warn : Hint;
     }
 
     /// <summary>Saves a new key and, when there is one, its activation.</summary>

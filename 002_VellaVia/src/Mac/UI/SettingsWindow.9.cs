@@ -85,7 +85,7 @@ public sealed partial class SettingsWindow : Window
                 string? why = null;
                 // A missing token or one that fails the local check saves nothing, so the current
                 // licence stays as it was.
-                if (reply.Token == null || Licensing.CheckActivation(key, reply.Token, ref why) == null)
+                if (reply.Token == null || Licensing.CheckActivation(key, reply.Token, out why) == null)
                 {
                     ShowLicense();
                     await Dialogs.Tell(this, "License", "The license server's answer didn't work on this Mac ("
@@ -146,5 +146,11 @@ public sealed partial class SettingsWindow : Window
             return null;
         }
         return typed;
+    }
+
+    /// <summary>A setting shown elsewhere on the page changed: redraws what shows it.</summary>
+    private void Changed(string what)
+    {
+        if (what == "layout") _speakerMap.InvalidateVisual();
     }
 }

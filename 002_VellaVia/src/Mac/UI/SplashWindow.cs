@@ -70,7 +70,7 @@ public sealed class SplashWindow : Window
             edition = Licensing.EditionName();
             var lic = Licensing.Current;
             // A licensee line is shown only for a real edition with a non-blank name.
-            if (lic is not null && Licensing.CurrentEdition != Edition.None && !string.IsNullOrWhiteSpace(lic.Licensee))
+            if (lic is not null && Licensing.CurrentEdition != Edition.Free && !string.IsNullOrWhiteSpace(lic.Licensee))
                 licensee = "Licensed to " + lic.Licensee;
         }
         catch { edition = ""; }

@@ -92,6 +92,15 @@ public sealed class TrimWaveform : Control
     public EnvelopePoint[]? PanKeys { get; set; }     // -1..+1
     public event Action? TrimChanged;
 
+    /// <summary>The whole file: IN at 0, OUT at its end, no fades. The owner reads the new trim back.</summary>
+    public void ResetTrim()
+    {
+        InSec = 0;
+        OutSec = DurationSec;
+        FadeInSec = FadeOutSec = 0;
+        InvalidateVisual();
+    }
+
     public bool ClickSeeks { get; set; }    // put up a play cursor: a click sets it and seeks there
     public event Action<double>? Seek;      // seconds into the file
 
