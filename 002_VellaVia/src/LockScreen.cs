@@ -43,7 +43,7 @@ namespace VellaVia
                 var l = new Label
                 {
                     Text = text, Font = new Font("Segoe UI", size, style), ForeColor = color, UseMnemonic = false,
-                    TextAlign = ContentAlignment.MiddleCenter, Bounds = new Rectangle(0, top, Px(360), height)
+                    TextAlign = ContentAlignment.MiddleCenter, Bounds = new Rectangle(Px(3), top, Px(354), height)
                 };
                 _card!.Controls.Add(l);
                 return l;
@@ -77,9 +77,9 @@ namespace VellaVia
             _problem = Line("", 9.5f, FontStyle.Regular, Color.FromArgb(255, 120, 120), Px(286), Px(40));
             var forgot = new LinkLabel
             {
-                Text = "Forgot it?", TextAlign = ContentAlignment.MiddleCenter, Bounds = new Rectangle(0, Px(330), Px(360), Px(24)),
-                LinkColor = Color.FromArgb(80, 228, 255), ActiveLinkColor = Color.White
+                Text = "Forgot it?", AutoSize = true, Font = new Font("Segoe UI", 9.5f), LinkColor = Color.FromArgb(80, 228, 255), ActiveLinkColor = Color.White
             };
+            forgot.Location = new Point((Px(360) - forgot.PreferredWidth) / 2, Px(334));
             forgot.LinkClicked += (_, _) => UnlockWithRecoveryCode();
             _card.Controls.Add(forgot);
             Controls.Add(_card);

@@ -51,7 +51,7 @@ namespace VellaVia
             };
             var notes = new TextBox
             {
-                Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Text = (result.Notes ?? "").Replace("\r\n", "\n").Replace("\n", "\r\n"),
+                Multiline = true, ReadOnly = true, TabStop = false, ScrollBars = ScrollBars.Vertical, Text = (result.Notes ?? "").Replace("\r\n", "\n").Replace("\n", "\r\n"),
                 BackColor = Color.FromArgb(28, 28, 33), ForeColor = Color.FromArgb(200, 200, 210), BorderStyle = BorderStyle.None,
                 Bounds = new Rectangle(Px(16), Px(70), Px(528), Px(230))
             };

@@ -89,14 +89,15 @@ public static class UiTheme
     }
 
     /// <summary>Fader thumbs: small light blocks, easy to grab on a narrow mixer strip.</summary>
-    public static IStyle FaderThumbs() => new Style(x => x.OfType<Slider>().Template().OfType<Thumb>())
+    public static IStyle FaderThumbs()
     {
-        Setters =
-        {
-            new Setter(TemplatedControl.BackgroundProperty, Rgb(220, 220, 228)),
-            new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(2)),
-        },
-    };
+        // Fluent draws the thumb from these resources, in every state.
+        var styles = new Styles();
+        foreach (var key in new[] { "SliderThumbBackground", "SliderThumbBackgroundPointerOver", "SliderThumbBackgroundPressed" })
+            styles.Resources[key] = Rgb(220, 220, 228);
+        styles.Resources["SliderThumbCornerRadius"] = new CornerRadius(2);
+        return styles;
+    }
 
     /// <summary>Smaller fields and buttons, for the dense editor and settings windows.</summary>
     public static IStyle Compact()
