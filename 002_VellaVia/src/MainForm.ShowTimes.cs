@@ -151,7 +151,7 @@ public partial class MainForm
                 string showPath = _currentFile ?? Path.Combine(Path.GetDirectoryName(file)!, SafeFileName(showName, "Show") + ".vellavia");
                 var entries = CallSheet.FromMessage(parts, BuildDocument(showPath), out var notPlaced);
                 string title = string.IsNullOrEmpty(showName) ? "Untitled show" : showName, script = Path.GetFileName(_scriptFile);
-                await Task.Run(() => WriteCallSheet(file, title, script, entries, notPlaced));
+                await Task.Run(() => PdfReport.WriteCallSheet(file, title, script, entries, notPlaced));
                 Log.Info("Call sheet made: " + file);
             }
         }
@@ -165,38 +165,5 @@ public partial class MainForm
         if (problem != null)
             StageMessageBox.Show(ConsoleWindow(), "The call sheet couldn't be made:\r\n" + problem, "Call sheet", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         else OfferToOpen(ConsoleWindow(), "Call sheet", "The call sheet is ready.", file);
-    }
-
-    /// <summary>The call sheet as a PDF: the placed cues page by page, each with the script line beside its button and
-    /// its notes, then the cues not on the script.</summary>
-    private static void WriteCallSheet(string file, string title, string scriptName, List<CallSheet.Entry> entries, List<CallSheet.Entry> notPlaced)
-    {
-        var pdf = new PdfWriter { FooterText = $"{title}  ·  Call sheet  ·  {DateTime.Now:MMMM d, yyyy h:mm tt}  ·  VellaVia {BuildInfo.Version}" };
-        pdf.FillRect(0, 0, 612, 86, PdfColor.Header);
-        pdf.DrawText(title, pdf.Left, 44, 22, true, PdfColor.White);
-        pdf.DrawText("CALL SHEET  ·  " + scriptName, pdf.Left, 66, 9, true, PdfColor.FromRgb(120, 220, 255));
-        pdf.Space(86 - pdf.Y + 16);
-        void Heading(string text) { pdf.Need(60); pdf.Space(6); pdf.Text(text, 10, true, PdfColor.Accent); pdf.Line(pdf.Left, pdf.Y, pdf.Right, pdf.Y, PdfColor.Rule, 0.5); pdf.Space(6); }
-        void Item(CallSheet.Entry e)
-        {
-            pdf.Need(36);
-            pdf.Text((e.IsHit ? "Quick hit " : "Cue ") + e.Number + "   " + e.Name, 11, true);
-            if (e.Line.Length > 0) pdf.Text("“" + e.Line + "”", 9, false, PdfColor.Grey);
-            if (e.Notes.Length > 0) pdf.Text(e.Notes, 9);
-            pdf.Space(6);
-        }
-        if (entries.Count == 0) pdf.Text("No cue buttons are placed on the script yet.", 10, false, PdfColor.Grey);
-        int page = int.MinValue;
-        foreach (var e in entries)
-        {
-            if (e.Page != page) { page = e.Page; Heading(page > 0 ? "SCRIPT PAGE " + page : "ON THE SCRIPT"); }
-            Item(e);
-        }
-        if (notPlaced.Count > 0)
-        {
-            Heading("NOT ON THE SCRIPT");
-            foreach (var e in notPlaced) Item(e);
-        }
-        pdf.Save(file);
     }
 }

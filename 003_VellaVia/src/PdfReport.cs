@@ -1,6 +1,6 @@
 using System.Globalization;
 
-namespace VellaVia.Mac.UI;
+namespace VellaVia;
 
 /// <summary>
 /// The call sheet as a PDF, laid out like the cue list report (core ShowReport): a title band, then
