@@ -52,7 +52,7 @@ public class OscMessage
                 // A numeric string is marked as float only when it contains '.', so "3" and "1e3"
                 // both count as non-float.
                 isFloat = s.Contains('.');
-                return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+                return double.TryParse(s.Trim().ToLowerInvariant().Replace("db", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
             default: return false;
         }
     }

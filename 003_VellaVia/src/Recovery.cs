@@ -30,7 +30,7 @@ namespace VellaVia
         /// Per-user local application data.
         /// </summary>
         public static string Folder =>
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VellaVia", "Recovery");
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "VellaVia", "Recovery");
         private static string LockFile => Path.Combine(Folder, "session.lock");
         private static string MetaFile => Path.Combine(Folder, "recovery.json");
         public static string ShowFile => Path.Combine(Folder, "recovery.vellavia");

@@ -57,7 +57,7 @@ public static class ScriptMarks
             Encoding.UTF8.GetBytes(Path.GetFullPath(scriptFile).ToLowerInvariant()))).Substring(0, 24);
         var name = Path.GetFileName(scriptFile) + "." + key +
                    (IsMain(setName) ? "" : "." + CleanName(setName)) + Extension;
-        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
                             "VellaVia", "Script notes", name);
     }
 

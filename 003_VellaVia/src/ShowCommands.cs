@@ -498,7 +498,7 @@ namespace VellaVia
             if (msg.TryGetNumber(out result, out _)) return true;
             for (var i = parts.Length - 1; i >= index; i--)
             {
-                if (double.TryParse(parts[i], NumberStyles.Float, CultureInfo.InvariantCulture, out result)) return true;
+                if (double.TryParse(parts[i].Replace("db", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out result)) return true;
             }
             result = current;
             return false;

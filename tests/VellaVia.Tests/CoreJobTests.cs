@@ -16,6 +16,7 @@ internal static class TestFiles
     {
         Directory.CreateDirectory(Dir);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Dir, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Dir, "data"));
     }
 
     /// <summary>A 16-bit stereo WAV of a 440 Hz tone.</summary>
