@@ -424,7 +424,7 @@ public partial class SettingsForm : Form
     /// <summary>The two playhead keys, as a group of their own so the list up top can stay tidy.</summary>
     private void AddPlayheadKeys() {
         // S converts logical units to device pixels for the current DPI.
-        Func<int, int> S = v => LogicalToDeviceUnits(v);
+        Func<int, int> S = LogicalToDeviceUnits;
 
         var grp = new GroupBox {
             Text = "PLAYHEAD KEYS   <  and  >   (Shift+,  and  Shift+.)",
