@@ -653,7 +653,7 @@ namespace VellaVia.Mac.UI
             // Any TextBox keeps its keys while locked, not only the PIN box.
             if (e.Source is TextBox)   // text boxes keep their keys
             {
-                return false;
+                return true;
             }
             // Every other key is marked handled, and focus returns to the PIN box.
             e.Handled = true;

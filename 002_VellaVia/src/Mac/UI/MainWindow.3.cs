@@ -51,6 +51,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
         _runner = new ShowRunner(_show);
         _runner.Status += text => _status.Text = text;
         _runner.PlayheadChanged += OnPlayheadChanged;
+        _runner.ListChanged += RebuildRows;
 
         Styles.Add(UiTheme.CenteredButtons());
         var root = BuildLayout();

@@ -253,7 +253,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
         // A new show returns here: no last-show setting, no log, no waveforms, no file check.
         if (path == null)
         {
-            _status.Text = "New show. Add sound files with ⌘N (or right-click the list).";
+            _status.Text = "New show. Add sound files with ⌘I (or right-click the list).";
             return;
         }
         else

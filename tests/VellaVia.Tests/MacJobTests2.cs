@@ -1,0 +1,137 @@
+using System.Diagnostics;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using VellaVia.Mac.UI;
+
+namespace VellaVia.Tests;
+
+/// <summary>More of the Mac program's jobs through its main window: console lock, a fresh start, crash recovery.</summary>
+public class MacJobTests2
+{
+    private static async Task<bool> Until(Func<bool> done, double seconds = 5)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!done())
+        {
+            if (clock.Elapsed.TotalSeconds > seconds) return false;
+            await Task.Delay(10);
+        }
+        return true;
+    }
+
+    private static List<CueRowView> Rows(Visual window) => window.GetVisualDescendants().OfType<CueRowView>().ToList();
+
+    private static Button Button(Visual root, string caption) => root.GetVisualDescendants().OfType<Button>()
+        .First(b => b.IsEffectivelyVisible && (b.Content as string == caption
+                    || b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == caption)));
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+
+    private static void Press(Window window, Key key, PhysicalKey physical)
+    {
+        window.KeyPress(key, RawInputModifiers.None, physical, null);
+        window.KeyRelease(key, RawInputModifiers.None, physical, null);
+    }
+
+    /// <summary>The dialog the window has open now (a new one each time one closes).</summary>
+    private static async Task<Window> Dialog(Window window, Window? not = null)
+    {
+        Window? found = null;
+        await Until(() => (found = window.OwnedWindows.LastOrDefault(w => w != not && w.IsVisible)) != null);
+        return found ?? throw new Xunit.Sdk.XunitException("no dialog opened");
+    }
+
+    /// <summary>Starts the program's main window as the program does, on the given show file or none.</summary>
+    private static MainWindow Start(string? show)
+    {
+        AppSettings.Current = new AppSettings { CheckUpdatesAtStartup = false };
+        Licensing.Apply(AppSettings.Current.LicenseKey, AppSettings.Current.LicenseActivation);
+        VellaVia.Mac.Program.SwitchOutput(null);
+        VellaVia.Mac.Program.StartupFile = show;
+        var window = new MainWindow();
+        window.Show();
+        return window;
+    }
+
+    private static async Task Close(MainWindow window)
+    {
+        foreach (var w in window.OwnedWindows.ToList()) w.Close();
+        window.Close();
+        await Until(() => !window.IsVisible || window.OwnedWindows.Count > 0, 2);
+        if (window.IsVisible) Click(Button(await Dialog(window), "Don't save"));
+        Assert.True(await Until(() => !window.IsVisible, 2));
+    }
+
+    [AvaloniaFact]
+    public async Task LockedConsoleIgnoresGoKeysAndUnlocksWithThePinAndEnter()
+    {
+        string show = Path.Combine(TestFiles.Dir, "mac-lock2" + PlaylistDocument.FileExtension);
+        var doc = new PlaylistDocument { ShowName = "mac-lock2" };
+        doc.Cues.Add(CueData.From(new CueItem(TestFiles.Wav("mlock2.wav", 3)), show));
+        doc.Save(show);
+        var window = Start(show);
+        Assert.True(await Until(() => Rows(window).Count == 1));
+
+        Press(window, Key.F13, PhysicalKey.F13);
+        var ask = await Dialog(window);
+        Click(Button(ask, "Set PIN and lock"));
+        var pinDialog = await Dialog(window, ask);
+        foreach (var box in pinDialog.GetVisualDescendants().OfType<TextBox>()) box.Text = "123456";
+        Click(Button(pinDialog, "OK"));
+        Click(Button(await Dialog(window, pinDialog), "I've kept it"));   // the recovery code made with the first PIN
+        var pin = window.GetVisualDescendants().OfType<TextBox>().First(t => t.Watermark as string == "PIN");
+        Assert.True(await Until(() => pin.IsEffectivelyVisible && pin.IsFocused));
+
+        Press(window, Key.Space, PhysicalKey.Space);   // a GO key, typed into the PIN box
+        Press(window, Key.Return, PhysicalKey.Enter);
+        await Task.Delay(300);
+        Assert.False(Rows(window)[0].IsPlaying);
+
+        pin.Text = "123456";
+        Press(window, Key.Return, PhysicalKey.Enter);
+        Assert.True(await Until(() => !pin.IsEffectivelyVisible));
+        Press(window, Key.Space, PhysicalKey.Space);
+        Assert.True(await Until(() => Rows(window)[0].IsPlaying));
+        Click(Button(window, "STOP"));
+        await Close(window);
+    }
+
+    [AvaloniaFact]
+    public async Task CueAddedWithNoShowOpenShowsInTheList()
+    {
+        Directory.CreateDirectory(Recovery.Folder);
+        File.Delete(Path.Combine(Recovery.Folder, "session.lock"));
+        var window = Start(null);
+        await Task.Delay(300);
+
+        Click(Button(window, "Empty Cue"));
+        Assert.True(await Until(() => Rows(window).Count == 1));
+        Assert.Equal("Empty cue", Rows(window)[0].Cue.DisplayName);
+        await Close(window);
+    }
+
+    [AvaloniaFact]
+    public async Task UnsavedChangesLeftByACrashAreBroughtBack()
+    {
+        Directory.CreateDirectory(Recovery.Folder);
+        var doc = new PlaylistDocument { ShowName = "Crashed" };
+        doc.Cues.Add(CueData.From(CueItem.CreateEmpty("Kept aside"), Recovery.ShowFile));
+        doc.Save(Recovery.ShowFile);
+        File.WriteAllText(Path.Combine(Recovery.Folder, "recovery.json"), "{\"HasUnsavedChanges\":true,\"PlayheadIndex\":-1}");
+        File.WriteAllText(Path.Combine(Recovery.Folder, "session.lock"), "0");   // a session that never ended
+        var window = Start(null);
+
+        var ask = await Dialog(window);
+        await Task.Delay(300);   // the window's ticks run while the question waits
+        Click(Button(ask, "Bring back the unsaved changes"));
+        Assert.True(await Until(() => Rows(window).Count == 1));
+        Assert.Equal("Kept aside", Rows(window)[0].Cue.DisplayName);
+        Assert.Contains("(edited)", window.Title);
+        await Close(window);
+    }
+}
