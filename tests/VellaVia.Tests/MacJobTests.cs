@@ -36,7 +36,7 @@ public class MacJobTests
     }
 
     /// <summary>Lets the UI thread run (its jobs and the window's timers) until done, for at most a few seconds.</summary>
-    private static async Task<bool> Until(Func<bool> done, double seconds = 5)
+    internal static async Task<bool> Until(Func<bool> done, double seconds = 5)
     {
         var clock = Stopwatch.StartNew();
         while (!done())
@@ -47,16 +47,16 @@ public class MacJobTests
         return true;
     }
 
-    private static List<CueRowView> Rows(Visual window) => window.GetVisualDescendants().OfType<CueRowView>().ToList();
+    internal static List<CueRowView> Rows(Visual window) => window.GetVisualDescendants().OfType<CueRowView>().ToList();
 
     /// <summary>The button showing this caption.</summary>
-    private static Button Button(Visual root, string caption) => root.GetVisualDescendants().OfType<Button>()
-        .First(b => b.IsVisible && (b.Content as string == caption
+    internal static Button Button(Visual root, string caption) => root.GetVisualDescendants().OfType<Button>()
+        .First(b => b.IsEffectivelyVisible && (b.Content as string == caption
                     || b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == caption)));
 
-    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+    internal static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
 
-    private static void Press(Window window, Key key, PhysicalKey physical)
+    internal static void Press(Window window, Key key, PhysicalKey physical)
     {
         window.KeyPress(key, RawInputModifiers.None, physical, null);
         window.KeyRelease(key, RawInputModifiers.None, physical, null);
@@ -90,7 +90,7 @@ public class MacJobTests
         window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text?.Contains(text) == true);
 
     /// <summary>Closes the window as the user would, answering "Don't save" when it asks, so nothing is left running.</summary>
-    private static async Task Close(MainWindow window)
+    internal static async Task Close(MainWindow window)
     {
         foreach (var w in window.OwnedWindows.ToList()) w.Close();
         window.Close();

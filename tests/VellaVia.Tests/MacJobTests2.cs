@@ -7,37 +7,13 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using VellaVia.Mac.UI;
+using static VellaVia.Tests.MacJobTests;
 
 namespace VellaVia.Tests;
 
 /// <summary>More of the Mac program's jobs through its main window: console lock, a fresh start, crash recovery.</summary>
 public class MacJobTests2
 {
-    private static async Task<bool> Until(Func<bool> done, double seconds = 5)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done())
-        {
-            if (clock.Elapsed.TotalSeconds > seconds) return false;
-            await Task.Delay(10);
-        }
-        return true;
-    }
-
-    private static List<CueRowView> Rows(Visual window) => window.GetVisualDescendants().OfType<CueRowView>().ToList();
-
-    private static Button Button(Visual root, string caption) => root.GetVisualDescendants().OfType<Button>()
-        .First(b => b.IsEffectivelyVisible && (b.Content as string == caption
-                    || b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == caption)));
-
-    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
-
-    private static void Press(Window window, Key key, PhysicalKey physical)
-    {
-        window.KeyPress(key, RawInputModifiers.None, physical, null);
-        window.KeyRelease(key, RawInputModifiers.None, physical, null);
-    }
-
     /// <summary>The dialog the window has open now (a new one each time one closes).</summary>
     private static async Task<Window> Dialog(Window window, Window? not = null)
     {
@@ -56,15 +32,6 @@ public class MacJobTests2
         var window = new MainWindow();
         window.Show();
         return window;
-    }
-
-    private static async Task Close(MainWindow window)
-    {
-        foreach (var w in window.OwnedWindows.ToList()) w.Close();
-        window.Close();
-        await Until(() => !window.IsVisible || window.OwnedWindows.Count > 0, 2);
-        if (window.IsVisible) Click(Button(await Dialog(window), "Don't save"));
-        Assert.True(await Until(() => !window.IsVisible, 2));
     }
 
     [AvaloniaFact]
