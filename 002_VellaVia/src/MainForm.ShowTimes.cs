@@ -13,63 +13,7 @@ public partial class MainForm
 {
     private string ShowTitleForReport() => string.IsNullOrEmpty(DisplayShowName()) ? "Untitled show" : DisplayShowName();
 
-    /// <summary>The show's running times: one line per part (its length, when it started and ended) and the total,
-    /// then the timer's log. As text for reading, or as CSV rows for a spreadsheet.</summary>
-    private string ShowTimesReport(bool csv = false)
-    {
-        var t = _show.Timer;
-        var parts = t.Laps.Select(l => (Part: l.Name, Started: l.StartedAt, Ended: (DateTime?)l.EndedAt, Length: l.Duration)).ToList();
-        // The part being timed is listed once it has counted time; a running one has no end yet.
-        if (t.ElapsedSeconds > 0)
-            parts.Add((t.CurrentSegmentName + (t.IsRunning ? " (still running)" : ""), t.SegmentStartedAt,
-                       t.IsRunning ? null : t.LastStoppedAt(t.CurrentSegmentName), TimeSpan.FromSeconds(t.ElapsedSeconds)));
-        var total = TimeSpan.FromTicks(parts.Sum(r => r.Length.Ticks));
-        string Clock(DateTime? at) => at is { } d ? d.ToString("h:mm:ss tt", CultureInfo.CurrentCulture) : "";
-        string Q(string cell) => "\"" + (cell ?? "").Replace("\"", "\"\"") + "\"";
-        string Sec(TimeSpan ts) => ((int)Math.Round(ts.TotalSeconds)).ToString(CultureInfo.InvariantCulture);
-        string title = ShowTitleForReport();
-        var sb = new StringBuilder();
-        if (csv)
-        {
-            string day = DateTime.Today.ToString("yyyy-MM-dd");
-            sb.AppendLine("Show,Date,Part,Started,Ended,Length,Seconds");
-            foreach (var r in parts)
-                sb.AppendLine(string.Join(",", Q(title), Q(day), Q(r.Part), Q(Clock(r.Started)), Q(Clock(r.Ended)), Q(PlaybackStatus.FormatHms(r.Length.TotalSeconds)), Sec(r.Length)));
-            sb.AppendLine(string.Join(",", Q(title), Q(day), Q("TOTAL"), Q(""), Q(""), Q(PlaybackStatus.FormatHms(total.TotalSeconds)), Sec(total)));
-            if (t.Events.Count > 0)
-            {
-                sb.AppendLine();
-                sb.AppendLine("Show,Date,Time,Event,Part,Timer");
-                foreach (var ev in t.Events)
-                    sb.AppendLine(string.Join(",", Q(title), Q(ev.At.ToString("yyyy-MM-dd")), Q(Clock(ev.At)), Q(ev.What), Q(ev.Part), Q(PlaybackStatus.FormatHms(ev.Reading.TotalSeconds))));
-            }
-            return sb.ToString();
-        }
-        sb.AppendLine("Show times: " + title);
-        sb.AppendLine(DateTime.Now.ToString("dddd, MMMM d, yyyy  ·  h:mm tt", CultureInfo.CurrentCulture));
-        sb.AppendLine();
-        if (parts.Count == 0) sb.AppendLine("(No times yet.)");
-        else
-        {
-            int w = Math.Max(6, parts.Max(r => r.Part.Length));
-            sb.AppendLine("PART".PadRight(w) + "   LENGTH     STARTED       ENDED (LAP / STOP)");
-            foreach (var r in parts)
-                sb.AppendLine(r.Part.PadRight(w) + "   " + PlaybackStatus.FormatHms(r.Length.TotalSeconds).PadLeft(8) + "   " + Clock(r.Started).PadRight(12) + "  " + Clock(r.Ended));
-            sb.AppendLine(new string('-', w + 40));
-            sb.AppendLine("TOTAL".PadRight(w) + "   " + PlaybackStatus.FormatHms(total.TotalSeconds).PadLeft(8));
-        }
-        if (t.Events.Count > 0)
-        {
-            sb.AppendLine();
-            sb.AppendLine("TIMER LOG");
-            int w = Math.Max(4, t.Events.Max(ev => ev.Part.Length));
-            foreach (var ev in t.Events)
-                sb.AppendLine(Clock(ev.At).PadLeft(11) + "   " + ev.What.PadRight(10) + "  " + ev.Part.PadRight(w) + "   at " + PlaybackStatus.FormatHms(ev.Reading.TotalSeconds));
-        }
-        sb.AppendLine();
-        sb.AppendLine("Sent from VellaVia");
-        return sb.ToString();
-    }
+    private string ShowTimesReport(bool csv = false) => _show.Timer.Report(ShowTitleForReport(), csv);
 
     /// <summary>A file name for the times: the show's title and today's date.</summary>
     private string TimesFileName() => SafeFileName(ShowTitleForReport(), "Show") + " times " + DateTime.Today.ToString("yyyy-MM-dd");

@@ -215,4 +215,77 @@ public sealed class ShowTimer
         return true;
     }
 
+    /// <summary>The show's running times as a plain-text report: one line per part (its length covers pauses,
+    /// since the length is wall clock from start to stop) and a total, plus the show's timer log. The same report
+    /// copies to the clipboard, saves as a text file and puts in an email; with csv, as rows for a spreadsheet.</summary>
+    public string Report(string title, bool csv = false)
+    {
+        var t = this;
+        var parts = new List<(string Part, DateTime? Started, DateTime? Ended, TimeSpan Length)>();
+        foreach (var lap in t.Laps)
+            parts.Add((lap.Name, lap.StartedAt, (DateTime?)lap.EndedAt, lap.Duration));
+        // The current part is listed only once the timer has counted time. A running part has no
+        // end yet; a stopped one ends when it last stopped.
+        if (t.ElapsedSeconds > 0)
+            parts.Add((t.CurrentSegmentName + (t.IsRunning ? " (still running)" : ""), t.SegmentStartedAt,
+                       t.IsRunning ? (DateTime?)null : t.LastStoppedAt(t.CurrentSegmentName), TimeSpan.FromSeconds(t.ElapsedSeconds)));
+        // The total is the sum of the listed rows, including the part still running.
+        var total = TimeSpan.FromTicks(parts.Sum(r => r.Length.Ticks));
+        // A missing time gives an empty cell, so a running part's Ended column stays blank.
+        string Clock(DateTime? ch) => ch is { } d ? d.ToString("h:mm:ss tt", System.Globalization.CultureInfo.CurrentCulture) : "";
+        string Q(string cell) => "\"" + (cell ?? "").Replace("\"", "\"\"") + "\"";   // quoted so a comma in a name doesn't break a column
+
+        var sb = new System.Text.StringBuilder();
+        if (csv)
+        {
+            // Straight into a spreadsheet: one part per row, the length as a number of seconds too.
+            var day = DateTime.Today.ToString("yyyy-MM-dd");
+            sb.AppendLine("Show,Date,Part,Started,Ended,Length,Seconds");
+            foreach (var r in parts)
+                sb.AppendLine(string.Join(",", Q(title), Q(day), Q(r.Part), Q(Clock(r.Started)), Q(Clock(r.Ended)), Q(PlaybackStatus.FormatHms(r.Length.TotalSeconds)),
+                    ((int)Math.Round(r.Length.TotalSeconds)).ToString(System.Globalization.CultureInfo.InvariantCulture)));
+            sb.AppendLine(string.Join(",", Q(title), Q(day), Q("TOTAL"), Q(""), Q(""), Q(PlaybackStatus.FormatHms(total.TotalSeconds)),
+                ((int)Math.Round(total.TotalSeconds)).ToString(System.Globalization.CultureInfo.InvariantCulture)));
+            // The log is a second table after a blank line, with its own header row.
+            if (t.Events.Count > 0)
+            {
+                sb.AppendLine();
+                sb.AppendLine("Show,Date,Time,Event,Part,Timer");
+                foreach (var ev in t.Events)
+                    sb.AppendLine(string.Join(",", Q(title), Q(ev.At.ToString("yyyy-MM-dd")), Q(Clock(ev.At)), Q(ev.What), Q(ev.Part),
+                        Q(PlaybackStatus.FormatHms(ev.Reading.TotalSeconds))));
+            }
+            return sb.ToString();
+        }
+        sb.AppendLine($"Show times: {title}");
+        sb.AppendLine(DateTime.Now.ToString("dddd, MMMM d, yyyy  ·  h:mm tt", System.Globalization.CultureInfo.CurrentCulture));
+        sb.AppendLine();
+        // Max throws on an empty sequence, so the width is worked out only when there are parts.
+        if (parts.Count == 0) sb.AppendLine("(No times yet.)");
+        else
+        {
+            // Column width is the longest part name, at least 6. Names of 3 letters still pad to
+            // 6.
+            var w = Math.Max(6, parts.Max(r => r.Part.Length));
+            sb.AppendLine("PART".PadRight(w) + "   LENGTH     STARTED       ENDED (LAP / STOP)");
+            foreach (var r in parts)
+                sb.AppendLine(r.Part.PadRight(w) + "   " + PlaybackStatus.FormatHms(r.Length.TotalSeconds).PadLeft(8) + "   " + Clock(r.Started).PadRight(12) + "  " + Clock(r.Ended));
+            // The rule spans the name column plus the fixed width of the other columns.
+            sb.AppendLine(new string('-', w + 40));
+            sb.AppendLine("TOTAL".PadRight(w) + "   " + PlaybackStatus.FormatHms(total.TotalSeconds).PadLeft(8));
+        }
+        // The timer log is printed even when there are no parts yet.
+        if (t.Events.Count > 0)
+        {
+            sb.AppendLine();
+            sb.AppendLine("TIMER LOG");
+            var w = Math.Max(4, t.Events.Max(ev => ev.Part.Length));
+            foreach (var ev in t.Events)
+                sb.AppendLine(Clock(ev.At).PadLeft(11) + "   " + ev.What.PadRight(10) + "  " + ev.Part.PadRight(w) +
+                    "   at " + PlaybackStatus.FormatHms(ev.Reading.TotalSeconds));
+        }
+        sb.AppendLine();
+        sb.AppendLine("Sent from VellaVia");
+        return sb.ToString();
+    }
 }
