@@ -2,12 +2,16 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Platform;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
+using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using VellaVia.Mac.UI;
 
@@ -191,6 +195,75 @@ public class MacJobTests
         Assert.True(await Until(() => !editor.IsVisible));
         Assert.Equal("Thunder", row.Cue.DisplayName);
         Assert.Contains("(edited)", window.Title);
+        await Close(window);
+    }
+
+    [AvaloniaFact]
+    public async Task CueEditorKeepsDevampLockedInTheFreeEdition()
+    {
+        var window = await Open("mac-devamp", [new CueItem(TestFiles.Wav("mdevamp.wav", 1))]);
+        var row = Rows(window)[0];
+        double x = Enumerable.Range(0, (int)row.Bounds.Width).Reverse().First(i => row.ZoneAt(i) == CueRowView.Zone.Edit);
+        MouseClick(window, row, new Point(x, row.Bounds.Height / 2));
+
+        var editor = await Owned<CueEditorWindow>(window);
+        Click(Button(editor, "Behavior"));
+        var modes = editor.GetLogicalDescendants().OfType<ComboBoxItem>().Where(i => i.Tag is CueMode).ToList();
+        Assert.False(modes.Single(i => (CueMode)i.Tag! == CueMode.Devamp).IsEnabled);
+        Assert.True(modes.Single(i => (CueMode)i.Tag! == CueMode.PlayLoop).IsEnabled);
+        editor.Close();
+        await Close(window);
+    }
+
+    /// <summary>Answers the window's folder picker with one folder, as the operator picking it there would.</summary>
+    public class PickedFolder : DispatchProxy
+    {
+        private string _folder = "";
+
+        internal static T Of<T>(string folder) where T : class
+        {
+            var proxy = Create<T, PickedFolder>();
+            ((PickedFolder)(object)proxy)._folder = folder;
+            return proxy;
+        }
+
+        /// <summary>Makes the windows opened until the scope ends pick this folder (Avalonia's own hook for a
+        /// storage provider; its reference assemblies hide the locator's binding calls, so they are reached by name).</summary>
+        internal static IDisposable For(string folder)
+        {
+            var scope = (IDisposable)typeof(AvaloniaLocator).GetMethod("EnterScope")!.Invoke(null, null)!;
+            var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable")!.GetValue(null)!;
+            var binding = locator.GetType().GetMethod("Bind")!.MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(locator, null)!;
+            binding.GetType().GetMethod("ToConstant")!.MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(binding, [Of<IStorageProviderFactory>(folder)]);
+            return scope;
+        }
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
+        {
+            "CreateProvider" => Of<IStorageProvider>(_folder),
+            "OpenFolderPickerAsync" => Task.FromResult<IReadOnlyList<IStorageFolder>>([Of<IStorageFolder>(_folder)]),
+            "get_Path" => new Uri(_folder),
+            "get_Name" => Path.GetFileName(_folder),
+            _ => null,
+        };
+    }
+
+    [AvaloniaFact]
+    public async Task CollectMediaWritesTheShowFolderWithItsCopies()
+    {
+        string into = Directory.CreateDirectory(Path.Combine(TestFiles.Dir, "collect-here")).FullName;
+        using var picker = PickedFolder.For(into);
+        var window = await Open("mac-collect", [new CueItem(TestFiles.Wav("mcollect.wav", 1))], [new CueItem(TestFiles.Wav("mcollhit.wav", 1))]);
+
+        Click(Button(window, "Collect Media"));
+        var done = await Owned<Window>(window);
+        Assert.True(await Until(() => Has(done, "Copied:  2 files")));
+        string folder = Path.Combine(into, "mac-collect");
+        Assert.True(File.Exists(Path.Combine(folder, "Quick Hits", "mcollhit.wav")));
+        Assert.Equal(Path.Combine(folder, "Cues", "mcollect.wav"), PlaylistDocument.Load(Path.Combine(folder, "mac-collect.vellavia")).Cues[0].FilePath);
+        Assert.True(File.Exists(Path.Combine(folder, "Cues", "mcollect.wav")));
+        Assert.Single(Directory.GetFiles(folder, "*.pdf"));   // the report
+        Click(Button(done, "OK"));
         await Close(window);
     }
 

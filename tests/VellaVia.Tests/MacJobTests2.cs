@@ -69,6 +69,30 @@ public class MacJobTests2
     }
 
     [AvaloniaFact]
+    public async Task ConsoleLockedWhenTheProgramEndedOpensLocked()
+    {
+        string show = Path.Combine(TestFiles.Dir, "mac-lock3" + PlaylistDocument.FileExtension);
+        var doc = new PlaylistDocument { ShowName = "mac-lock3" };
+        doc.Cues.Add(CueData.From(new CueItem(TestFiles.Wav("mlock3.wav", 3)), show));
+        doc.Save(show);
+        ConsoleLock.Engage();   // the marker a locked console leaves behind
+        var window = Start(show);
+        AppSettings.Current.LockPinHash = Access.MakeHash("654321");
+        Assert.True(await Until(() => Rows(window).Count == 1));
+
+        var pin = window.GetVisualDescendants().OfType<TextBox>().First(t => t.Watermark as string == "PIN");
+        Assert.True(await Until(() => pin.IsEffectivelyVisible));
+        Press(window, Key.Space, PhysicalKey.Space);
+        await Task.Delay(300);
+        Assert.False(Rows(window)[0].IsPlaying);
+
+        pin.Text = "654321";
+        Press(window, Key.Return, PhysicalKey.Enter);
+        Assert.True(await Until(() => !pin.IsEffectivelyVisible));
+        await Close(window);
+    }
+
+    [AvaloniaFact]
     public async Task CueAddedWithNoShowOpenShowsInTheList()
     {
         Directory.CreateDirectory(Recovery.Folder);
@@ -86,10 +110,13 @@ public class MacJobTests2
     public async Task UnsavedChangesLeftByACrashAreBroughtBack()
     {
         Directory.CreateDirectory(Recovery.Folder);
+        string saved = Path.Combine(TestFiles.Dir, "mac-crashed" + PlaylistDocument.FileExtension);
+        new PlaylistDocument { ShowName = "Crashed" }.Save(saved);   // the show as last saved, before the lost changes
         var doc = new PlaylistDocument { ShowName = "Crashed" };
         doc.Cues.Add(CueData.From(CueItem.CreateEmpty("Kept aside"), Recovery.ShowFile));
         doc.Save(Recovery.ShowFile);
-        File.WriteAllText(Path.Combine(Recovery.Folder, "recovery.json"), "{\"HasUnsavedChanges\":true,\"PlayheadIndex\":-1}");
+        File.WriteAllText(Path.Combine(Recovery.Folder, "recovery.json"),
+            "{\"HasUnsavedChanges\":true,\"PlayheadIndex\":-1,\"OriginalFile\":" + System.Text.Json.JsonSerializer.Serialize(saved) + "}");
         File.WriteAllText(Path.Combine(Recovery.Folder, "session.lock"), "0");   // a session that never ended
         var window = Start(null);
 
@@ -98,6 +125,9 @@ public class MacJobTests2
         Click(Button(ask, "Bring back the unsaved changes"));
         Assert.True(await Until(() => Rows(window).Count == 1));
         Assert.Equal("Kept aside", Rows(window)[0].Cue.DisplayName);
+        Assert.Contains("(edited)", window.Title);
+        await Task.Delay(2500);   // a tick of the auto-save, which waits its minutes before saving them
+        Assert.Empty(PlaylistDocument.Load(saved).Cues);
         Assert.Contains("(edited)", window.Title);
         await Close(window);
     }

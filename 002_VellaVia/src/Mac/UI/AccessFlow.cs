@@ -51,7 +51,7 @@ public static class AccessFlow
         if (await Dialogs.Ask(owner, "Unlocked with the recovery code",
             "The old designer password is gone. Set a new one now? (A new recovery code is made " +
             "with it; the one just used no longer works.)",
-            new Choice("set", "Set a new password", accept: true),
+            new Choice("set", "Set a new password", primary: true),
             new Choice("later", "Later (Settings → Access)", cancel: true)) == "set")
             await SetPasswordAsync(owner,
                 "Choose the new password needed to switch back to DESIGNER.");
@@ -85,7 +85,7 @@ public static class AccessFlow
             if (!RecoveryCodes.Verify(s, code))
             {
                 if (await Dialogs.Ask(owner, "Recovery code", "That isn't this Mac's recovery code. Try again?",
-                    new Choice("yes", "Try again", accept: true), new Choice("no", "Cancel", cancel: true)) != "yes")
+                    new Choice("yes", "Try again", primary: true), new Choice("no", "Cancel", cancel: true)) != "yes")
                     return false;
                 continue;
             }
@@ -113,7 +113,7 @@ public static class AccessFlow
         {
             string choice = await Dialogs.Ask(owner, "Recovery code", text,
                 new Choice("copy", "Copy"), new Choice("save", "Save to a file…"),
-                new Choice("done", "I've kept it", accept: true, cancel: true));
+                new Choice("done", "I've kept it", primary: true, cancel: true));
             if (choice == "copy")
             {
                 try

@@ -123,12 +123,12 @@ public sealed partial class CueEditorWindow : Window
         // Quick hits and containers have no play mode or loop count.
         if (!isHit && !_work.IsContainer)
         {
-            // The mode menu with icons; Time of day is locked without Ultimate. It sits on the Behavior page.
+            // The mode menu with icons; Devamp is locked without Ultimate. It sits on the Behavior page.
             foreach (var (mode, label) in Modes)
             {
-                // A cue that is already Time of day keeps that item enabled without Ultimate, so
+                // A cue that is already Devamp keeps that item enabled without Ultimate, so
                 // its current mode can still be shown and kept.
-                var locked = false;
+                var locked = mode == CueMode.Devamp && !Features.Ultimate && _work.Mode != CueMode.Devamp;
                 StackPanel content = new()
                 {
                     Orientation = Orientation.Horizontal, Spacing = 8,

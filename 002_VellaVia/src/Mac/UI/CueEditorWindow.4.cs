@@ -390,7 +390,7 @@ public sealed partial class CueEditorWindow : Window
     {
         var choice = await Dialogs.Ask(this, "Make empty",
             "Turn this into an empty cue (no sound)? Its other settings stay. Nothing changes until you press OK.",
-            new Choice("yes", "Make empty", isDefault: true),
+            new Choice("yes", "Make empty", primary: true),
             new Choice("no", "Cancel", cancel: true));
         if (choice != "yes") return;
         // The preview is stopped before the file is dropped.

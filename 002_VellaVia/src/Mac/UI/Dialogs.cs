@@ -12,10 +12,9 @@ namespace VellaVia.Mac.UI;
 /// <summary>A button in a dialog. Key is what comes back. The primary button is highlighted and Return chooses it. Escape chooses the Cancel button.</summary>
 public sealed class Choice
 {
-    public Choice(string key, string text, bool primary = false, bool cancel = false,
-                  bool isDefault = false, bool isCancel = false, bool IsCancel = false, bool Default = false, bool Cancel = false, bool accept = false)
+    public Choice(string key, string text, bool primary = false, bool cancel = false)
     {
-        Key = key; Text = text; Primary = primary || isDefault || Default || accept; this.Cancel = cancel || isCancel || IsCancel || Cancel;
+        Key = key; Text = text; Primary = primary; Cancel = cancel;
     }
     public string Key { get; }
     public string Text { get; }
@@ -74,10 +73,13 @@ public static class Dialogs
             FontWeight = FontWeight.Bold,
             Foreground = Brushes.White
         };
-        var buttons = new StackPanel
+        // The buttons wrap onto another line when they don't fit the window's width, so each stays visible.
+        var buttons = new WrapPanel
         {
             Orientation = Orientation.Horizontal,
-            Spacing = 8,
+            ItemSpacing = 8,
+            LineSpacing = 8,
+            ItemsAlignment = WrapPanelItemsAlignment.End,
             HorizontalAlignment = HorizontalAlignment.Right
         };
         foreach (var c in choices)

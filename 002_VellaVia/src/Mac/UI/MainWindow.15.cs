@@ -346,8 +346,10 @@ public sealed partial class MainWindow : Window, IScriptViewApp
         {
             await Task.Run(() =>
             {
+                Directory.CreateDirectory(folder);
                 foreach (var c in copies)
                 {
+                    Directory.CreateDirectory(Path.GetDirectoryName(c.Dest)!);
                     if (!c.Reuse) Shows.CopyWithProgress(c.Source, c.Dest, (d, t) => ((IProgress<string>)progress).Report("Collecting media…  " + Pct(d, t)));
                     // Shows.StampLike runs on reused copies too, so a later collect with the same
                     // source matches them again.

@@ -161,7 +161,7 @@ namespace VellaVia.Mac.UI
         private Control? _toolbarTimecode;
         private Button? _settingsTool;
         private int _toolbarStage;
-        private bool _consoleLocked;
+        private bool _consoleLocked = ConsoleLock.IsLocked;
         private Grid? _lockLayer;
         private TextBox? _lockPin;
         private TextBlock? _lockProblem;
@@ -170,7 +170,7 @@ namespace VellaVia.Mac.UI
         private NativeMenu? _recentMenu;
         private DateTime _nextRecoveryNote;
         private DateTime _nextRecoveryCopy;
-        private DateTime _autoSaveDue;
+        private DateTime _autoSaveDue = DateTime.MaxValue;
         private RecoveryInfo? _crashed;
         private readonly Dictionary<CueItem, RehearsalWindow> _rehearsals = new();
         private RehearsalWindow? _lastRehearsal;

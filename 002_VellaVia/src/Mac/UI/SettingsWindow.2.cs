@@ -103,7 +103,7 @@ public sealed partial class SettingsWindow : Window
             // choice, so Enter, Escape or closing the dialog all keep the password.
             if (await Dialogs.Ask(this, "Designer password",
                 "Remove the designer password? Anyone could then switch back to DESIGNER.",
-                new Choice("yes", "Remove"), new Choice("no", "Keep it", cancel: true, isDefault: true)) != "yes") return;
+                new Choice("yes", "Remove"), new Choice("no", "Keep it", primary: true, cancel: true)) != "yes") return;
             // Cleared and saved immediately. The change does not wait for the window's own save.
             AppSettings.Current.DesignerPassword = "";
             AppSettings.Current.Save();
