@@ -182,7 +182,9 @@ public sealed class WebRemoteServer : IDisposable
         return line.ToString();
     }
 
-    /// <summary>The remote's page: the PIN, then the show's state with GO, PAUSE, STOP, DIM, PANIC, the cues and the quick hits.</summary>
+    /// <summary>The remote's page: the PIN, then the show's state with GO, PAUSE, STOP, DIM, PANIC, the cues and the quick hits;
+    /// the rehearsal (its actions, and the waveform from /api/peaks) and the script (its file, and its cue buttons fired through
+    /// /api/script/fire, lit from /api/script/state), each showing the program's own answer where the state doesn't allow it.</summary>
     private const string Page = """
 <!doctype html><html><head><meta charset="utf-8"><meta name="viewport" content="width=device-width,initial-scale=1">
 <title>VellaVia remote</title><style>
@@ -190,7 +192,8 @@ body{font:16px system-ui,sans-serif;background:#16161a;color:#eee;margin:0;paddi
 button{font:inherit;padding:14px 10px;margin:3px 0;border:0;border-radius:6px;background:#34343c;color:#eee}
 #go{background:#2a8a3e;font-size:32px;width:100%}#go:disabled{opacity:.4}.row{display:flex;gap:6px}.row button{flex:1}
 #out{float:right;padding:6px 10px}.list button{display:block;width:100%;text-align:left}.next{outline:2px solid #3a7bd5}
-.playing{background:#2a5a3e}.paused{background:#7a5a1a}.off{opacity:.4}#msg{color:#f77}input{font:inherit;padding:10px}
+.playing{background:#2a5a3e}.paused{background:#7a5a1a}.off{opacity:.4}#msg,#rhmsg,#scmsg{color:#f77}input{font:inherit;padding:10px}
+.wrap{display:flex;flex-wrap:wrap;gap:6px}canvas,iframe,img{width:100%;background:#222;border:0}iframe{height:70vh;background:#fff}pre{white-space:pre-wrap}
 </style></head><body>
 <div id="login"><h2>VellaVia remote</h2><input id="pin" inputmode="numeric" placeholder="PIN" size="8">
 <label><input type="checkbox" id="keep" checked> Remember on this device</label><p><button onclick="login()">Log in</button></p><p id="lmsg"></p></div>
@@ -199,9 +202,12 @@ button{font:inherit;padding:14px 10px;margin:3px 0;border:0;border-radius:6px;ba
 <div class="row"><button id="pause" onclick="cmd(st.state=='paused'?'/playlist/resume':'/playlist/pause')">PAUSE</button>
 <button onclick="cmd('/playlist/stop')">STOP</button><button id="dim" onclick="cmd('/playlist/dim')">DIM</button>
 <button onclick="cmd('/playlist/panic')">PANIC</button></div><p id="msg"></p>
-<h3>Cues</h3><div id="cues" class="list"></div><h3>Quick hits</h3><div id="hits" class="list"></div></div>
+<h3>Cues</h3><div id="cues" class="list"></div><h3>Quick hits</h3><div id="hits" class="list"></div>
+<h3>Rehearsal</h3><p id="rhmsg"></p><div id="rhon" hidden><p id="rhnow"></p><canvas id="wave" width="600" height="80"></canvas>
+<div id="rhb" class="wrap"></div><p><input id="rhv" inputmode="decimal" size="6" value="0"></p><div id="rhvb" class="wrap"></div></div>
+<h3>Script</h3><p id="scmsg"></p><div id="scon" hidden><div id="doc"></div><div id="marks" class="list"></div></div></div>
 <script>
-var pin=localStorage.pin||sessionStorage.pin||'',st={},shown='',timer=null;
+var pin=localStorage.pin||sessionStorage.pin||'',st={},shown='',timer=null,rhOn,scOn,tick=0,peaks=[],pkey='',sinfo={},sfile='',url,sshown='';
 function $(i){return document.getElementById(i)}
 function api(p,b){return fetch('/api/'+p,{method:b?'POST':'GET',headers:{'X-Pin':pin},body:b?JSON.stringify(b):undefined})
  .then(function(r){if(r.status==401){logout('Wrong PIN, or it was changed.');throw 0}return r.json()})}
@@ -211,11 +217,36 @@ function logout(why){pin='';delete localStorage.pin;delete sessionStorage.pin;cl
 function start(){api('state').then(function(s){$('login').hidden=true;$('main').hidden=false;show(s);clearInterval(timer);timer=setInterval(refresh,700)}).catch(function(){})}
 function refresh(){api('state').then(show).catch(function(){})}
 function t(s){s=Math.max(0,Math.round(s||0));return Math.floor(s/60)+':'+('0'+s%60).slice(-2)}
+function btn(p,text,f){var b=document.createElement('button');b.textContent=text;b.onclick=f;$(p).appendChild(b);return b}
+function said(p){return function(r){$(p).textContent=r.ok?'':(r.error||'Not done')}}
+function rh(a,x){x=x||{};x.rh=a;api('command',x).then(said('rhmsg')).then(refresh).catch(function(){})}
+'play pause toggle stop fromin toout markin markout looptoggle whole rampstart rampstop ramptoggle close'.split(' ').forEach(function(a){btn('rhb',a,function(){rh(a)})});
+'open cue,open hit,seek,in,out,loop,speed,pitch,volume,pan,speedby,pitchby,volumeby,panby,rampstep,ramploops,rampmode'.split(',').forEach(function(a){
+ btn('rhvb',a,function(){var v=+$('rhv').value,p=a.split(' '),x={value:v};if(p[1]){x={};x[p[1]]=Math.round(v)}rh(p[0],x)})});
+function wave(){var c=$('wave'),x=c.getContext('2d'),r=st.rehearsal||{},w=c.width,h=c.height,d=r.dur||1;x.clearRect(0,0,w,h);if(!r.ready)return;
+ x.fillStyle='#2a3a5a';x.fillRect(r.in/d*w,0,(r.out-r.in)/d*w,h);x.fillStyle='#9ab';
+ peaks.forEach(function(p,i){x.fillRect(i*w/peaks.length,h/2*(1-p),Math.max(1,w/peaks.length),h*p)});x.fillStyle='#f44';x.fillRect(r.pos/d*w,0,2,h)}
+function script(){api('script').then(function(i){var none=i.kind=='none';sinfo=i;$('scon').hidden=none;$('scmsg').textContent=none?i.title+(i.text?' — '+i.text:''):'';
+ if(none)sfile='';if(none||i.fileId==sfile)return;sfile=i.fileId;
+ fetch('/api/script/file',{headers:{'X-Pin':pin}}).then(function(r){if(!r.ok){sfile='';return r.json().then(said('scmsg'))}return r.blob().then(function(b){
+  var d=$('doc'),e=document.createElement(i.kind=='text'?'pre':i.kind=='image'?'img':'iframe');d.innerHTML='';d.appendChild(e);if(url)URL.revokeObjectURL(url);
+  if(i.kind=='text')b.text().then(function(x){e.textContent=x});else e.src=url=URL.createObjectURL(b)})})}).catch(function(){})}
+function marks(ss){var cs={},key,items=((sinfo.marks||{}).items||[]).filter(function(m){return m&&m.type=='cue'&&(sinfo.hiddenPages||[]).indexOf(m.page|0)<0})
+ .sort(function(a,b){return (a.page|0)-(b.page|0)||a.y-b.y||a.x-b.x});(ss.cues||[]).forEach(function(c){cs[c.id]=c});(ss.hits||[]).forEach(function(h){h.hit=1;cs[h.id]=h});
+ key=JSON.stringify([items,ss]);if(key==sshown)return;sshown=key;$('marks').innerHTML='';
+ items.forEach(function(m){var c=cs[m.id];if(!c)return;btn('marks','p.'+(m.page|0)+'  '+(c.hit?'⚡ '+c.name:(c.container?'':c.num+'. ')+c.name),function(){
+  api('script/fire',{action:c.hit?'hit':'cue',id:m.id}).then(said('scmsg')).catch(function(){})})
+  .className=(m.id==ss.next?'next':'')+((ss.playing||[]).indexOf(m.id)>=0?' playing':'')+((ss.paused||[]).indexOf(m.id)>=0?' paused':'')})}
 function item(text,cls,a){var b=document.createElement('button');b.textContent=text;b.className=cls;b.onclick=function(){cmd(a)};return b}
 function show(s){st=s;$('show').textContent=s.show;$('state').textContent=s.state+(s.dim?' · dim':'');$('go').disabled=!!s.goLocked;
  $('pause').textContent=s.state=='paused'?'RESUME':'PAUSE';$('dim').className=s.dim?'paused':'';
  $('now').textContent=s.current?'Now: '+s.current.n+'. '+s.current.name+'  '+t(s.current.elapsed)+' / -'+t(s.current.remaining):'';
  $('next').textContent=s.next?'Next: '+s.next.n+'. '+s.next.name:'';
+ if(s.rehearsalAllowed!==rhOn){rhOn=s.rehearsalAllowed;$('rhon').hidden=!rhOn;$('rhmsg').textContent='';if(!rhOn)rh('close')}
+ var r=s.rehearsal||{};$('rhnow').textContent=r.ready?r.name+'  '+t(r.pos)+' / '+t(r.dur)+'  in '+t(r.in)+' out '+t(r.out)+(r.loop?' · loop':'')+
+  '  speed '+r.speed+' pitch '+r.pitch+' volume '+r.volume+' pan '+r.pan:(r.name||'No rehearsal open');if(!r.ready)pkey='';
+ if(r.ready&&r.name+r.dur!=pkey)api('peaks?n=300').then(function(p){peaks=p.peaks||[];pkey=peaks.length?r.name+r.dur:'';wave()}).catch(function(){});wave();
+ if(s.script!==scOn||(s.script&&++tick%15==0)){scOn=s.script;script()}if(s.script)api('script/state').then(marks).catch(function(){});
  var key=JSON.stringify([s.cues,s.hits]);if(key==shown)return;shown=key;$('cues').innerHTML='';$('hits').innerHTML='';
  (s.cues||[]).forEach(function(c){$('cues').appendChild(item(c.n+'. '+c.name,(c.state||'')+(c.next?' next':'')+(c.disabled?' off':''),'/cue/'+c.n+'/go'))});
  (s.hits||[]).forEach(function(h){$('hits').appendChild(item(h.name,(h.playing?'playing':'')+(h.disabled?' off':''),'/hit/'+h.i))})}

@@ -376,4 +376,27 @@ public class MacJobTests
         await Close(window);
         await Assert.ThrowsAnyAsync<HttpRequestException>(() => Get("246810"));   // closing the window stops it
     }
+
+    [AvaloniaFact]
+    public async Task WebRemotePagesRehearsalAndScriptCallsGetTheFreeEditionsLockText()
+    {
+        int port = FreePort();
+        var window = await Open("mac-web-parts", [new CueItem(TestFiles.Wav("mwebp.wav", 1))],
+            settings: s => { s.WebRemoteEnabled = true; s.WebRemotePort = port; s.WebRemotePin = "135791"; });
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+        async Task<string> Call(string path, string? body = null)
+        {
+            var request = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, $"http://127.0.0.1:{port}/api/{path}");
+            request.Headers.Add("X-Pin", "135791");
+            if (body != null) request.Content = new StringContent(body);
+            using var answer = await http.SendAsync(request);
+            return await answer.Content.ReadAsStringAsync();
+        }
+        Assert.Contains("\"rehearsalAllowed\":false,\"script\":false", await Call("state"));
+        Assert.Contains("Rehearsal mode is part of VellaVia Pro", await Call("command", "{\"rh\":\"close\"}"));
+        Assert.Equal("{\"peaks\":[]}", await Call("peaks?n=300"));
+        Assert.Contains("Script View needs VellaVia Ultimate", await Call("script"));
+        Assert.Contains("Script View needs VellaVia Ultimate", await Call("script/fire", "{\"action\":\"cue\",\"id\":\"x\"}"));
+        await Close(window);
+    }
 }
