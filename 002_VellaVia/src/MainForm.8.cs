@@ -614,7 +614,6 @@ public partial class MainForm : Form, IStageConsole
     private void ServiceRecovery()
     {
         DateTime now = DateTime.Now;
-        if (Program.LastSessionCrashed != null) return;   // the last session's note waits until it has been offered
         if (now < _nextRecoveryNote) return;
         _nextRecoveryNote = now.AddSeconds(2);
         ServiceAutoSave(now);
@@ -672,7 +671,7 @@ public partial class MainForm : Form, IStageConsole
                     if (reopenable) { LoadPlaylist(info.OriginalFile!); RestorePlayhead(info.PlayheadIndex); }
                     break;
                 // Cancel returns before Recovery.Discard, so the note is offered again next start.
-                default: Program.LastSessionCrashed = null; return;   // Cancel — leave the note for next time
+                default: return;   // Cancel — leave the note for next time
             }
         }
         else if (reopenable)
@@ -690,7 +689,6 @@ public partial class MainForm : Form, IStageConsole
             }
         }
 
-        Program.LastSessionCrashed = null;
         Recovery.Discard();
     }
 

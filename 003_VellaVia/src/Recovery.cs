@@ -40,6 +40,12 @@ namespace VellaVia
         /// </summary>
         private static bool _enabled;
         /// <summary>
+        /// True from a start that found a crashed session's unsaved changes until their question is answered
+        /// (Discard): until then Update and EndSession leave its notes, snapshot and lock alone, so "not now"
+        /// offers them again at the next start.
+        /// </summary>
+        private static bool _pending;
+        /// <summary>
         /// Last metadata JSON written, serialized before SavedAt is set, used to skip unchanged
         /// writes.
         /// </summary>
@@ -75,6 +81,7 @@ namespace VellaVia
                         previous.SavedAt = File.GetLastWriteTime(LockFile);
                     // Unsaved changes are reported only if the snapshot file still exists.
                     previous.HasUnsavedChanges = previous.HasUnsavedChanges && File.Exists(ShowFile);
+                    _pending = previous.HasUnsavedChanges;
                     Log.Warn($"The last session ended unexpectedly (last seen {previous.SavedAt:g}).");
                 }
                 // Overwrites the old lock with this process's id.
@@ -125,7 +132,7 @@ namespace VellaVia
         /// </summary>
         public static void Update(string originalFile, string showName, int playheadIndex, PlaylistDocument unsaved)
         {
-            if (!_enabled) return;
+            if (!_enabled || _pending) return;
             try
             {
                 // The snapshot is written before the notes, so notes claiming unsaved changes
@@ -161,6 +168,7 @@ namespace VellaVia
         /// <summary>Forget everything about a recovery snapshot (crash ignored or restored).</summary>
         public static void Discard()
         {
+            _pending = false;
             try
             {
                 if (File.Exists(ShowFile)) File.Delete(ShowFile);
@@ -174,10 +182,11 @@ namespace VellaVia
             }
         }
 
-        /// <summary>Clean shutdown: remove the lock file (and any recovery snapshot) so no crash is reported next start.</summary>
+        /// <summary>Clean shutdown: remove the lock file (and any recovery snapshot) so no crash is reported next start;
+        /// a crashed session's changes still waiting for their answer are left, with the lock, for the next start.</summary>
         public static void EndSession()
         {
-            if (!_enabled) return;
+            if (!_enabled || _pending) return;
             // Snapshot and notes go first; the lock is removed last.
             Discard();
             try { if (File.Exists(LockFile)) File.Delete(LockFile); }

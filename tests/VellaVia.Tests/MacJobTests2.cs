@@ -107,7 +107,7 @@ public class MacJobTests2
     }
 
     [AvaloniaFact]
-    public async Task UnsavedChangesLeftByACrashAreBroughtBack()
+    public async Task UnsavedChangesLeftByACrashAreBroughtBackAfterNotNow()
     {
         Directory.CreateDirectory(Recovery.Folder);
         string saved = Path.Combine(TestFiles.Dir, "mac-crashed" + PlaylistDocument.FileExtension);
@@ -119,7 +119,11 @@ public class MacJobTests2
             "{\"HasUnsavedChanges\":true,\"PlayheadIndex\":-1,\"OriginalFile\":" + System.Text.Json.JsonSerializer.Serialize(saved) + "}");
         File.WriteAllText(Path.Combine(Recovery.Folder, "session.lock"), "0");   // a session that never ended
         var window = Start(null);
+        Click(Button(await Dialog(window), "Not now"));
+        await Task.Delay(2500);   // the window's ticks, which keep its own recovery note
+        await Close(window);      // a clean close
 
+        window = Start(null);     // the next start asks again
         var ask = await Dialog(window);
         await Task.Delay(300);   // the window's ticks run while the question waits
         Click(Button(ask, "Bring back the unsaved changes"));

@@ -36,7 +36,8 @@ public class WindowsJobTests2 : IDisposable
     }
 
     /// <summary>B6: unsaved changes kept aside before a crash come back at the next start, even when the
-    /// operator takes a few seconds over the "Restore unsaved changes?" question.</summary>
+    /// operator takes a few seconds over the "Restore unsaved changes?" question, or puts it off with Cancel
+    /// and closes normally first.</summary>
     [Fact]
     public void UnsavedChangesComeBackAfterACrash()
     {
@@ -57,16 +58,26 @@ public class WindowsJobTests2 : IDisposable
         Program.LastSessionCrashed = Recovery.BeginSession();
         Assert.True(Program.LastSessionCrashed?.HasUnsavedChanges);
         var asked = new List<string>();
+        string answer = "Cancel";
         using var timer = new System.Windows.Forms.Timer { Interval = 2500 };   // the operator reads the question
         timer.Tick += (s, e) =>
         {
             foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToList())
             {
                 asked.Add(string.Join(" ", Descendants(f).OfType<Label>().Select(l => l.Text)));
-                Descendants(f).OfType<Button>().First(b => b.Text.Contains("Yes")).PerformClick();
+                Descendants(f).OfType<Button>().First(b => b.Text.Contains(answer)).PerformClick();
             }
         };
         timer.Start();
+        _form = new MainForm();
+        _form.Show();
+        Pump(() => false, 2500);   // the window's ticks, which keep its own recovery note
+        answer = "Yes";
+        _form.Close();             // a normal close ("Close VellaVia?" Yes)
+        Assert.True(_form.IsDisposed);
+
+        Program.LastSessionCrashed = Recovery.BeginSession();
+        Assert.True(Program.LastSessionCrashed?.HasUnsavedChanges, "the changes put off with Cancel weren't kept for this start");
         _form = new MainForm();
         _form.Show();
         timer.Stop();

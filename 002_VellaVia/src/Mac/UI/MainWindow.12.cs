@@ -444,7 +444,6 @@ namespace VellaVia.Mac.UI
             // Cleared first so the offer is made only once per run, even if this is called again.
             _crashed = null;
             if (info == null) return false;
-            _nextRecoveryNote = DateTime.MaxValue;   // no note (it drops the old copy) until this is answered
 
             string name = !string.IsNullOrEmpty(info.ShowName) ? info.ShowName
                         : !string.IsNullOrEmpty(info.OriginalFile) ? Path.GetFileNameWithoutExtension(info.OriginalFile)
@@ -464,7 +463,7 @@ namespace VellaVia.Mac.UI
                     new Choice("later", "Not now", cancel: true));
                 // This returns before Recovery.Discard, so the same session is offered again on
                 // the next start.
-                if (choice == "later") { _nextRecoveryNote = DateTime.MinValue; return false; }
+                if (choice == "later") return false;
 
                 // The recovered changes open under the last-saved file's name, if it's still there.
                 if (choice == "back")
@@ -515,7 +514,6 @@ namespace VellaVia.Mac.UI
             }
 
             Recovery.Discard(); // seen and dealt with, whatever the answer
-            _nextRecoveryNote = DateTime.MinValue;
             return opened;
         }
 
