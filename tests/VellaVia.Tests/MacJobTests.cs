@@ -21,7 +21,7 @@ namespace VellaVia.Tests;
 public class MacJobTests
 {
     /// <summary>Starts the program's main window on a new show of the given cues and quick hits, as the program does.</summary>
-    private static async Task<MainWindow> Open(string name, CueItem[] cues, CueItem[]? hits = null, Action<AppSettings>? settings = null)
+    internal static async Task<MainWindow> Open(string name, CueItem[] cues, CueItem[]? hits = null, Action<AppSettings>? settings = null)
     {
         string show = Path.Combine(TestFiles.Dir, name + PlaylistDocument.FileExtension);
         var doc = new PlaylistDocument { ShowName = name };

@@ -71,14 +71,9 @@ public class MacJobTests2
     [AvaloniaFact]
     public async Task ConsoleLockedWhenTheProgramEndedOpensLocked()
     {
-        string show = Path.Combine(TestFiles.Dir, "mac-lock3" + PlaylistDocument.FileExtension);
-        var doc = new PlaylistDocument { ShowName = "mac-lock3" };
-        doc.Cues.Add(CueData.From(new CueItem(TestFiles.Wav("mlock3.wav", 3)), show));
-        doc.Save(show);
         ConsoleLock.Engage();   // the marker a locked console leaves behind
-        var window = Start(show);
+        var window = await Open("mac-lock3", [new CueItem(TestFiles.Wav("mlock3.wav", 3))]);
         AppSettings.Current.LockPinHash = Access.MakeHash("654321");
-        Assert.True(await Until(() => Rows(window).Count == 1));
 
         var pin = window.GetVisualDescendants().OfType<TextBox>().First(t => t.Watermark as string == "PIN");
         Assert.True(await Until(() => pin.IsEffectivelyVisible));
