@@ -81,8 +81,10 @@ public partial class CueEditorForm
         // The placeholder, or a change made during refill, applies nothing and disables delete.
         if (_fxSyncing || cboFxPreset.SelectedIndex <= 0) { btnFxDeletePreset.Enabled = false; return; }
         EffectPreset p = _presetList[cboFxPreset.SelectedIndex - 1];
-        // The combo is filled only for a selected effect, so one is assumed here.
-        fxRack.SelectedEffect!.ApplyValues(p.Values);
+        // The combo can keep its items after the rack selection clears, so a pick then applies nothing.
+        EffectSettings? fx = fxRack.SelectedEffect;
+        if (fx == null) return;
+        fx.ApplyValues(p.Values);
         fxParams.RefreshValues();
         eqCurve.Invalidate();
         btnFxDeletePreset.Enabled = p.IsUser;
