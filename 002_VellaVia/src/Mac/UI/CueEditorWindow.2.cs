@@ -279,7 +279,8 @@ public sealed partial class CueEditorWindow : Window
             if (!_waitingForKey) return;
             // A modifier key alone is not bound; a bare Escape keeps the previous key.
             if (e.Key == Avalonia.Input.Key.LeftShift || e.Key == Avalonia.Input.Key.RightShift || e.Key == Avalonia.Input.Key.LeftCtrl ||
-                e.Key == Avalonia.Input.Key.RightCtrl || e.Key == Avalonia.Input.Key.LeftAlt || e.Key == Avalonia.Input.Key.RightAlt) return;
+                e.Key == Avalonia.Input.Key.RightCtrl || e.Key == Avalonia.Input.Key.LeftAlt || e.Key == Avalonia.Input.Key.RightAlt ||
+                e.Key == Avalonia.Input.Key.LWin || e.Key == Avalonia.Input.Key.RWin) return;
             // The flag is cleared before mapping, so any non-modifier key ends capture, even one
             // that cannot be bound.
             _waitingForKey = false;
