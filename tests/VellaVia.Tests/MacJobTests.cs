@@ -183,7 +183,7 @@ public class MacJobTests
     [AvaloniaFact]
     public async Task CueEditorOkAppliesTheChangedNameToTheCue()
     {
-        var window = await Open("mac-edit", [new CueItem(TestFiles.Wav("medit.wav", 1))]);
+        var window = await Open("mac-edit", [new CueItem(TestFiles.Wav("medit.wav", 1)) { FadeInSec = 0.3 }]);
         var row = Rows(window)[0];
         double x = Enumerable.Range(0, (int)row.Bounds.Width).Reverse().First(i => row.ZoneAt(i) == CueRowView.Zone.Edit);
         MouseClick(window, row, new Point(x, row.Bounds.Height / 2));   // the row's edit button
@@ -191,9 +191,11 @@ public class MacJobTests
         var editor = await Owned<CueEditorWindow>(window);
         var name = editor.GetVisualDescendants().OfType<TextBox>().First(t => t.Text == "medit");
         name.Text = "Thunder";
+        Click(Button(editor, "Reset trim"));   // the whole file, with no fades
         Click(Button(editor, "OK"));
         Assert.True(await Until(() => !editor.IsVisible));
         Assert.Equal("Thunder", row.Cue.DisplayName);
+        Assert.Equal(0, row.Cue.FadeInSec);
         Assert.Contains("(edited)", window.Title);
         await Close(window);
     }

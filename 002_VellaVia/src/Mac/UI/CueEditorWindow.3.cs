@@ -133,6 +133,8 @@ public sealed partial class CueEditorWindow : Window
             _wave.ResetTrim();
             // ResetTrim changes only the waveform; this pushes the new trim into the boxes.
             WaveTrimChanged();
+            _fadeIn.Value = 0;
+            _fadeOut.Value = 0;
         };
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 14 };
         row.Children.Add(reset);
