@@ -301,10 +301,10 @@ public sealed partial class CueEditorWindow : Window
         target.Routing = (_work.Routing ?? new CueRouting()).Clone();
         if (!ReferenceEquals(target, _work))
         {
-            // Effects is assigned as the very same instance to every target, unlike the envelopes
-            // and routing just above, so a later edit to one cue's rack shows on all of them.
-            // Skipping _work avoids assigning it to itself.
-            target.Effects = _work.Effects;     // one instance across the selection
+            // Effects is copied for every target, like the envelopes and routing just above,
+            // so a later edit to one cue's rack stays on that cue.
+            // Skipping _work avoids copying it onto itself.
+            target.Effects = (_work.Effects ?? new CueEffects()).Clone();     // own copy per cue
         }
     }
 
