@@ -174,9 +174,6 @@ public sealed partial class CueEditorWindow : Window
             var list = fx.Automation ?? Array.Empty<EffectToggle>();
             for (var n = 0; n < list.Length; n++)
             {
-                // This copy is needed because the loop variable n is shared by every closure.
-                // Capturing n directly would give every remove button the final count.
-                var index = n;
                 var k = list[n];
                 // Times run from 0 to 86400 seconds in steps of 0.1, shown to two decimals.
                 var time = Number(0, 86400, 0.1m, "0.00"); time.Width = 120; time.Value = (decimal)Math.Round(k.TimeSec, 2);
@@ -187,9 +184,9 @@ public sealed partial class CueEditorWindow : Window
                     // Every edit increments fx.Version.
                     fx.Automation = fx.Automation.OrderBy(x => x.TimeSec).ToArray(); fx.Version += 1; };
                 state.SelectionChanged += (_, _) => { k.IsOn = state.SelectedIndex == 0; fx.Version += 1; Owner.ShowEffectButtons(); };
-                // This removes the entry at the position captured when the rows were built, then
-                // rebuilds so the positions line up again.
-                remove.Click += (_, _) => { fx.Automation = fx.Automation.Where((_, i) => i != index).ToArray(); fx.Version += 1; this.Rebuild(); Owner.ShowEffectButtons(); };
+                // This removes this row's own entry, wherever sorting has moved it, then
+                // rebuilds so the rows line up again.
+                remove.Click += (_, _) => { fx.Automation = fx.Automation.Where(x => !ReferenceEquals(x, k)).ToArray(); fx.Version += 1; this.Rebuild(); Owner.ShowEffectButtons(); };
                 var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
                 row.Children.Add(new TextBlock { Text = "at", Foreground = Hint, VerticalAlignment = VerticalAlignment.Center });
                 row.Children.Add(time);
