@@ -19,6 +19,8 @@ namespace VellaVia.Mac.UI
 {
     public sealed partial class MainWindow : Window, IScriptViewApp
     {
+        private double _followsBuiltAtMs = -1;
+
         private void ServiceBackupFollower(RedundancyLink link, double now)
         {
             // Runs on the backup each time it checks the link.
@@ -78,6 +80,7 @@ namespace VellaVia.Mac.UI
             // Rebuilt from scratch on every state. Each time left is shortened by elapsed and
             // clamped at zero, and follows whose source isn't found here are dropped.
             _show.PendingFollows.Clear();
+            _followsBuiltAtMs = now;
             foreach (var f in st.Follows)
             {
                 var src = FindBackupItem(f.Id);
@@ -117,11 +120,11 @@ namespace VellaVia.Mac.UI
             if (link == null || BackupRole != RedundancyRole.Backup) return;   // already promoted (e.g. the interface beat the watchdog)
 
             // Timers decrease in real time, even on a backup that's been following the main from the start: take what's left to now.
-            if (link.StateArrivedMs >= 0)
+            if (link.StateArrivedMs >= 0 && _followsBuiltAtMs >= 0)
             {
-                // Age is measured from when the last state arrived. Time left never goes below
+                // Age is measured from when the follows were last rebuilt. Time left never goes below
                 // zero.
-                double ageS = (link.NowMs - link.StateArrivedMs) / 1000.0;
+                double ageS = (link.NowMs - _followsBuiltAtMs) / 1000.0;
                 foreach (var pf in _show.PendingFollows) pf.Remaining = Math.Max(0, pf.Remaining - ageS);
             }
             link.SwitchRole(RedundancyRole.Main);
