@@ -437,7 +437,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
         // The snapshot is taken before the editor opens but pushed only on save, so a cancelled
         // edit leaves no undo entry.
         var before = UndoStack.Take(_runner, "Edit quick hit");
-        int oldW = hit.GridW, oldH = hit.GridH;   // GridX/GridY don't move in the editor
+        int oldX = hit.GridX, oldW = hit.GridW, oldH = hit.GridH;   // GridX/GridY don't move in the editor
         var editor = new CueEditorWindow(hit, isHit: true, _master, null)
         {
             TestSend = s => _sender.SendNow(s, "Test"),
@@ -450,9 +450,10 @@ public sealed partial class MainWindow : Window, IScriptViewApp
         _undo.Push(before);
         // The edited width may push the hit past the fourth column; its X moves left to fit.
         hit.GridX = Math.Min(hit.GridX, 4 - Math.Max(1, hit.GridW));
-        // Only the size is put back; every other edit stays.
+        // Only the size and the cell it started in are put back; every other edit stays.
         if (!HitFits(hit, hit.GridX, hit.GridY))
         {
+            hit.GridX = oldX;
             hit.GridW = oldW;
             hit.GridH = oldH;
             await Dialogs.Tell(this, "Quick hit size", "The new size would cover another quick hit, so the size wasn't changed. Move one of them first (⌥-drag).");
