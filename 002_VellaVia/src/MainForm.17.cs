@@ -23,10 +23,10 @@ public partial class MainForm : Form, IStageConsole
         container.Cue.CuePage = members[0].Cue.CuePage;
         // Order: the children, where the first member used to be; members move under the container.
         var others = GetRows().Where(r => r != container && !members.Contains(r)).ToList();
-        // Find where the group goes: the first remaining row that sat below the topmost member.
+        // Find where the group goes: the first remaining top-level row that sat below the topmost member.
         // For example, with rows A B C D and members B and D, others is A C, at is 1, and the new
         // order is A, container, B, D, C.
-        int at = others.FindIndex(r => rows.IndexOf(r) > rows.IndexOf(members[0]));
+        int at = others.FindIndex(r => rows.IndexOf(r) > rows.IndexOf(members[0]) && !r.Cue.Nested);
         // No row was below the first member, so the group goes at the end.
         if (at < 0) at = others.Count;
         var order = others.Take(at).Concat(new[] { container }).Concat(members).Concat(others.Skip(at)).ToList();
