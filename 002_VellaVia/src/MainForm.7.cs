@@ -283,7 +283,7 @@ namespace VellaVia
             }
 
             // The gain is clamped to 0–1 and then given as a whole percent, e.g. 0.456 becomes 46.
-            return (int)Math.Round(Math.Round(Math.Max(0, Math.Min(1.0, gain)) * 100));
+            return (int)Math.Round(Math.Max(0, Math.Min(1.0, gain)) * 100);
         }
 
         private void Yt_VideoEnded(object? sender, EventArgs e)
