@@ -85,9 +85,9 @@ namespace VellaVia
                 var probe = Path.Combine(beside, ".write-test");
                 File.WriteAllText(probe, "");
                 File.Delete(probe);
-                // Beside the video the name carries no id, because that folder only holds audio
-                // for videos in that same folder.
-                return Path.Combine(beside, name + ".wav");
+                // Beside the video the name carries no id but keeps the video's extension, because
+                // that folder only holds audio for videos in that same folder.
+                return Path.Combine(beside, Path.GetFileName(videoFile) + ".wav");
             }
             catch
             {
