@@ -412,9 +412,10 @@ namespace VellaVia
 
         private void PostToOwner(Action work)
         {
-            if (!_owner.IsAvailable) return;
+            if (!_owner.IsAvailable) { lock (_sync) _postQueued = false; return; }
             try { _owner.Post(work); }
-            catch (InvalidOperationException) { /* UI thread already gone — nothing to update */ }
+            catch (InvalidOperationException) { lock (_sync) _postQueued = false; /* UI thread already gone — nothing to update */ }
+            catch { lock (_sync) _postQueued = false; throw; }
         }
 
         private void ApplyPending()

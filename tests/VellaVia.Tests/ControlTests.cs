@@ -9,7 +9,7 @@ namespace VellaVia.Tests;
 /// <summary>The receivers' UI thread: what they post waits in the test's PumpContext until the test pumps it.</summary>
 file sealed class PumpDispatcher(PumpContext ui) : IUiDispatcher
 {
-    public bool IsAvailable => true;
+    public bool IsAvailable { get; set; } = true;
     public void Post(Action action) => ui.Post(_ => action(), null);
 }
 
@@ -497,7 +497,8 @@ public class ArtNetControlTests
         var latch = Make.Cue("dmx2", 3, c => { c.Triggers.DmxEnabled = true; c.Triggers.DmxChannel = 7; });
         var rig = new Rig(release, latch);
         // As the programs join it: ArtNetReceiver.ChannelChanged → ShowRunner.DmxChanged.
-        using var receiver = new ArtNetReceiver(new PumpDispatcher(rig.Ui));
+        var ui = new PumpDispatcher(rig.Ui) { IsAvailable = false };
+        using var receiver = new ArtNetReceiver(ui);
         receiver.ChannelChanged += rig.Runner.DmxChanged;
         Assert.Null(receiver.Start("127.0.0.1", 0, 0, 1));
         using var desk = new UdpClient(AddressFamily.InterNetwork);
@@ -508,6 +509,9 @@ public class ArtNetControlTests
             rig.RunUntil(applied);
         }
 
+        // A frame that comes before the window can take it is dropped; the next ones still get through.
+        Frame(1, 200, () => receiver.MonitorSnapshot(1, new byte[512], out var packets, out _) && packets > 0);
+        ui.IsAvailable = true;
         Frame(1, 200, () => receiver.HasData);
         Assert.False(rig.Show.Engine.IsPlaying);           // the first frame is only the baseline
         Frame(1, 0, () => receiver.Level(7) == 0);
