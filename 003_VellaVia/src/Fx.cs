@@ -14,6 +14,8 @@ public static class EffectPresets
     /// failed.
     /// </summary>
     private static Dictionary<string, List<EffectPreset>>? _user;
+    // True when the stored file exists but could not be read; it is then never overwritten.
+    private static bool _readFailed;
 
     // Knob values always read as the same kind of thing — a plain table.
     private static Dictionary<string, double> V(params object[] pairs)
@@ -155,7 +157,7 @@ public static class EffectPresets
                 if (read != null) _user = read;
             }
         }
-        catch { }
+        catch { _readFailed = true; }
         // Every preset that comes from the file counts as the user's, whatever the file says.
         foreach (var list in _user.Values)
             foreach (var p in list) p.IsUser = true;
@@ -163,6 +165,8 @@ public static class EffectPresets
 
     private static void SaveUser()
     {
+        // Presets saved after a failed read stay in memory only, so the stored ones survive.
+        if (_readFailed) return;
         try
         {
             // Creating a folder that already exists does nothing. The whole dictionary is
