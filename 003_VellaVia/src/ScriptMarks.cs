@@ -128,15 +128,16 @@ public static class ScriptMarks
         File.Exists(FileBeside(scriptFile, setName)) || File.Exists(FileFallback(scriptFile, setName));
 
     /// <summary>
-    /// The marks saved for this set, or null when there are none. The copy beside the script
+    /// The marks saved for this set, or null when there are none. The copy written last
     /// wins when both exist.
     /// </summary>
     public static string? Load(string scriptFile, string setName)
     {
         if (string.IsNullOrWhiteSpace(scriptFile)) return null;
-        // The copy beside the script is tried first; if reading it throws, the fallback copy is
-        // tried next.
-        foreach (var file in new[] { FileBeside(scriptFile, setName), FileFallback(scriptFile, setName) })
+        // The copy written last is tried first (beside the script on a tie); if reading it throws,
+        // the other copy is tried next.
+        foreach (var file in new[] { FileBeside(scriptFile, setName), FileFallback(scriptFile, setName) }
+                     .OrderByDescending(WrittenAt))
         {
             try
             {
@@ -150,6 +151,12 @@ public static class ScriptMarks
         return null;
     }
 
+    static DateTime WrittenAt(string file)
+    {
+        try { return File.GetLastWriteTimeUtc(file); }
+        catch { return DateTime.MinValue; }
+    }
+
     /// <summary>
     /// Saves the marks beside the script, or in the fallback folder when that can't be written.
     /// </summary>
@@ -158,7 +165,7 @@ public static class ScriptMarks
         if (string.IsNullOrWhiteSpace(scriptFile) || json is null) return false;
         if (TryWrite(FileBeside(scriptFile, setName), json)) return true;
         // A fallback copy left by an earlier save stays in place when the write beside the script
-        // works. Load still reads the copy beside the script first.
+        // works. Load reads the copy written last first.
         return TryWrite(FileFallback(scriptFile, setName), json);
     }
 

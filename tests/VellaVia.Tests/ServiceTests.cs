@@ -561,6 +561,12 @@ public class ScriptNotesTests : LocalDataTest
         Assert.Equal(new[] { "Main", "Anna B" }, ScriptMarks.SetNames(script));
         Assert.Equal("{\"marks\":[2]}", ScriptMarks.Load(script, "Anna B"));
         Assert.Null(ScriptMarks.Load(script, "Ben"));
+        // An older copy beside the script that can no longer be replaced: the newer marks saved
+        // elsewhere are the ones that load.
+        File.SetLastWriteTimeUtc(script + ".Anna B.sonusnotes", DateTime.UtcNow.AddMinutes(-1));
+        Directory.CreateDirectory(script + ".Anna B.sonusnotes.tmp");
+        Assert.True(ScriptMarks.Save(script, "Anna B", "{\"marks\":[4]}"));
+        Assert.Equal("{\"marks\":[4]}", ScriptMarks.Load(script, "Anna B"));
 
         // A folder that can't be written to (here: a file stands where the folder should be).
         string blocked = Path.Combine(dir, "readonly");
