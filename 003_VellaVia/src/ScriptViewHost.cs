@@ -46,10 +46,10 @@ public sealed class ScriptViewHost
             if (!_callSheetSent) { _callSheetSent = true; Send(new JsonObject { ["type"] = "callsheet" }); }
             else
             {
-                // Keep the callback first: CancelRequests clears it, along with the print
-                // request's fields.
+                // Keep the callback first: only the call-sheet fields are cleared here, so a
+                // print request still waiting is left for the block below.
                 var done = _callSheetDone;
-                CancelRequests();
+                _callSheetDone = null; _callSheetProgress = null; _callSheetSent = false;
                 // Clone gives an element that does not depend on the parsed document's lifetime.
                 done(JsonDocument.Parse("{\"error\":\"Script View restarted while reading the script. Try again; if it keeps happening, the script may be too big to read at once.\"}").RootElement.Clone());
             }
@@ -61,7 +61,7 @@ public sealed class ScriptViewHost
             else
             {
                 var done = _printDone;
-                CancelRequests();
+                _printRequest = null; _printDone = null; _printProgress = null; _printPages = null; _printSent = false;
                 done(new List<byte[]>(), "Script View restarted while drawing the pages. Try again; if it keeps happening, the script may be too big to print at once.");
             }
         }
