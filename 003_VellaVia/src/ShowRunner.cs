@@ -99,7 +99,7 @@ namespace VellaVia
         /// <summary>The group a row belongs to, or null when it is not grouped.</summary>
         public CueItem ContainerOf(CueItem cue)
         {
-            var i = IndexOf(cue);
+            var i = cue != null && cue.Nested ? IndexOf(cue) : -1;
             // Walks upward through nested rows; the first unnested row that isn't a container ends
             // the search.
             for (int k = i - 1; k >= 0; k--)
