@@ -25,6 +25,7 @@ namespace VellaVia
         private double _backupLastTickMs = -1;
         private string _backupLastSignature = "";
         private double _handoverRevertAtMs = -1;
+        private double _followsBuiltAtMs = -1;
         /// <summary>When a backup was last heard running as the main system (-1 = none right now).</summary>
         private double _otherMainAtMs = -1;
         /// <summary>Backup's side: this operator's fingerprint and content.</summary>

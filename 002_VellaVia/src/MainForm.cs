@@ -222,6 +222,7 @@ public partial class MainForm : Form, IStageConsole
         if (!ReferenceEquals(playRow, _playheadRow)) SetPlayhead(playRow);
         // Pending follows of continue cues: re-arm with the main's remaining time
         _show.PendingFollows.Clear();
+        _followsBuiltAtMs = now;
         foreach (var f in st.Follows)
         {
             var src = FindBackupItem(f.Id, false);
@@ -285,12 +286,11 @@ public partial class MainForm : Form, IStageConsole
         var link = _backupLink;
         // Only a backup can be promoted; once the role is Main, further calls do nothing.
         if (link == null || BackupRole != RedundancyRole.Backup) return;
-        // Pending follows hold the main's remaining time as of the last state. Advance them by the
-        // time since that state arrived. Example: 2.0 s remaining, state arrived 0.6 s ago, gives
-        // 1.4 s.
-        if (link.StateArrivedMs >= 0)
+        // Pending follows hold the main's remaining time as of their last rebuild. Advance them by
+        // the time since then. Example: 2.0 s remaining, rebuilt 0.6 s ago, gives 1.4 s.
+        if (link.StateArrivedMs >= 0 && _followsBuiltAtMs >= 0)
         {
-            double shift = (link.NowMs - link.StateArrivedMs) / 1000.0;
+            double shift = (link.NowMs - _followsBuiltAtMs) / 1000.0;
             foreach (var f in _pendingFollows) f.Remaining = Math.Max(0, f.Remaining - shift);
         }
         // The role switches first, so the timecode mute, the takeover message and the indicators
