@@ -148,7 +148,7 @@ namespace VellaVia
             else
                 f = (v - p.Min) / Math.Max(1e-9, (p.Max - p.Min));
             // The fraction is clamped to 0–1, so out-of-range values pin the slider to an end.
-            return (int)Math.Round(Math.Round(Math.Max(0, Math.Min(1, f)) * 1000));
+            return (int)Math.Round(Math.Max(0, Math.Min(1, f)) * 1000);
         }
 
         private static double FromSlider(EffectParameter p, int s)
