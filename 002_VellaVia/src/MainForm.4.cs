@@ -517,8 +517,8 @@ namespace VellaVia
         {
             // Slider steps are 1/MaxTransitionSec of a second: the requested seconds are clamped
             // to 0..MaxTransitionSec and multiplied by MaxTransitionSec.
-            var steps = (int)Math.Round(Math.Round(Math.Max(0, Math.Min(MaxTransitionSec, seconds))
-                                                   * MaxTransitionSec));
+            var steps = (int)Math.Round(Math.Max(0, Math.Min(MaxTransitionSec, seconds))
+                                        * MaxTransitionSec);
             if (trkTransition.Value != steps)
             {
                 trkTransition.Value = steps;
