@@ -9,8 +9,7 @@ using NAudio.Wave;
 namespace VellaVia;
 
 /// <summary>
-/// The show's timecode clock, and the generator behind the MIDI Timecode / SMPTE LTC outputs
-/// (spec §Timecode).
+/// The show's timecode clock, and the generator behind the MIDI Timecode / SMPTE LTC outputs.
 /// </summary>
 /// <remarks>
 /// One master clock per show, fed to one MIDI port and/or LTC, which can chase an external
@@ -18,22 +17,22 @@ namespace VellaVia;
 /// <para><b>Clock core.</b> <c>baseFrame + elapsed * realFps</c>. The base is reset on
 /// locate/start (and by a chase that is out of tolerance); <c>CurrentFrame</c> is the floor of
 /// the exact frame.</para>
-/// <para><b>Mixer</b> (spec §13). <c>Muted</c> silences the output without stopping the thread:
+/// <para><b>Mixer</b>. <c>Muted</c> silences the output without stopping the thread:
 /// the MTC send loop pauses (re-anchoring so it doesn't fire a catch-up burst of stale
 /// quarter-frame ticks), and the LTC buffer keeps flowing as pure silence (keeping the device
 /// open). Like all other mixing, this changes <b>nothing</b> about the running-state;
 /// un-muting snaps the FULL TIMECODE to where the show is now rather than continuing from where
 /// it muted.</para>
-/// <para><b>MTC out</b> (spec §Timecode.MtcSend): a quarter-frame ticker (MIDI status 0xF1,
+/// <para><b>MTC out</b>: a quarter-frame ticker (MIDI status 0xF1,
 /// eight pieces per frame) plus a Full-Frame SysEx (F0 7F 7F 01 01 hh mm ss ff F7) on every
 /// locate/start/un-mute. The rate bits in both carry the rate code. Drop-frame counts visible
 /// numbers (the usual MTC convention), so the stream ticks at 29.97 there.</para>
-/// <para><b>LTC out</b> (spec §Timecode.LtcSend): an IEEE-float ISampleProvider emitting the
+/// <para><b>LTC out</b>: an IEEE-float ISampleProvider emitting the
 /// standard biphase-mark frame, ALWAYS describing "now" — the bits are computed when each frame
 /// starts playing, with an extra polarity toggle at a '1' bit's mid-period.
 /// See <see cref="LtcGenerator"/>.
 /// </para>
-/// <para><b>The MIDI-out pool</b> (spec §Timecode end): one <c>MidiOut</c> per port must be
+/// <para><b>The MIDI-out pool</b>: one <c>MidiOut</c> per port must be
 /// shared by MTC and CUE FIRE — two instances on one port corrupt each other's event/sysex
 /// stream — so both acquire the same instance from a shared, refcounted pool
 /// (<see cref="MidiOutPool"/>).</para>
@@ -99,7 +98,7 @@ public sealed class TimecodeGenerator : IDisposable
     /// LTC, see <see cref="LtcValue"/>, the same value shifted by <see cref="LtcOffsetMs"/>.</summary>
     public TimecodeValue CurrentValue => FrameToValue(CurrentFrame);
 
-    /// <summary>LTC's timing offset in milliseconds (spec §Timecode). 0 = exactly the clock;
+    /// <summary>LTC's timing offset in milliseconds. 0 = exactly the clock;
     /// clamped ±500.</summary>
     public int LtcOffsetMs { get; set; }
     /// <summary>The clock value for what LTC goes OUT as right now — <c>CurrentValue</c> plus the
@@ -160,7 +159,7 @@ public sealed class TimecodeGenerator : IDisposable
         StateChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    /// <summary>Chasing (spec §Timecode.Chased): locates to an external target when the clock
+    /// <summary>Chasing: locates to an external target when the clock
     /// is more than `toleranceFrames` away from it, then runs or stops the clock.
     /// The tolerance keeps per-packet jitter on a live timecode input from relocating on every
     /// packet.</summary>
@@ -303,7 +302,7 @@ public sealed class TimecodeGenerator : IDisposable
         _ltc = null;
     }
 
-    // --- MTC master (spec §Timecode.MtcSend) -------------------------------------------------
+    // --- MTC master -------------------------------------------------------------------------
 
     [System.Runtime.InteropServices.DllImport("winmm.dll")] private static extern uint timeBeginPeriod(uint period);
     [System.Runtime.InteropServices.DllImport("winmm.dll")] private static extern uint timeEndPeriod(uint period);
@@ -405,7 +404,7 @@ public sealed class TimecodeGenerator : IDisposable
 
 /// <summary>
 /// The LTC path: an IEEE-float provider that's ALWAYS silent-or-playing — there's nothing
-/// to "start" on this device, the stream just idles between frames (spec §Timecode.LtcSend).
+/// to "start" on this device, the stream just idles between frames.
 /// Each 80-bit frame's bits are computed when the frame STARTS playing, so it's describing
 /// "now", not when it was queued.
 /// </summary>
@@ -481,7 +480,7 @@ public sealed class LtcGenerator : ISampleProvider
                 }
             }
 
-            // Mixer mute (spec §13): silence, while the stream itself keeps running.
+            // Mixer mute: silence, while the stream itself keeps running.
             if (_gen.Muted) v = 0;
             int o = offset + i * _channels;
             for (int c = 0; c < _channels; c++) buffer[o + c] = (c == _channel ? v : 0);
@@ -541,7 +540,7 @@ public sealed class LtcGenerator : ISampleProvider
 }
 
 /// <summary>
-/// Timecode helpers for cues (spec §Timecode): a cue's start and end points as frames on the
+/// Timecode helpers for cues: a cue's start and end points as frames on the
 /// show's generator clock, and the indicative duration between two points.
 /// </summary>
 public static class TimecodeOutput
@@ -573,7 +572,7 @@ public static class TimecodeOutput
         return Generator.ValueToFrame(tc);
     }
 
-    /// <summary>The INDICATIVE duration (spec §Timecode.Duration): the difference between the
+    /// <summary>The INDICATIVE duration: the difference between the
     /// two points in seconds — NOT a timed auto-advance. Both ends are read at the generator's
     /// rate; returns -1 if either point's unparseable or the span isn't positive.</summary>
     public static double RangeSecondsOf(string? startText, string? endText)

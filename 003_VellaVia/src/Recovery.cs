@@ -5,7 +5,7 @@ using System.Text.Json;
 
 namespace VellaVia
 {
-    /// <summary>Crash recovery (§2.15).</summary>
+    /// <summary>Crash recovery.</summary>
     public class RecoveryInfo
     {
         public string OriginalFile { get; set; } = "";

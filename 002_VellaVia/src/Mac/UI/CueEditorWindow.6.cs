@@ -67,7 +67,7 @@ public sealed partial class CueEditorWindow : Window
         KeyframesButtonsEnabled();
     }
 
-    /// <summary>The first line the strip shows for a tool (.3.96 · .3.80).</summary>
+    /// <summary>The first line the strip shows for a tool.</summary>
     private static string WaveHint(int mode) => mode switch
     {
         0 => "Trim: drag IN / OUT, or click to move the nearest one.",
@@ -80,7 +80,7 @@ public sealed partial class CueEditorWindow : Window
 
     /// <summary>
     /// What a click on the waveform means: the trim window, the volume curve, the
-    /// pan curve (.3.80) or show-control keys. Switching to volume or pan seeds the
+    /// pan curve or show-control keys. Switching to volume or pan seeds the
     /// curve with the cue's own when the waveform has none yet.
     /// </summary>
     private void SetWaveMode(int mode)
@@ -275,7 +275,7 @@ public sealed partial class CueEditorWindow : Window
         {
             _work.PanEnvelope = _panKeys
                 .Select(k => new EnvelopePoint((double)(k.t.Value ?? 0),
-                    (double)(k.val.Value ?? 0) / 100.0))        // rows are -100..100 % (.3.41)
+                    (double)(k.val.Value ?? 0) / 100.0))        // rows are -100..100 %
                 .OrderBy(p => p.TimeSec).ToArray();
         }
 
