@@ -28,5 +28,5 @@ public partial class SettingsForm : Form
     /// <summary>
     /// Ignores sender and event arguments; it only forwards the click to FlowGoKeys.
     /// </summary>
-    private void om(object s, EventArgs e) => FlowGoKeys();
+    private void FlowGoKeys_Click(object s, EventArgs e) => FlowGoKeys();
 }
