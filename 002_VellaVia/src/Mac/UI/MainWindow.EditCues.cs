@@ -207,14 +207,14 @@ public sealed partial class MainWindow : Window, IScriptViewApp
             // Four cells across with 8 px of padding and three 4 px gaps; the pitch is one cell
             // plus a gap. Before layout the width falls back to 380, giving (380 - 20) / 4 = 90
             // plus 4 = 94 per column. A cell is never narrower than 20.
-            return Math.Max(20.0, (width - 8 - 3 * 4) / 4.0) + 4;
+            return Math.Max(20.0, (width - 8 - 3 * 4) / HitColumns) + 4;
         }
     }
 
     private bool HitFits(CueItem hit, int x, int y)
     {
         int w = Math.Max(1, hit.GridW), h = Math.Max(1, hit.GridH);
-        if (x < 0 || y < 0 || x + w > 4) return false;   // four cells across
+        if (x < 0 || y < 0 || x + w > HitColumns) return false;   // four cells across
         foreach (var other in _runner.Hits)
         {
             if (other == hit || other.HitPage != hit.HitPage) continue;
@@ -233,7 +233,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
 
     private bool HitFitsSize(CueItem hit, int x, int y, int w, int h)
     {
-        if (x < 0 || y < 0 || x + w > 4) return false;
+        if (x < 0 || y < 0 || x + w > HitColumns) return false;
         foreach (var other in _runner.Hits)
         {
             if (other == hit || other.HitPage != hit.HitPage) continue;
@@ -257,7 +257,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
         {
             // X is kept inside the four columns for the hit's width. Y has no lower limit; the
             // grid grows downward.
-            x = Math.Max(0, Math.Min(4 - b.w, b.x + dx));
+            x = Math.Max(0, Math.Min(HitColumns - b.w, b.x + dx));
             y = Math.Max(0, b.y + dy);
             w = b.w; h = b.h;
             // Onto another hit? Swap the two when both fit where the other was.
@@ -275,7 +275,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
         else
         {
             x = b.x; y = b.y;
-            w = Math.Max(1, Math.Min(4 - b.x, b.w + dx));
+            w = Math.Max(1, Math.Min(HitColumns - b.x, b.w + dx));
             // A resize keeps the top-left corner fixed, stays within the columns right of it, and
             // is never taller than eight rows.
             h = Math.Max(1, Math.Min(8, b.h + dy));
@@ -327,10 +327,10 @@ public sealed partial class MainWindow : Window, IScriptViewApp
         var startA = _hitStartCell;
         if (!_hitDragChanged) Checkpoint("Swap quick hits");
         // Each X is clamped so a wider hit doesn't run past the fourth column at its new spot.
-        a.GridX = Math.Min(posB.Item1, 4 - aw); a.GridY = posB.Item2;
+        a.GridX = Math.Min(posB.Item1, HitColumns - aw); a.GridY = posB.Item2;
         // The dragged hit may already have moved during this drag, so the other hit goes to where
         // the dragged one started, not where it is now.
-        b.GridX = Math.Min(startA.x, 4 - bw); b.GridY = startA.y;
+        b.GridX = Math.Min(startA.x, HitColumns - bw); b.GridY = startA.y;
         if (HitFitsSize(a, a.GridX, a.GridY, aw, ah)
             && HitFitsSize(b, b.GridX, b.GridY, bw, bh)) return true;
         // Either hit not fitting puts both back where they were when the swap was tried.
@@ -449,7 +449,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
         if (!editor.Saved) return;
         _undo.Push(before);
         // The edited width may push the hit past the fourth column; its X moves left to fit.
-        hit.GridX = Math.Min(hit.GridX, 4 - Math.Max(1, hit.GridW));
+        hit.GridX = Math.Min(hit.GridX, HitColumns - Math.Max(1, hit.GridW));
         // Only the size and the cell it started in are put back; every other edit stays.
         if (!HitFits(hit, hit.GridX, hit.GridY))
         {

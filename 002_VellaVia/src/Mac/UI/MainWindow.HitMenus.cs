@@ -524,13 +524,13 @@ public sealed partial class MainWindow : Window, IScriptViewApp
         hit.HitPage = page;
         // The grid is 4 columns wide. Width is held to 1..4 and height to at least 1, and 0 or
         // less gives 2. For example, GridW 6 becomes 4 and GridW 0 becomes 2.
-        int w = Math.Max(1, Math.Min(4, hit.GridW <= 0 ? 2 : hit.GridW));
+        int w = Math.Max(1, Math.Min(HitColumns, hit.GridW <= 0 ? 2 : hit.GridW));
         int h = Math.Max(1, hit.GridH <= 0 ? 2 : hit.GridH);
         hit.GridW = w; hit.GridH = h;
         // Rows are scanned top to bottom, up to 1000. If no spot fits, the hit is on the new page
         // but keeps its old GridX and GridY.
         for (int y = 0; y < 1000; y++)
-            for (int x = 0; x + w <= 4; x++)
+            for (int x = 0; x + w <= HitColumns; x++)
                 if (HitFits(hit, x, y)) { hit.GridX = x; hit.GridY = y; return; }
     }
 }

@@ -327,7 +327,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
         if (width <= 0) width = 380;
         // Column pitch is a quarter of the width less 20px of padding and scrollbar, at least 20,
         // plus the 4px gap. At a width of 380 that gives (380 - 20) / 4 + 4 = 94.
-        double unit = Math.Max(20, (width - 8 - 12) / 4) + 4; // column width + the 4px margin
+        double unit = Math.Max(20, (width - 8 - 12) / HitColumns) + 4; // column width + the 4px margin
         const double row = 34, pad = 4;
 
         double bottom = 0;
@@ -340,11 +340,11 @@ public sealed partial class MainWindow : Window, IScriptViewApp
             if (!b.IsVisible) continue;
             // Width is held to 1..4 columns and height to at least one row, so a bad saved size
             // still draws.
-            int w = Math.Max(1, Math.Min(4, h.GridW));
+            int w = Math.Max(1, Math.Min(HitColumns, h.GridW));
             int hh = Math.Max(1, h.GridH);
             // The left column is clamped so a button never runs past the fourth column. A 3-wide
             // button at GridX 2 is drawn from column 1.
-            double x = pad + Math.Min(4 - w, h.GridX) * unit;
+            double x = pad + Math.Min(HitColumns - w, h.GridX) * unit;
             double y = pad + h.GridY * row;
             // The 4px gap is taken off the size and not the pitch, so neighbouring buttons don't
             // touch.
