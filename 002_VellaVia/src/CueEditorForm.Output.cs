@@ -59,8 +59,8 @@ public partial class CueEditorForm
             panOut.Layout = _outLayout;
             panOut.Routing = r;
             // Width 0–1 maps to 0–100, so 0.75 becomes 75.
-            trkOutWidth.Value = (int)Math.Round(Math.Round(r.Width * 100));
-            trkOutLfe.Value = (int)Math.Round(Math.Round(r.LfeLevel * 100));
+            trkOutWidth.Value = (int)Math.Round(r.Width * 100);
+            trkOutLfe.Value = (int)Math.Round(r.LfeLevel * 100);
             chkOutCenter.Checked = r.UseCenter;
             bool hasLfe = Enumerable.Range(0, chCount).Any(n => Speakers.IsLfe(_outLayout, n));
             trkOutLfe.Visible = lblOutLfe.Visible = lblOutLfeValue.Visible = hasLfe;

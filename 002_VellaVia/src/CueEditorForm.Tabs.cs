@@ -122,8 +122,8 @@ namespace VellaVia
                 LoadKeyframes();
 
                 // The faders snap to whole dB / whole centipans — round into the fader's range.
-                trkVolume.Value = Clamp((int)Math.Round(Math.Round(_working.VolumeDb)), trkVolume.Minimum, trkVolume.Maximum);
-                trkPan.Value = Clamp((int)Math.Round(Math.Round(_working.Pan * 100.0)), trkPan.Minimum, trkPan.Maximum);
+                trkVolume.Value = Clamp((int)Math.Round(_working.VolumeDb), trkVolume.Minimum, trkVolume.Maximum);
+                trkPan.Value = Clamp((int)Math.Round(_working.Pan * 100.0), trkPan.Minimum, trkPan.Maximum);
                 lblPanCenter.ForeColor = trkPan.Value == 0 ? Theme.Playhead : Theme.TextDim;
             }
             finally

@@ -366,7 +366,7 @@ namespace VellaVia
             // "100%" gives 255 and "20%" gives 51. An unreadable level becomes -1, and nothing
             // here clamps a value above 255 or a percent over 100.
             if (l.EndsWith("%"))
-            { double p = 0; level = double.TryParse(l.TrimEnd('%'), NumberStyles.Float, inv, out p) ? (int)Math.Round(Math.Round(p * 2.55)) : -1; }
+            { double p = 0; level = double.TryParse(l.TrimEnd('%'), NumberStyles.Float, inv, out p) ? (int)Math.Round(p * 2.55) : -1; }
             else if (!int.TryParse(l, NumberStyles.Integer, inv, out level)) level = -1;
             double fade = 0; double.TryParse(Convert.ToString(r.Cells[colDmxFade.Name].Value), NumberStyles.Float, inv, out fade);
             double atSec = 0;

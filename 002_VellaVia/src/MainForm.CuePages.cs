@@ -394,7 +394,7 @@ public partial class MainForm : Form, IStageConsole
         if (word == "previous" || word == "prev") { ShowCuePage(Math.Max(0, _cuePage - 1)); return; }
         // A bare page address takes a 1-based number argument, rounded to the nearest whole
         // number.
-        if (word == "") { if (msg.TryGetNumber(out var n, out _)) ShowCuePage((int)Math.Round(Math.Round(n)) - 1); return; }
+        if (word == "") { if (msg.TryGetNumber(out var n, out _)) ShowCuePage((int)Math.Round(n) - 1); return; }
         // The number is 1-based and ShowCuePage clamps it, so page/0 gives the first page and
         // page/99 the last.
         if (int.TryParse(word, out var num)) { ShowCuePage(num - 1); return; }

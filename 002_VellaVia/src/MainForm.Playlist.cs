@@ -224,7 +224,7 @@ namespace VellaVia
                             // Rounded to whole dB and clamped first, because TrackBar.Value throws
                             // outside Minimum..Maximum. The slider's ValueChanged then updates the
                             // master level.
-                            trkMaster.Value = Math.Max(trkMaster.Minimum, Math.Min(trkMaster.Maximum, (int)Math.Round(Math.Round(vol))));
+                            trkMaster.Value = Math.Max(trkMaster.Minimum, Math.Min(trkMaster.Maximum, (int)Math.Round(vol)));
                         }
                         break;
                     }
@@ -590,8 +590,8 @@ namespace VellaVia
             _loading = true;
             try
             {
-                trkMaster.Value = Math.Max(trkMaster.Minimum, Math.Min(trkMaster.Maximum, (int)Math.Round(Math.Round(masterDb))));
-                trkDim.Value = Math.Max(trkDim.Minimum, Math.Min(trkDim.Maximum, (int)Math.Round(Math.Round(dimDb))));
+                trkMaster.Value = Math.Max(trkMaster.Minimum, Math.Min(trkMaster.Maximum, (int)Math.Round(masterDb)));
+                trkDim.Value = Math.Max(trkDim.Minimum, Math.Min(trkDim.Maximum, (int)Math.Round(dimDb)));
                 // Assigned directly as well, because setting a slider to the value it already
                 // holds raises no ValueChanged.
                 _master.MasterDb = trkMaster.Value;

@@ -66,10 +66,10 @@ public class QuickHitGrid : Panel
     Rectangle CellBounds(Rectangle cell)
     {
         // Round each edge once, so a 2-wide button is exactly two single cells wide.
-        int x = Pad + (int)Math.Round(Math.Round(cell.X * PitchX));
-        int right = Pad + (int)Math.Round(Math.Round((cell.X + cell.Width) * PitchX)) - Gap;
-        int y = Pad + (int)Math.Round(Math.Round(cell.Y * PitchY));
-        int bottom = Pad + (int)Math.Round(Math.Round((cell.Y + cell.Height) * PitchY)) - Gap;
+        int x = Pad + (int)Math.Round(cell.X * PitchX);
+        int right = Pad + (int)Math.Round((cell.X + cell.Width) * PitchX) - Gap;
+        int y = Pad + (int)Math.Round(cell.Y * PitchY);
+        int bottom = Pad + (int)Math.Round((cell.Y + cell.Height) * PitchY) - Gap;
         return new Rectangle(x, y, Math.Max(10, right - x), Math.Max(10, bottom - y));
     }
 

@@ -343,10 +343,10 @@ public class RehearsalForm : Form
             SetLoop(saved.LoopOn);
             // Saved values are clamped to the slider ranges, because TrackBar.Value and
             // NumericUpDown.Value throw outside Minimum..Maximum.
-            trkVolume.Value = Clamp((int)Math.Round(Math.Round(saved.VolumeDb)), trkVolume.Minimum, trkVolume.Maximum);
-            trkPan.Value = Clamp((int)Math.Round(Math.Round(saved.Pan * 100)), trkPan.Minimum, trkPan.Maximum);
-            trkSpeed.Value = Clamp((int)Math.Round(Math.Round(saved.SpeedPct)), trkSpeed.Minimum, trkSpeed.Maximum);
-            trkPitch.Value = Clamp((int)Math.Round(Math.Round(saved.PitchSemitones)), trkPitch.Minimum, trkPitch.Maximum);
+            trkVolume.Value = Clamp((int)Math.Round(saved.VolumeDb), trkVolume.Minimum, trkVolume.Maximum);
+            trkPan.Value = Clamp((int)Math.Round(saved.Pan * 100), trkPan.Minimum, trkPan.Maximum);
+            trkSpeed.Value = Clamp((int)Math.Round(saved.SpeedPct), trkSpeed.Minimum, trkSpeed.Maximum);
+            trkPitch.Value = Clamp((int)Math.Round(saved.PitchSemitones), trkPitch.Minimum, trkPitch.Maximum);
             nudRampStep.Value = Clamp((int)Math.Round(saved.RampStepPct), (int)nudRampStep.Minimum, (int)nudRampStep.Maximum);
             nudRampLoops.Value = Clamp(saved.RampLoops, (int)nudRampLoops.Minimum, (int)nudRampLoops.Maximum);
             if (saved.RampByLoops) rbRampLoops.Checked = true; else rbRampStep.Checked = true;
@@ -926,10 +926,10 @@ public class RehearsalForm : Form
             case "in": SetRegion(value, wav.EndSec); break;
             case "out": SetRegion(wav.StartSec, value); break;
             case "whole": SetRegion(0, _source.DurationSec); break;
-            case "speed": trkSpeed.Value = Clamp((int)Math.Round(Math.Round(value)), trkSpeed.Minimum, trkSpeed.Maximum); break;
-            case "pitch": trkPitch.Value = Clamp((int)Math.Round(Math.Round(value)), trkPitch.Minimum, trkPitch.Maximum); break;
-            case "volume": trkVolume.Value = Clamp((int)Math.Round(Math.Round(value)), trkVolume.Minimum, trkVolume.Maximum); break;
-            case "pan": trkPan.Value = Clamp((int)Math.Round(Math.Round(value)), trkPan.Minimum, trkPan.Maximum); break;
+            case "speed": trkSpeed.Value = Clamp((int)Math.Round(value), trkSpeed.Minimum, trkSpeed.Maximum); break;
+            case "pitch": trkPitch.Value = Clamp((int)Math.Round(value), trkPitch.Minimum, trkPitch.Maximum); break;
+            case "volume": trkVolume.Value = Clamp((int)Math.Round(value), trkVolume.Minimum, trkVolume.Maximum); break;
+            case "pan": trkPan.Value = Clamp((int)Math.Round(value), trkPan.Minimum, trkPan.Maximum); break;
             // relative: add a step, however far away the control happens to be right now, so a push-encoder
             // or a second thumb can each be trusted not to know where the other one left it
             case "toout": MovePlayhead(wav.EndSec); break;

@@ -325,8 +325,8 @@ public partial class SettingsForm : Form
         } else if ((now - _monRateAt).TotalMilliseconds >= 1000) {
             // The rate is worked out only once at least a second has passed, scaled to one second.
             // For example, 88 packets over 1100 ms gives 80 packets/sec.
-            _monRate = (int)Math.Round(Math.Round((packets - _monLastPackets)
-                                                  * 1000.0 / (now - _monRateAt).TotalMilliseconds));
+            _monRate = (int)Math.Round((packets - _monLastPackets)
+                                       * 1000.0 / (now - _monRateAt).TotalMilliseconds);
             _monLastPackets = packets;
             _monRateAt = now;
         }
