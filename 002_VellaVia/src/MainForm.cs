@@ -133,11 +133,10 @@ public partial class MainForm : Form, IStageConsole
         // A negative time means never heard. Example: now 12500, at 10000 gives "2.50 s ago".
         string Age(double at) { return at < 0 ? "never" : $"{(now - at) / 1000:0.00} s ago"; }
                                 var st = _backupState;
-        string heard = $"[Last state from the main {Age(link.LastStateAtMs)}, last heartbeat {Age(link.LastAliveAtMs)}, " +
-                       $"main's window busy {link.MainUiAgeMs / 1000:0.00} s at that heartbeat, round trip " +
-                       $"{(double.IsNaN(link.RttMs) ? "unknown" : $"{link.RttMs:0.0} ms")}, main's audio {(st == null ? "unknown" : st.AudioOk ? "OK" : "FAILED")}, " +
-                       $"take over after {Settings.BackupTakeoverMs} ms.]";
-        return heard;
+        return $"[Last state from the main {Age(link.LastStateAtMs)}, last heartbeat {Age(link.LastAliveAtMs)}, " +
+               $"main's window busy {link.MainUiAgeMs / 1000:0.00} s at that heartbeat, round trip " +
+               $"{(double.IsNaN(link.RttMs) ? "unknown" : $"{link.RttMs:0.0} ms")}, main's audio {(st == null ? "unknown" : st.AudioOk ? "OK" : "FAILED")}, " +
+               $"take over after {Settings.BackupTakeoverMs} ms.]";
     }
 
     // the word used for the backup computer's state right now

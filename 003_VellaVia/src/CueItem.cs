@@ -185,12 +185,11 @@ namespace VellaVia
         /// </summary>
         public static CueItem CreateYouTube(string url, string title)
         {
-            var c = new CueItem
+            return new CueItem
             {
                 DisplayName = string.IsNullOrWhiteSpace(title) ? "YouTube video" : title,
                 YouTubeUrl = url,
             };
-            return c;
         }
 
         // ---- Visual Controls hit area (page-2 dashboard tile) ----

@@ -62,8 +62,7 @@ public sealed partial class CueEditorWindow : Window
 
     private Button PreviewButton(string text, IBrush back)
     {
-        var b = new Button { Content = text, Background = back, Foreground = Brushes.White, Height = 30, MinHeight = 30, MinWidth = 100, Padding = new Thickness(16, 0), VerticalContentAlignment = VerticalAlignment.Center, HorizontalContentAlignment = HorizontalAlignment.Center, CornerRadius = new CornerRadius(0) };
-        return b;
+        return new Button { Content = text, Background = back, Foreground = Brushes.White, Height = 30, MinHeight = 30, MinWidth = 100, Padding = new Thickness(16, 0), VerticalContentAlignment = VerticalAlignment.Center, HorizontalContentAlignment = HorizontalAlignment.Center, CornerRadius = new CornerRadius(0) };
     }
 
     private Control PreviewRow()

@@ -114,7 +114,7 @@ namespace VellaVia.Mac.UI
             hint.Margin = new Thickness(0, 0, 0, 4);
             hint.TextTrimming = TextTrimming.CharacterEllipsis;
             content.Children.Add(hint);
-            var btn = new Button
+            return new Button
             {
                 Content = content,
                 Background = back,
@@ -129,7 +129,6 @@ namespace VellaVia.Mac.UI
                 CornerRadius = new CornerRadius(2),
                 Focusable = false,
             };
-            return btn;
         }
 
         /// <summary>The keys that GO commands cues on, on the hint line.</summary>

@@ -178,7 +178,7 @@ public sealed partial class MainWindow : Window, IScriptViewApp
 
     static Button MakeButton(string text, IBrush back, double fontSize, double width, double height)
     {
-        var b = new Button
+        return new Button
         {
             Content = text,
             Background = back,
@@ -194,7 +194,6 @@ public sealed partial class MainWindow : Window, IScriptViewApp
             CornerRadius = new CornerRadius(8),
             Focusable = false
         };
-        return b;
     }
 
     void SelectAllCues()
