@@ -21,12 +21,13 @@ namespace VellaVia.Tests;
 public class MacJobTests
 {
     /// <summary>Starts the program's main window on a new show of the given cues and quick hits, as the program does.</summary>
-    internal static async Task<MainWindow> Open(string name, CueItem[] cues, CueItem[]? hits = null, Action<AppSettings>? settings = null)
+    internal static async Task<MainWindow> Open(string name, CueItem[] cues, CueItem[]? hits = null, Action<AppSettings>? settings = null, string[]? pages = null)
     {
         string show = Path.Combine(TestFiles.Dir, name + PlaylistDocument.FileExtension);
         var doc = new PlaylistDocument { ShowName = name };
         foreach (var c in cues) doc.Cues.Add(CueData.From(c, show));
         foreach (var h in hits ?? []) doc.QuickHits.Add(QuickHitData.From(h, show));
+        foreach (var p in pages ?? []) doc.CuePages.Add(new CuePageData { Name = p });
         doc.Save(show);
         AppSettings.Current = new AppSettings { CheckUpdatesAtStartup = false };
         settings?.Invoke(AppSettings.Current);
@@ -35,7 +36,7 @@ public class MacJobTests
         VellaVia.Mac.Program.StartupFile = show;
         var window = new MainWindow();
         window.Show();
-        await Until(() => Rows(window).Count == cues.Length && Rows(window).All(r => r.Bounds.Width > 0));
+        await Until(() => Rows(window).Count == cues.Length && Rows(window).All(r => r.Bounds.Width > 0 || !r.IsVisible));
         return window;
     }
 
@@ -160,6 +161,25 @@ public class MacJobTests
         Click(Button(window, "Redo"));
         Assert.True(await Until(() => Rows(window).Count == 2));
         Assert.Equal("Empty cue", Rows(window)[1].Cue.DisplayName);
+        await Close(window);
+    }
+
+    [AvaloniaFact]
+    public async Task CuesDraggedInFromAnotherPageGoBackToTheirPageOnUndo()
+    {
+        var window = await Open("mac-drag", [new CueItem(TestFiles.Wav("mdrag1.wav", 1)),
+            new CueItem(TestFiles.Wav("mdrag2.wav", 1)) { CuePage = 1 }], pages: ["Act 1", "Act 2"]);
+        var (first, second) = (Rows(window)[0], Rows(window)[1]);
+        MouseClick(window, first, new Point(60, first.Bounds.Height / 2));
+        Click(Button(window, "Act 2"));
+        Assert.True(await Until(() => second.Bounds.Width > 0 && !first.IsVisible));
+        var p = second.TranslatePoint(new Point(60, second.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(p, MouseButton.Left, RawInputModifiers.Meta);   // ⌘-click adds it to the selection
+        window.MouseMove(p + new Point(0, 20), RawInputModifiers.LeftMouseButton);
+        window.MouseUp(p + new Point(0, 20), MouseButton.Left);
+        Assert.Equal(1, first.Cue.CuePage);
+        Click(Button(window, "Undo"));
+        Assert.Equal(0, first.Cue.CuePage);
         await Close(window);
     }
 

@@ -426,8 +426,8 @@ public sealed partial class MainWindow : Window, IScriptViewApp
             if (items.Count > 0 && _dropIndex >= 0)
             {
                 // A moved cue lands on the page it was dropped in, and so does whatever group it carries with it.
-                if (CuePagesShown) foreach (CueItem moved in _runner.WithChildren(items)) moved.CuePage = _cuePage;
                 Checkpoint("Move cues");
+                if (CuePagesShown) foreach (CueItem moved in _runner.WithChildren(items)) moved.CuePage = _cuePage;
                 _runner.Move(items, _dropIndex);
                 MarkDirty();
             }
